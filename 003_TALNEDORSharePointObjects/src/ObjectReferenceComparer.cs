@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+
+namespace TALNEDOR.SharePointObjects
+{
+    /// <summary>
+    /// Shared, stateless comparers for sorting object references, each in ascending and descending
+    /// order.
+    /// </summary>
+    sealed class ObjectReferenceComparer
+    {
+        static IComparer<ObjectReference> _compareByName = new _sortName(false);
+        static IComparer<ObjectReference> _compareByNameDesc = new _sortName(true);
+        static IComparer<ObjectReference> _compareByType = new _sortType(false);
+        static IComparer<ObjectReference> _compareByTypeDesc = new _sortType(true);
+        static IComparer<ObjectReference> _compareBySite = new _sortSite(false);
+        static IComparer<ObjectReference> _compareBySiteDesc = new _sortSite(true);
+        static IComparer<ObjectReference> _compareBylist = new _sortlist(false);
+        static IComparer<ObjectReference> _compareBylistDesc = new _sortlist(true);
+
+        public static IComparer<ObjectReference> CompareByName
+        {
+            get { return _compareByName; }
+        }
+
+        public static IComparer<ObjectReference> CompareByNameDesc
+        {
+            get { return _compareByNameDesc; }
+        }
+
+        public static IComparer<ObjectReference> CompareByType
+        {
+            get { return _compareByType; }
+        }
+
+        public static IComparer<ObjectReference> CompareByTypeDesc
+        {
+            get { return _compareByTypeDesc; }
+        }
+
+        public static IComparer<ObjectReference> CompareBySite
+        {
+            get { return _compareBySite; }
+        }
+
+        public static IComparer<ObjectReference> CompareBySiteDesc
+        {
+            get { return _compareBySiteDesc; }
+        }
+
+
+        public static IComparer<ObjectReference> CompareBylist
+        {
+            get { return _compareBylist; }
+        }
+
+        public static IComparer<ObjectReference> CompareBylistDesc
+        {
+            get { return _compareBylistDesc; }
+        }
+
+        class _sortName : IComparer<ObjectReference>
+        {
+            bool _reverse;
+
+            public _sortName(bool reverse)
+            {
+                _reverse = reverse;
+            }
+
+            /// <summary>
+            /// Plain CompareTo follows the current culture and throws on a null Name in x.
+            /// </summary>
+            public int Compare(ObjectReference x, ObjectReference y)
+            {
+                if (_reverse)
+                {
+                    return y.Name.CompareTo(x.Name);
+                }
+                return x.Name.CompareTo(y.Name);
+            }
+
+        }
+
+        class _sortType : IComparer<ObjectReference>
+        {
+            bool _reverse;
+
+            public _sortType(bool reverse)
+            {
+                _reverse = reverse;
+            }
+
+            public int Compare(ObjectReference x, ObjectReference y)
+            {
+                // The name is appended so that entries with equal type are ordered by name.
+                // Because there is no separator, "AB"+"C" and "A"+"BC" compare as equal.
+                String l = x.ReferenceTypeDescription + x.Name;
+                String r = y.ReferenceTypeDescription + y.Name;
+                if (_reverse)
+                {
+                    return r.CompareTo(l);
+                }
+                return l.CompareTo(r);
+            }
+        }
+
+        class _sortSite : IComparer<ObjectReference>
+        {
+            bool _reverse;
+
+            public _sortSite(bool reverse)
+            {
+                _reverse = reverse;
+            }
+
+            public int Compare(ObjectReference x, ObjectReference y)
+            {
+                // Same concatenation as the type sort: site title first, then name.
+                String l = x.SiteTitle + x.Name;
+                String r = y.SiteTitle + y.Name;
+                if (_reverse)
+                {
+                    return r.CompareTo(l);
+                }
+                return l.CompareTo(r);
+            }
+        }
+        class _sortlist : IComparer<ObjectReference>
+        {
+            bool _reverse;
+
+            public _sortlist(bool reverse)
+            {
+                _reverse = reverse;
+            }
+
+            public int Compare(ObjectReference x, ObjectReference y)
+            {
+                // References without a list use an empty ListTitle and sort by name alone.
+                String l = x.ListTitle + x.Name;
+                String r = y.ListTitle + y.Name;
+                if (_reverse)
+                {
+                    return r.CompareTo(l);
+                }
+                return l.CompareTo(r);
+            }
+        }
+    }
+}

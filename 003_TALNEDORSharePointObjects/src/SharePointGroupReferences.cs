@@ -1,0 +1,203 @@
+using System;
+using Microsoft.SharePoint;
+using System.Web;
+using System.Security.Policy;
+using Microsoft.SharePoint.Administration;
+
+namespace TALNEDOR.SharePointObjects
+{
+	/// <summary>
+	/// Collects role assignments of indexed SharePoint groups on webs, lists, folders and list
+	/// items that break permission inheritance.
+	/// </summary>
+	class SharePointGroupReferences : ObjectReferenceList
+	{
+		public SharePointGroupReferences(LicensingMode licensingMode)
+			: base(licensingMode)
+		{
+		}
+
+		public override ObjectReferenceType ObjectReferenceType
+		{
+			get { return ObjectReferenceType.Unknown; }
+		}
+
+		internal void AddSecurableObject(ISecurableObject securableObject, 
+			SiteObjectList objects, 
+			SPWeb web, SPSite site,
+			SPWebApplication webApplication,
+			bool objectIsFolder)
+		{
+			// Only objects with their own role assignments are checked for groups, but the folder
+			// walk below still runs for inheriting objects, so unique folders under them are
+			// found.
+			if (securableObject.HasUniqueRoleAssignments)
+			{
+				foreach (SPRoleAssignment roleAssignment in securableObject.RoleAssignments)
+				{
+					if (roleAssignment.Member is SPGroup)
+					{
+
+						SPGroup group = (SPGroup)roleAssignment.Member;
+
+						// Indexed groups are keyed by the group's numeric ID as a string, matched
+						// without regard to case.
+						SiteObject item = objects.GetItemById(group.ID.ToString());
+						if (item != null)
+						{
+							if (item.Index)
+							{
+								if (Globals.MatchingScope(item, webApplication, site, web))
+								{
+
+									// The reference id follows the group's IndexByProperty
+									// setting, so the same group can be stored by name or by ID.
+									string refId = Globals.GetReferenceId(item, group);
+									string id = string.Empty;
+									string name = string.Empty;
+									string listTitle = string.Empty;
+									string listUrl = string.Empty;
+									string siteUrl = string.Empty;
+									string url = string.Empty;
+									ObjectReferenceType referenceType = ObjectReferenceType.Unknown;
+
+									if (securableObject is SPWeb)
+									{
+										referenceType = ObjectReferenceType.SharePointGroupWeb;
+										SPWeb w = (SPWeb)securableObject;
+										id = w.ID.ToString("B");
+										name = w.Title;
+										siteUrl = web.Url;
+										url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2CWEB&sel={2}", web.Url, HttpUtility.UrlEncode(web.Url), group.ID.ToString());
+									}
+									else if (securableObject is SPList)
+									{
+										referenceType = ObjectReferenceType.SharePointGroupList;
+										SPList q = (SPList)securableObject;
+										id = q.ID.ToString("B");
+										name = q.Title;
+										listTitle = q.Title;
+										// For lists and folders the list's default view URL is
+										// stored as the list URL; for webs it holds the web URL.
+										siteUrl = site.MakeFullUrl(q.DefaultViewUrl);
+
+										if (q is SPDocumentLibrary)
+											url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2CDOCLIB&sel={2}", web.Url, HttpUtility.UrlEncode(q.ID.ToString("B")), group.ID.ToString());
+										else
+											url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2CLIST&sel={2}", web.Url, HttpUtility.UrlEncode(q.ID.ToString("B")), group.ID.ToString());
+									}
+									else if (securableObject is SPListItem)
+									{
+										if (objectIsFolder)
+										{
+											referenceType = ObjectReferenceType.SharePointGroupFolder;
+											SPListItem i = (SPListItem)securableObject;
+											SPFolder q = i.Folder;
+											// Folders have no GUID here, so the folder name serves
+											// as the id and need not be unique across lists.
+											id = q.Name;
+											name = q.Name;
+											listTitle = i.ParentList.Title;
+											siteUrl = site.MakeFullUrl(i.ParentList.DefaultViewUrl);
+
+											if (i.ParentList is SPDocumentLibrary)
+												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CDOCLIBFOLDER&sel={3}", web.Url, HttpUtility.UrlEncode(q.ParentListId.ToString("B")), q.Item.ID, group.ID);
+											else
+												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CFOLDER&sel={3}", web.Url, HttpUtility.UrlEncode(q.ParentListId.ToString("B")), q.Item.ID, group.ID);
+
+										}
+										else
+										{
+											referenceType = ObjectReferenceType.SharePointGroupItem;
+											SPListItem i = (SPListItem)securableObject;
+											id = i.ID.ToString();
+											listTitle = i.ParentList.Title;
+											siteUrl = site.MakeFullUrl(i.ParentList.DefaultViewUrl);
+
+											if (i.ParentList is SPDocumentLibrary)
+											{
+												name = i.File.Name;
+												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CDOCUMENT&sel={3}", web.Url, HttpUtility.UrlEncode(i.ParentList.ID.ToString("B")), i.ID, group.ID);
+											}
+											else
+											{
+												// Items without a title get a generated name such as
+												// "Item 12".
+												if (!string.IsNullOrEmpty(i.Title))
+													name = i.Title;
+												else
+													name = string.Format("Item {0}", i.ID);
+												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CLISTITEM&sel={3}", web.Url, HttpUtility.UrlEncode(i.ParentList.ID.ToString("B")), i.ID, group.ID);
+											}
+
+										}
+									}
+
+									ObjectReference reference = new ObjectReference(id, name, refId, referenceType);
+									reference.Url = url;
+									reference.SiteTitle = web.Title;
+									reference.SiteUrl = web.Url;
+									reference.ListTitle = listTitle;
+									reference.ListUrl = siteUrl;
+									Add(reference);
+
+								}
+							}
+						}
+					}
+				}
+			}
+
+			// Recurses only through folders: a list descends into its root subfolders and a folder
+			// into its own, so plain items never recurse.
+			if (securableObject is SPList)
+			{
+				foreach (SPFolder folder in ((SPList)securableObject).RootFolder.SubFolders)
+				{
+					// Subfolders without a list item behind them are skipped because they cannot
+					// carry role assignments.
+					if (folder.Item != null)
+						AddSecurableObject(folder.Item, objects, web, site, webApplication, true);
+				}
+
+			}
+			else if (securableObject is SPListItem)
+			{
+				if (objectIsFolder == true)
+				{
+					SPListItem i = (SPListItem)securableObject;
+					SPFolder f = i.Folder;
+					foreach (SPFolder folder in f.SubFolders)
+					{
+						if (folder.Item != null)
+							AddSecurableObject(folder.Item, objects, web, site, webApplication, true);
+					}
+				}
+			}
+		}
+
+
+		/// <summary>
+		/// Collects all the list item objects that have role assignments
+		/// that contain one of the indexed SharePoint Groups
+		/// </summary>
+		/// <param name="list">The list being indexed</param>
+		/// <param name="objects">The SharePoint Group objects that are being indexed</param>
+		internal void Add(SPList list, SiteObjectList objects, SPWeb web, SPSite site, SPWebApplication webApplication)
+		{
+			// The list is checked first, then every item; folders reached through list.Items are
+			// checked as plain items here, and again as folders by the recursive walk.
+			AddSecurableObject(list, objects, web, site, webApplication, false);
+
+			foreach (SPListItem item in list.Items)
+			{
+				AddSecurableObject(item, objects, web, site, webApplication, false);
+			}
+
+		}
+
+
+
+
+	}
+}

@@ -1,0 +1,8 @@
+namespace TALNEDOR.SharePoint.Shared
+{
+	public enum FilterOperand
+	{
+		And,
+		Or
+	}
+}

@@ -1,0 +1,10 @@
+namespace TALNEDOR.SharePoint.Shared
+{
+    public interface IDataFormatting
+    {
+        string DataFormatString
+        {
+            get;
+        }
+    }
+}
