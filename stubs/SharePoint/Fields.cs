@@ -1,0 +1,207 @@
+// Stand-in for SharePoint's fields (site and list columns) and content types.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Microsoft.SharePoint
+{
+    public enum SPFieldType
+    {
+        Invalid = 0, Integer = 1, Text = 2, Note = 3, DateTime = 4, Counter = 5, Choice = 6, Lookup = 7, Boolean = 8,
+        Number = 9, Currency = 10, URL = 11, Computed = 12, Threading = 13, Guid = 14, MultiChoice = 15, GridChoice = 16,
+        Calculated = 17, File = 18, Attachments = 19, User = 20, Recurrence = 21, CrossProjectLink = 22, ModStat = 23,
+        Error = 24, ContentTypeId = 25
+    }
+
+    public class SPField
+    {
+        internal SPField(SPFieldType type, string internalName, string title)
+        {
+            Id = Guid.NewGuid();
+            Type = type;
+            InternalName = internalName;
+            Title = title;
+            Group = "Custom Columns";
+        }
+
+        public Guid Id { get; internal set; }
+        public string InternalName { get; private set; }
+        public string StaticName { get { return InternalName; } }
+        public string Title { get; set; }
+        public string Description { get; set; }
+        public string Group { get; set; }
+        public SPFieldType Type { get; private set; }
+        public virtual string TypeAsString { get { return Type.ToString(); } }
+        public bool Hidden { get; set; }
+        public bool ReadOnlyField { get; set; }
+        public bool Required { get; set; }
+        public bool Sealed { get; set; }
+        public SPList ParentList { get; internal set; }
+
+        /// <summary>The value as text: lookups and users by their text part ("1;#Name" gives "Name").</summary>
+        public virtual string GetFieldValueAsText(object value)
+        {
+            string text = Convert.ToString(value);
+            int separator = text.IndexOf(";#");
+            return separator >= 0 ? text.Substring(separator + 2).Replace(";#", "; ") : text;
+        }
+
+        public void Update() { }
+        public override string ToString() { return Title; }
+
+        /// <summary>Makes a field of the type's class.</summary>
+        internal static SPField Create(SPFieldType type, string internalName, string title)
+        {
+            return new SPField(type, internalName, title);
+        }
+    }
+
+    public class SPFieldCollection : IEnumerable<SPField>
+    {
+        private readonly List<SPField> _fields = new List<SPField>();
+        private readonly SPList _list;
+        internal SPFieldCollection(SPWeb web, SPList list) { Web = web; _list = list; }
+        internal SPWeb Web { get; private set; }
+
+        public int Count { get { return _fields.Count; } }
+        public SPField this[int index] { get { return _fields[index]; } }
+        public SPField this[Guid id]
+        {
+            get
+            {
+                SPField field = _fields.FirstOrDefault(f => f.Id == id);
+                if (field == null)
+                {
+                    throw new ArgumentException(string.Format("Value does not fall within the expected range. Field {0} not found.", id));
+                }
+                return field;
+            }
+        }
+
+        /// <summary>A field by display name, else by internal name.</summary>
+        public SPField this[string displayName]
+        {
+            get
+            {
+                SPField field = GetField(displayName);
+                if (field == null)
+                {
+                    throw new ArgumentException(string.Format("Value does not fall within the expected range. Field {0} not found.", displayName));
+                }
+                return field;
+            }
+        }
+
+        public SPField GetField(string strName)
+        {
+            return _fields.FirstOrDefault(f => f.Title == strName) ?? _fields.FirstOrDefault(f => string.Equals(f.InternalName, strName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public SPField GetFieldByInternalName(string strName)
+        {
+            SPField field = _fields.FirstOrDefault(f => f.InternalName == strName);
+            if (field == null)
+            {
+                throw new ArgumentException(string.Format("Field with internal name {0} not found.", strName));
+            }
+            return field;
+        }
+
+        public bool ContainsField(string strName) { return GetField(strName) != null; }
+        public bool Contains(Guid id) { return _fields.Any(f => f.Id == id); }
+
+        /// <summary>Adds a field named after the display name (spaces encoded) and returns its internal name.</summary>
+        public string Add(string strDisplayName, SPFieldType type, bool bRequired)
+        {
+            string internalName = strDisplayName.Replace(" ", "_x0020_");
+            if (ContainsField(internalName))
+            {
+                throw new SPException(string.Format("A duplicate field name \"{0}\" was found.", internalName));
+            }
+            SPField field = SPField.Create(type, internalName, strDisplayName);
+            field.Required = bRequired;
+            Add(field);
+            return internalName;
+        }
+
+        /// <summary>Adds a field object; in a list, a site column keeps its id.</summary>
+        public string Add(SPField field)
+        {
+            if (_list != null)
+            {
+                field.ParentList = _list;
+            }
+            _fields.Add(field);
+            return field.InternalName;
+        }
+
+        public void Delete(string strName) { _fields.Remove(this[strName]); }
+
+        internal void AddBuiltIn()
+        {
+            Add(new SPField(SPFieldType.Counter, "ID", "ID") { ReadOnlyField = true });
+            Add(new SPField(SPFieldType.Text, "Title", "Title"));
+            Add(new SPField(SPFieldType.Computed, "ContentType", "Content Type") { ReadOnlyField = true });
+            Add(new SPField(SPFieldType.ContentTypeId, "ContentTypeId", "Content Type ID") { Hidden = true, ReadOnlyField = true });
+            Add(new SPField(SPFieldType.DateTime, "Modified", "Modified") { ReadOnlyField = true });
+            Add(new SPField(SPFieldType.DateTime, "Created", "Created") { ReadOnlyField = true });
+            Add(new SPField(SPFieldType.User, "Author", "Created By") { ReadOnlyField = true });
+            Add(new SPField(SPFieldType.User, "Editor", "Modified By") { ReadOnlyField = true });
+            Add(new SPField(SPFieldType.File, "FileLeafRef", "Name") { Hidden = _list.BaseType != SPBaseType.DocumentLibrary });
+            Add(new SPField(SPFieldType.ModStat, "_ModerationStatus", "Approval Status") { Hidden = true, ReadOnlyField = true });
+        }
+
+        /// <summary>This collection followed by the parent's fields that it does not hold.</summary>
+        internal SPFieldCollection Merged(SPFieldCollection parent)
+        {
+            var merged = new SPFieldCollection(Web, null);
+            merged._fields.AddRange(_fields);
+            merged._fields.AddRange(parent._fields.Where(f => !_fields.Any(o => o.Id == f.Id)));
+            return merged;
+        }
+
+        public IEnumerator<SPField> GetEnumerator() { return _fields.ToList().GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    public class SPContentType
+    {
+        public SPContentTypeId Id { get; internal set; }
+        public string Name { get; set; }
+        public string Group { get; set; }
+        public string Description { get; set; }
+        public bool Hidden { get; set; }
+    }
+
+    public struct SPContentTypeId
+    {
+        private readonly string _id;
+        public SPContentTypeId(string id) { _id = id; }
+        public override string ToString() { return _id; }
+    }
+
+    public class SPContentTypeCollection : IEnumerable<SPContentType>
+    {
+        private readonly List<SPContentType> _contentTypes = new List<SPContentType>();
+        private readonly SPWeb _web;
+        private readonly SPList _list;
+        internal SPContentTypeCollection(SPWeb web, SPList list) { _web = web; _list = list; }
+
+        public int Count { get { return _contentTypes.Count; } }
+        public SPContentType this[int index] { get { return _contentTypes[index]; } }
+        public SPContentType this[string name] { get { return _contentTypes.FirstOrDefault(c => c.Name == name); } }
+        public SPContentType Add(SPContentType contentType) { _contentTypes.Add(contentType); return contentType; }
+
+        internal SPContentTypeCollection Merged(SPContentTypeCollection parent)
+        {
+            var merged = new SPContentTypeCollection(_web, null);
+            merged._contentTypes.AddRange(_contentTypes);
+            merged._contentTypes.AddRange(parent._contentTypes.Where(c => !_contentTypes.Any(o => o.Id.ToString() == c.Id.ToString())));
+            return merged;
+        }
+
+        public IEnumerator<SPContentType> GetEnumerator() { return _contentTypes.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+}

@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TALNEDOR.Tests
+{
+    /// <summary>Test helper: the checkout's folders, and a fresh hive and farm as the example lays them out.</summary>
+    public static class TestFarm
+    {
+        public static readonly string Root = FindRoot();
+
+        private static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "TALNEDOR.sln")))
+            {
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            return dir;
+        }
+
+        /// <summary>A temporary hive: example/hive plus every part's TEMPLATE folder; SPHost.HiveFolder points at it.</summary>
+        public static string NewHive()
+        {
+            string hive = Path.Combine(Path.GetTempPath(), "talnedor-hive-" + Guid.NewGuid().ToString("N"));
+            Copy(Path.Combine(Root, "example", "hive"), hive);
+            foreach (string part in Directory.GetDirectories(Root, "00*"))
+            {
+                if (Directory.Exists(Path.Combine(part, "TEMPLATE")))
+                {
+                    Copy(Path.Combine(part, "TEMPLATE"), Path.Combine(hive, "TEMPLATE"));
+                }
+            }
+            SPHost.HiveFolder = hive;
+            return hive;
+        }
+
+        /// <summary>The example farm (example/farm.xml) over a fresh hive.</summary>
+        public static SPFarm Example()
+        {
+            NewHive();
+            SPHost.CurrentUserLogin = "EXAMPLE\\admin";
+            return SPHost.LoadFarm(Path.Combine(Root, "example", "farm.xml"), 0);
+        }
+
+        public static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+            {
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            }
+            foreach (string dir in Directory.GetDirectories(from))
+            {
+                Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+            }
+        }
+    }
+}
