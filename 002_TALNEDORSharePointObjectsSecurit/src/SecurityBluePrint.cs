@@ -39,7 +39,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
             }
         }
 
-        public string EndPoints { get; set; }
+        public string EndPoints { get; set; } = string.Empty;
 
         public string Run(SPWeb web)
         {

@@ -54,6 +54,8 @@ namespace Microsoft.SharePoint
             ReadSecurity = 1;
             WriteSecurity = 1;
             Fields.AddBuiltIn();
+            ContentTypes.Add(BaseType == SPBaseType.DocumentLibrary ? new SPContentType { Id = new SPContentTypeId("0x0101"), Name = "Document" } : new SPContentType { Id = new SPContentTypeId("0x01"), Name = "Item" });
+            ContentTypes.Add(new SPContentType { Id = new SPContentTypeId("0x0120"), Name = "Folder" });
         }
 
         public Guid ID { get; private set; }
@@ -107,7 +109,7 @@ namespace Microsoft.SharePoint
             IEnumerable<SPListItem> candidates = Items.All.Where(i =>
                 (recursive ? SPUrl.IsUnder(i.FileDirRef, folder.ServerRelativeUrl) : i.FileDirRef == folder.ServerRelativeUrl)
                 && (withFolders || i.FileSystemObjectType != SPFileSystemObjectType.Folder));
-            return new SPListItemCollection(this, Caml.Apply(candidates, query.Query, (int)query.RowLimit, (item, name) => item.GetValueForQuery(name)).ToList());
+            return new SPListItemCollection(this, Caml.Apply(candidates, query.Query, (int)query.RowLimit, (item, name) => item[name]).ToList());
         }
 
         public void Update() { }
@@ -229,7 +231,7 @@ namespace Microsoft.SharePoint
             }
         }
 
-        /// <summary>A value by the field's internal name or display name.</summary>
+        /// <summary>A value by the field's internal name or display name; file, folder and content type columns are computed.</summary>
         public object this[string fieldName]
         {
             get
@@ -237,9 +239,13 @@ namespace Microsoft.SharePoint
                 SPField field = _list.Fields.GetField(fieldName);
                 string key = field != null ? field.InternalName : fieldName;
                 object value;
-                if (key == "ContentType" && ContentType != null)
+                switch (key)
                 {
-                    return ContentType.Name;
+                    case "ContentType": return ContentType == null ? null : ContentType.Name;
+                    case "FileLeafRef": return File != null || Folder != null ? Name : null;
+                    case "FileRef": return File != null ? File.ServerRelativeUrl : Folder != null ? Folder.ServerRelativeUrl : SPUrl.Combine(FileDirRef, ID + "_.000");
+                    case "FileDirRef": return FileDirRef;
+                    case "FSObjType": return (int)FileSystemObjectType;
                 }
                 return _values.TryGetValue(key, out value) ? value : null;
             }
@@ -268,18 +274,6 @@ namespace Microsoft.SharePoint
             SPField field = _list.Fields.GetField(fieldName);
             object value = this[fieldName];
             return field != null ? field.GetFieldValueAsText(value) : Convert.ToString(value);
-        }
-
-        internal object GetValueForQuery(string fieldName)
-        {
-            switch (fieldName)
-            {
-                case "FileLeafRef": return Name;
-                case "FileRef": return File != null ? File.ServerRelativeUrl : Folder != null ? Folder.ServerRelativeUrl : null;
-                case "FileDirRef": return FileDirRef;
-                case "FSObjType": return (int)FileSystemObjectType;
-                default: return this[fieldName];
-            }
         }
 
         /// <summary>Saves the item: the first save adds it to the list; Created, Modified, Author and Editor are stamped.</summary>
@@ -429,20 +423,17 @@ namespace Microsoft.SharePoint
         public SPFile this[int index] { get { return _files[index]; } }
         public SPFile this[string name] { get { return _files.First(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)); } }
 
-        /// <summary>Adds a file (replacing one of the same name) with its document item.</summary>
+        /// <summary>Adds a file with its document item; a file of that name already there is an error.</summary>
         public SPFile Add(string urlOfFile, byte[] file)
         {
-            SPFile existing = _files.FirstOrDefault(f => string.Equals(f.Name, urlOfFile, StringComparison.OrdinalIgnoreCase));
-            if (existing != null)
+            if (_files.Any(f => string.Equals(f.Name, urlOfFile, StringComparison.OrdinalIgnoreCase)))
             {
-                existing.SaveBinary(file);
-                existing.Item.Update();
-                return existing;
+                throw new SPException(string.Format("A file with the name {0} already exists.", SPUrl.Combine(_folder.ServerRelativeUrl, urlOfFile)));
             }
             var newFile = new SPFile(_folder, urlOfFile, file);
             SPListItem item = _folder.List.Items.Add(_folder.ServerRelativeUrl, SPFileSystemObjectType.File);
             item.File = newFile;
-            item["Title"] = urlOfFile;
+            item["ContentTypeId"] = "0x0101";
             item.Update();
             newFile.Item = item;
             _files.Add(newFile);

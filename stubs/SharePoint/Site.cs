@@ -85,7 +85,7 @@ namespace Microsoft.SharePoint
         public bool IISAllowsAnonymous { get { return State.IISAllowsAnonymous; } }
         public bool Impersonating { get { return false; } }
         public DateTime LastSecurityModifiedDate { get { return State.LastSecurityModifiedDate; } }
-        public SPUser SystemAccount { get { return RootWeb.EnsureUser("SHAREPOINT\\system"); } }
+        public SPUser SystemAccount { get { return new SPUser { ID = 1073741823, LoginName = "SHAREPOINT\\system", Name = "System Account" }; } }
         public SPUser Owner { get { return State.Users.FirstOrDefault(u => u.IsSiteAdmin); } }
 
         /// <summary>Every web of the site collection, the root web first.</summary>
