@@ -25,6 +25,14 @@ namespace TALNEDOR.SharePointObjects
             base.OnLoad(e);
         }
 
+        /// <summary>
+        /// Called by pages before they render, to show a message about the current user's rights;
+        /// the base page has none to show.
+        /// </summary>
+        protected virtual void SetSecurityMessage()
+        {
+        }
+
         #endregion Page Events
 
         #region Protected Properties

@@ -3,7 +3,6 @@ using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Security;
 using System.Security.Principal;
 using System.Web;
 using Microsoft.SharePoint.Utilities;

@@ -12,6 +12,7 @@ namespace Microsoft.SharePoint.Administration
         private Guid _id = Guid.NewGuid();
         public virtual Guid Id { get { return _id; } internal set { _id = value; } }
         public virtual string Name { get; set; }
+        public virtual string DisplayName { get { return Name; } }
         public virtual void Update() { }
         public virtual void Provision() { }
         public virtual void Unprovision() { }
@@ -26,13 +27,11 @@ namespace Microsoft.SharePoint.Administration
         {
             WebApplications = new List<SPWebApplication>();
             FeatureDefinitions = new SPFeatureDefinitionCollection();
-            Features = new SPFeatureCollection(this);
             Services = new SPServiceCollection();
         }
 
         public List<SPWebApplication> WebApplications { get; private set; }
         public SPFeatureDefinitionCollection FeatureDefinitions { get; private set; }
-        public SPFeatureCollection Features { get; private set; }
         public SPServiceCollection Services { get; private set; }
 
         /// <summary>The web application whose host and port match the URL (port ignored when the application has none).</summary>
@@ -79,10 +78,15 @@ namespace Microsoft.SharePoint.Administration
         public SPWebService()
         {
             WebApplications = new List<SPWebApplication>();
+            Features = new SPFeatureCollection(this);
         }
+
+        /// <summary>On the administration service: the farm's activated features.</summary>
+        public SPFeatureCollection Features { get; private set; }
         public static SPWebService AdministrationService { get { return SPAdministrationWebApplication.Local.WebService; } }
         public static SPWebService ContentService { get { return SPFarm.Local.Services.GetValue<SPWebService>(); } }
         public List<SPWebApplication> WebApplications { get; private set; }
+        public SPDatabaseServiceInstance DefaultDatabaseInstance { get; internal set; }
 
         /// <summary>Copies application content (layouts, resources) to this server: nothing to copy here.</summary>
         public void ApplyApplicationContentToLocalServer() { }
@@ -112,7 +116,6 @@ namespace Microsoft.SharePoint.Administration
         public SPApplicationPool ApplicationPool { get; private set; }
         public SPWebService WebService { get; internal set; }
         public virtual bool IsAdministrationWebApplication { get { return false; } }
-        public string DisplayName { get { return Name; } }
         public string Url { get { return Uri.GetLeftPart(UriPartial.Authority); } }
 
         public static SPWebApplication Lookup(Uri requestUri)

@@ -167,17 +167,88 @@ namespace Microsoft.SharePoint
 
     public class SPContentType
     {
-        public SPContentTypeId Id { get; internal set; }
+        internal SPContentType(SPContentTypeId id, string name, SPContentType parent, SPWeb web, SPList list)
+        {
+            Id = id;
+            Name = name;
+            Parent = parent ?? this;
+            ParentWeb = web;
+            ParentList = list;
+            Group = parent == null ? "_Hidden" : parent.Group;
+            FieldLinks = new SPFieldLinkCollection();
+            if (parent != null && parent != this)
+            {
+                foreach (SPFieldLink link in parent.FieldLinks)
+                {
+                    FieldLinks.Add(link);
+                }
+            }
+        }
+
+        public SPContentTypeId Id { get; private set; }
         public string Name { get; set; }
         public string Group { get; set; }
         public string Description { get; set; }
         public bool Hidden { get; set; }
+        public bool ReadOnly { get; set; }
+        public bool Sealed { get; set; }
+
+        /// <summary>The content type this one derives from (a list's copy derives from the site content type); System is its own parent.</summary>
+        public SPContentType Parent { get; private set; }
+        public SPWeb ParentWeb { get; private set; }
+        public SPList ParentList { get; private set; }
+        public SPFieldLinkCollection FieldLinks { get; private set; }
+
+        /// <summary>The fields the field links name, from the list or the web's available fields.</summary>
+        public SPFieldCollection Fields
+        {
+            get
+            {
+                var fields = new SPFieldCollection(ParentWeb, null);
+                SPFieldCollection source = ParentList != null ? ParentList.Fields : ParentWeb.AvailableFields;
+                foreach (SPFieldLink link in FieldLinks)
+                {
+                    if (source.Contains(link.Id))
+                    {
+                        fields.Add(source[link.Id]);
+                    }
+                }
+                return fields;
+            }
+        }
+
+        public void Update() { }
+        public override string ToString() { return Name; }
+    }
+
+    public class SPFieldLink
+    {
+        public SPFieldLink(SPField field) { Id = field.Id; Name = field.InternalName; }
+        public Guid Id { get; private set; }
+        public string Name { get; private set; }
+    }
+
+    public class SPFieldLinkCollection : IEnumerable<SPFieldLink>
+    {
+        private readonly List<SPFieldLink> _links = new List<SPFieldLink>();
+        public int Count { get { return _links.Count; } }
+        public SPFieldLink this[int index] { get { return _links[index]; } }
+        public SPFieldLink this[Guid id] { get { return _links.FirstOrDefault(l => l.Id == id); } }
+        public void Add(SPFieldLink link) { if (this[link.Id] == null) _links.Add(link); }
+        public IEnumerator<SPFieldLink> GetEnumerator() { return _links.GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public struct SPContentTypeId
     {
         private readonly string _id;
-        public SPContentTypeId(string id) { _id = id; }
+        public SPContentTypeId(string id) { _id = id.ToUpperInvariant().Replace("0X", "0x"); }
+        public static readonly SPContentTypeId Empty = new SPContentTypeId("0x");
+        public bool IsChildOf(SPContentTypeId id) { return _id.StartsWith(id._id, StringComparison.OrdinalIgnoreCase); }
+        public static bool operator ==(SPContentTypeId a, SPContentTypeId b) { return string.Equals(a._id, b._id, StringComparison.OrdinalIgnoreCase); }
+        public static bool operator !=(SPContentTypeId a, SPContentTypeId b) { return !(a == b); }
+        public override bool Equals(object obj) { return obj is SPContentTypeId && this == (SPContentTypeId)obj; }
+        public override int GetHashCode() { return (_id ?? string.Empty).ToUpperInvariant().GetHashCode(); }
         public override string ToString() { return _id; }
     }
 
@@ -191,17 +262,39 @@ namespace Microsoft.SharePoint
         public int Count { get { return _contentTypes.Count; } }
         public SPContentType this[int index] { get { return _contentTypes[index]; } }
         public SPContentType this[string name] { get { return _contentTypes.FirstOrDefault(c => c.Name == name); } }
-        public SPContentType Add(SPContentType contentType) { _contentTypes.Add(contentType); return contentType; }
+        public SPContentType this[SPContentTypeId id] { get { return _contentTypes.FirstOrDefault(c => c.Id == id); } }
+
+        /// <summary>Adds a content type derived from the one given: to a web with the id given, to a list as the list's copy.</summary>
+        internal SPContentType Add(string id, string name, SPContentType parent)
+        {
+            var contentType = new SPContentType(new SPContentTypeId(id ?? parent.Id + "00" + Guid.NewGuid().ToString("N").ToUpperInvariant()), name, parent, _web, _list);
+            _contentTypes.Add(contentType);
+            return contentType;
+        }
+
+        /// <summary>Adds a site content type to a list: the list gets a copy whose parent is the site content type, and its fields.</summary>
+        public SPContentType Add(SPContentType contentType)
+        {
+            SPContentType copy = Add(null, contentType.Name, contentType);
+            foreach (SPField field in contentType.Fields)
+            {
+                if (!_list.Fields.Contains(field.Id))
+                {
+                    _list.Fields.Add(field);
+                }
+            }
+            return copy;
+        }
 
         internal SPContentTypeCollection Merged(SPContentTypeCollection parent)
         {
             var merged = new SPContentTypeCollection(_web, null);
             merged._contentTypes.AddRange(_contentTypes);
-            merged._contentTypes.AddRange(parent._contentTypes.Where(c => !_contentTypes.Any(o => o.Id.ToString() == c.Id.ToString())));
+            merged._contentTypes.AddRange(parent._contentTypes.Where(c => !_contentTypes.Any(o => o.Id == c.Id)));
             return merged;
         }
 
-        public IEnumerator<SPContentType> GetEnumerator() { return _contentTypes.GetEnumerator(); }
+        public IEnumerator<SPContentType> GetEnumerator() { return _contentTypes.ToList().GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 }

@@ -24,12 +24,20 @@ namespace Microsoft.SharePoint
     {
         private static string _hiveFolder;
         private static string _currentUserLogin;
+        private static string _sqlServer;
 
         /// <summary>The folder that stands for SharePoint's setup folder (the "14" hive): appSetting SharePoint.Hive, relative to the application.</summary>
         public static string HiveFolder
         {
             get { return _hiveFolder ?? (_hiveFolder = FromApplication(ConfigurationManager.AppSettings["SharePoint.Hive"])); }
             set { _hiveFolder = value; }
+        }
+
+        /// <summary>The farm's database server (the SQL Server stand-in), as "host,port": appSetting SharePoint.SqlServer.</summary>
+        public static string SqlServer
+        {
+            get { return _sqlServer ?? (_sqlServer = ConfigurationManager.AppSettings["SharePoint.SqlServer"]); }
+            set { _sqlServer = value; }
         }
 
         /// <summary>The login of the signed-in user (sign-in stand-in): appSetting SharePoint.CurrentUser.</summary>
@@ -51,10 +59,11 @@ namespace Microsoft.SharePoint
         public static SPFarm LoadFarm(string farmXmlPath, int port)
         {
             XElement farmElement = XDocument.Load(farmXmlPath).Root;
-            var farm = new SPFarm();
+            var farm = new SPFarm { Name = (string)farmElement.Attribute("name") ?? "SharePoint_Config" };
             SPFarm.Local = farm;
-            var contentService = new SPWebService();
-            var adminService = new SPWebService();
+            var databaseServer = new SPDatabaseServiceInstance();
+            var contentService = new SPWebService { DefaultDatabaseInstance = databaseServer };
+            var adminService = new SPWebService { DefaultDatabaseInstance = databaseServer };
             farm.Services.Add(contentService);
             foreach (XElement app in farmElement.Elements())
             {
@@ -92,7 +101,7 @@ namespace Microsoft.SharePoint
         {
             switch (scope)
             {
-                case SPFeatureScope.Farm: return SPFarm.Local.Features;
+                case SPFeatureScope.Farm: return SPWebService.AdministrationService.Features;
                 case SPFeatureScope.WebApplication: return SPFarm.Local.FindWebApplication(new Uri(url)).Features;
                 case SPFeatureScope.Site: return new SPSite(url).Features;
                 default: return new SPSite(url).OpenWeb().Features;

@@ -32,7 +32,7 @@ namespace Microsoft.SharePoint.Administration
         }
 
         public string Title { get; set; }
-        public string DisplayName { get { return Title; } }
+        public override string DisplayName { get { return Title; } }
         public SPService Service { get; private set; }
         public SPWebApplication WebApplication { get; private set; }
         public SPJobLockType LockType { get; private set; }

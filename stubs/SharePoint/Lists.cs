@@ -54,8 +54,9 @@ namespace Microsoft.SharePoint
             ReadSecurity = 1;
             WriteSecurity = 1;
             Fields.AddBuiltIn();
-            ContentTypes.Add(BaseType == SPBaseType.DocumentLibrary ? new SPContentType { Id = new SPContentTypeId("0x0101"), Name = "Document" } : new SPContentType { Id = new SPContentTypeId("0x01"), Name = "Item" });
-            ContentTypes.Add(new SPContentType { Id = new SPContentTypeId("0x0120"), Name = "Folder" });
+            SPContentTypeCollection siteContentTypes = web.AvailableContentTypes;
+            ContentTypes.Add(siteContentTypes[BaseType == SPBaseType.DocumentLibrary ? "Document" : "Item"]);
+            ContentTypes.Add(siteContentTypes["Folder"]);
         }
 
         public Guid ID { get; private set; }
@@ -226,8 +227,12 @@ namespace Microsoft.SharePoint
             get
             {
                 object id = _values.ContainsKey("ContentTypeId") ? _values["ContentTypeId"] : null;
-                SPContentType contentType = id == null ? null : _list.ContentTypes.Cast<SPContentType>().FirstOrDefault(c => c.Id.ToString() == id.ToString());
-                return contentType ?? _list.ContentTypes.Cast<SPContentType>().FirstOrDefault();
+                SPContentType contentType = id == null ? null : _list.ContentTypes.FirstOrDefault(c => c.Id == new SPContentTypeId(id.ToString()));
+                if (contentType == null && id != null)
+                {
+                    contentType = _list.ContentTypes.FirstOrDefault(c => c.Parent.Id == new SPContentTypeId(id.ToString()));
+                }
+                return contentType ?? _list.ContentTypes.FirstOrDefault();
             }
         }
 
@@ -383,7 +388,7 @@ namespace Microsoft.SharePoint
             SPListItem item = _parent.List.Items.Add(_parent.ServerRelativeUrl, SPFileSystemObjectType.Folder);
             item.Folder = folder;
             item["Title"] = name;
-            item["ContentTypeId"] = "0x0120";
+            item["ContentTypeId"] = _parent.List.ContentTypes["Folder"].Id.ToString();
             item.Update();
             folder.Item = item;
             _folders.Add(folder);
@@ -433,7 +438,7 @@ namespace Microsoft.SharePoint
             var newFile = new SPFile(_folder, urlOfFile, file);
             SPListItem item = _folder.List.Items.Add(_folder.ServerRelativeUrl, SPFileSystemObjectType.File);
             item.File = newFile;
-            item["ContentTypeId"] = "0x0101";
+            item["ContentTypeId"] = _folder.List.ContentTypes.First().Id.ToString();
             item.Update();
             newFile.Item = item;
             _files.Add(newFile);

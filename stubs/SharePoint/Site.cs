@@ -163,6 +163,10 @@ namespace Microsoft.SharePoint
             if (parent == null)
             {
                 _roleDefinitions = new SPRoleDefinitionCollection();
+                SPContentType system = ContentTypes.Add("0x", "System", null);
+                SPContentType item = ContentTypes.Add("0x01", "Item", system);
+                ContentTypes.Add("0x0101", "Document", item);
+                ContentTypes.Add("0x0120", "Folder", item);
             }
         }
 

@@ -1,0 +1,52 @@
+// Stand-in for SharePoint's grid and form controls (Microsoft.SharePoint.WebControls): SPGridView
+// as an ASP.NET GridView with SharePoint's filter and grouping settings, its pager, and the input
+// form section, in plain form.
+using System;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace Microsoft.SharePoint.WebControls
+{
+    public class SPGridView : GridView
+    {
+        public bool AllowFiltering { get; set; }
+        public string FilterDataFields { get; set; }
+        public string FilteredDataSourcePropertyName { get; set; }
+        public string FilteredDataSourcePropertyFormat { get; set; }
+        public bool AllowGrouping { get; set; }
+        public bool AllowGroupCollapse { get; set; }
+        public string GroupField { get; set; }
+        public string GroupFieldDisplayName { get; set; }
+        public bool DisplayGroupFieldName { get; set; }
+
+        /// <summary>The data field the grid is filtered on (kept in view state), or empty.</summary>
+        public string FilterFieldName
+        {
+            get { return (string)ViewState["FilterFieldName"] ?? string.Empty; }
+            set { ViewState["FilterFieldName"] = value; }
+        }
+    }
+
+    /// <summary>A pager shown apart from the grid it pages (GridViewId).</summary>
+    public class SPGridViewPager : Control
+    {
+        public string GridViewId { get; set; }
+    }
+
+    /// <summary>A titled section of an input form; its content is the controls inside it.</summary>
+    public class InputFormSection : Panel
+    {
+        public string Title { get; set; }
+        public string Description { get; set; }
+
+        protected override void RenderContents(HtmlTextWriter writer)
+        {
+            writer.Write("<h3>" + System.Web.HttpUtility.HtmlEncode(Title) + "</h3>");
+            if (!string.IsNullOrEmpty(Description))
+            {
+                writer.Write("<p>" + System.Web.HttpUtility.HtmlEncode(Description) + "</p>");
+            }
+            base.RenderContents(writer);
+        }
+    }
+}
