@@ -19,6 +19,7 @@ namespace TALNEDOR.Tests
     {
         private readonly Process _host;
         public readonly int Port;
+        public readonly string Folder;
 
         public ExampleSite()
         {
@@ -33,7 +34,8 @@ namespace TALNEDOR.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            start.EnvironmentVariables["EXAMPLE_SITE"] = Path.Combine(Path.GetTempPath(), "talnedor-site-" + Port);
+            Folder = Path.Combine(Path.GetTempPath(), "talnedor-site-" + Port);
+            start.EnvironmentVariables["EXAMPLE_SITE"] = Folder;
             _host = Process.Start(start);
             _host.OutputDataReceived += (s, e) => { };
             _host.ErrorDataReceived += (s, e) => { };

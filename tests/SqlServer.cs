@@ -1,0 +1,60 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Principal;
+using System.Threading;
+using System.Web;
+using Microsoft.SharePoint;
+
+namespace TALNEDOR.Tests
+{
+    /// <summary>Test helper: the SQL Server stand-in started on a free port with a fresh data folder; SPHost.SqlServer points at it.</summary>
+    public sealed class SqlServer : IDisposable
+    {
+        private readonly Process _server;
+        public readonly string Address;
+
+        public SqlServer()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string data = Path.Combine(Path.GetTempPath(), "talnedor-sql-" + port);
+            string dll = Path.Combine(TestFarm.Root, "stubs", "SqlServer", "bin", "Debug", "net10.0", "SqlServerStandIn.dll");
+            _server = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" {1} \"{2}\" {3}", dll, port, data, Process.GetCurrentProcess().Id)) { UseShellExecute = false });
+            Address = "127.0.0.1," + port;
+            for (int i = 0; i < 60; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    break;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(250);
+                }
+            }
+        }
+
+        /// <summary>The example farm over a fresh hive, using this server, inside a request signed in as EXAMPLE\admin.</summary>
+        public void ExampleFarm()
+        {
+            TestFarm.Example();
+            SPHost.SqlServer = Address;
+            HttpContext.Current = new HttpContext(new HttpRequest(string.Empty, "http://127.0.0.1/", string.Empty), new HttpResponse(TextWriter.Null));
+            HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("EXAMPLE\\admin"), new string[0]);
+        }
+
+        public void Dispose()
+        {
+            if (!_server.HasExited)
+            {
+                _server.Kill();
+            }
+        }
+    }
+}
