@@ -16,18 +16,7 @@ namespace TALNEDOR.Tests
         public DatabaseTests(SqlServer sql) { _sql = sql; }
         public void Dispose() { System.Web.HttpContext.Current = null; }
 
-        private SharePointObjectsDatabase NewDatabase()
-        {
-            _sql.ExampleFarm();
-            SharePointObjectsDatabase database = SharePointObjectsDatabase.Create();
-            if (database.Exists)
-            {
-                database.Unprovision();
-            }
-            database.Update();
-            database.Provision();
-            return database;
-        }
+        private SharePointObjectsDatabase NewDatabase() { return _sql.ExampleDatabase(); }
 
         private static string MenuFeatureFolder
         {

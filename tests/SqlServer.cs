@@ -49,6 +49,20 @@ namespace TALNEDOR.Tests
             HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("EXAMPLE\\admin"), new string[0]);
         }
 
+        /// <summary>The example farm with a new, empty index database provisioned as the setup page does it.</summary>
+        public TALNEDOR.SharePointObjects.SharePointObjectsDatabase ExampleDatabase()
+        {
+            ExampleFarm();
+            var database = TALNEDOR.SharePointObjects.SharePointObjectsDatabase.Create();
+            if (database.Exists)
+            {
+                database.Unprovision();
+            }
+            database.Update();
+            database.Provision();
+            return database;
+        }
+
         public void Dispose()
         {
             if (!_server.HasExited)

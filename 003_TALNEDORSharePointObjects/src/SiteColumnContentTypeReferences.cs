@@ -33,7 +33,7 @@ namespace TALNEDOR.SharePointObjects
                     SiteObject fieldObject = objects.GetItemById(fieldLink.Id.ToString("B"));
                     if (fieldObject != null && fieldObject.Index && Globals.MatchingScope(fieldObject, webApplication, site, web))
                     {
-                        SPField field = web.Fields[fieldLink.Id];
+                        SPField field = web.AvailableFields[fieldLink.Id];
                         string fullId = Globals.GetReferenceId(fieldObject, field);
                         ObjectReference sr = new ObjectReference(contentType.Id.ToString(), contentType.Name, fullId, ObjectReferenceType.SiteColumnContentType);
                         sr.Url = string.Format("{0}/_layouts/ManageContentTypeField.aspx?ctype={1}&Field={2}&Fid={3}", web.Url, contentType.Id.ToString(), field.InternalName, System.Web.HttpUtility.UrlEncode(field.Id.ToString()));

@@ -71,6 +71,15 @@ namespace Microsoft.SharePoint
             {
                 web.Fields.Add(CreateField(field));
             }
+            foreach (XElement contentType in element.Elements("ContentType"))
+            {
+                SPContentType spContentType = web.ContentTypes.Add((string)contentType.Attribute("id"), (string)contentType.Attribute("name"), web.AvailableContentTypes[(string)contentType.Attribute("parent") ?? "Item"]);
+                spContentType.Group = (string)contentType.Attribute("group") ?? spContentType.Group;
+                foreach (string field in ((string)contentType.Attribute("fields") ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    spContentType.FieldLinks.Add(new SPFieldLink(web.AvailableFields.GetFieldByInternalName(field)));
+                }
+            }
             foreach (XElement list in element.Elements("List"))
             {
                 LoadList(web, list);
@@ -96,9 +105,14 @@ namespace Microsoft.SharePoint
             SPList list = web.Lists[web.Lists.Add((string)element.Attribute("title"), (string)element.Attribute("description") ?? string.Empty, template)];
             list.Hidden = (bool?)element.Attribute("hidden") ?? false;
             LoadSecurity(list, element);
+            foreach (string contentType in ((string)element.Attribute("contentTypes") ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                list.ContentTypes.Add(web.AvailableContentTypes[contentType]);
+            }
             foreach (XElement field in element.Elements("Field"))
             {
-                list.Fields.Add(CreateField(field));
+                string siteColumn = (string)field.Attribute("ref");
+                list.Fields.Add(siteColumn == null ? CreateField(field) : web.AvailableFields.GetFieldByInternalName(siteColumn).CopyFor(list));
             }
             LoadFolder(list.RootFolder, element);
         }
@@ -127,9 +141,16 @@ namespace Microsoft.SharePoint
 
         private static void SetValues(SPListItem item, XElement element)
         {
-            foreach (XAttribute attribute in element.Attributes().Where(a => a.Name.LocalName != "name"))
+            foreach (XAttribute attribute in element.Attributes().Where(a => a.Name.LocalName != "name" && a.Name.LocalName != "uniquePermissions"))
             {
-                item[attribute.Name.LocalName] = attribute.Value;
+                if (attribute.Name.LocalName == "ContentType")
+                {
+                    item["ContentTypeId"] = item.ParentList.ContentTypes[attribute.Value].Id.ToString();
+                }
+                else
+                {
+                    item[attribute.Name.LocalName] = attribute.Value;
+                }
             }
             item.Update();
             LoadSecurity(item, element);
@@ -156,14 +177,13 @@ namespace Microsoft.SharePoint
             }
         }
 
-        /// <summary>Installs a feature folder and, when activate names a URL (or "farm"), activates it at the feature's scope there.</summary>
+        /// <summary>Installs a feature folder and activates it at the feature's scope at each URL that activate names (';'-separated).</summary>
         internal static void LoadFeature(SPFarm farm, XElement element)
         {
             SPFeatureDefinition definition = farm.FeatureDefinitions.Add((string)element.Attribute("folder"));
-            string target = (string)element.Attribute("activate");
-            if (!string.IsNullOrEmpty(target))
+            foreach (string url in ((string)element.Attribute("activate") ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                SPHost.FeaturesAt(definition.Scope, target).Add(definition.Id);
+                SPHost.FeaturesAt(definition.Scope, url).Add(definition.Id);
             }
         }
     }

@@ -50,6 +50,14 @@ namespace Microsoft.SharePoint
         public void Update() { }
         public override string ToString() { return Title; }
 
+        /// <summary>The list's own copy of a site column: the same id and names.</summary>
+        internal SPField CopyFor(SPList list)
+        {
+            var copy = (SPField)MemberwiseClone();
+            copy.ParentList = list;
+            return copy;
+        }
+
         /// <summary>Makes a field of the type's class.</summary>
         internal static SPField Create(SPFieldType type, string internalName, string title)
         {
@@ -280,7 +288,7 @@ namespace Microsoft.SharePoint
             {
                 if (!_list.Fields.Contains(field.Id))
                 {
-                    _list.Fields.Add(field);
+                    _list.Fields.Add(field.CopyFor(_list));
                 }
             }
             return copy;

@@ -89,8 +89,6 @@ namespace Microsoft.SharePoint.WebControls
         private DropDownList _kind, _day;
         private TextBox _time;
 
-        public bool Enabled { get; set; }
-
         protected override void CreateChildControls()
         {
             _kind = new DropDownList { ID = "kind" };
