@@ -81,7 +81,7 @@ namespace TALNEDOR.Tests
             SPListItem report = Newest(Library(web));
             Assert.Equal(Library(web).DefaultViewUrl, url);
             Assert.Equal(folder, report.File.ParentFolder.ServerRelativeUrl);
-            Assert.Equal("http://localhost/", report["ReportSite"]);
+            Assert.Equal("http://localhost", report["ReportSite"]);
             Assert.NotEmpty(Report(report).Element("Web").Element("SiteAdministrators").Elements());
         }
 

@@ -2,6 +2,7 @@
 // as an ASP.NET GridView with SharePoint's filter and grouping settings, its pager, and the input
 // form section, in plain form.
 using System;
+using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
@@ -18,6 +19,16 @@ namespace Microsoft.SharePoint.WebControls
         public string GroupField { get; set; }
         public string GroupFieldDisplayName { get; set; }
         public bool DisplayGroupFieldName { get; set; }
+
+        /// <summary>
+        /// Mono's ObjectDataSource hands a select method's null result on as one null row, where
+        /// ASP.NET shows an empty grid; the grid binds no rows then, as ASP.NET does.
+        /// </summary>
+        protected override void PerformDataBinding(System.Collections.IEnumerable data)
+        {
+            var items = data == null ? null : data.Cast<object>().ToList();
+            base.PerformDataBinding(items != null && items.Count == 1 && items[0] == null ? new object[0] : data);
+        }
 
         /// <summary>The data field the grid is filtered on (kept in view state), or empty.</summary>
         public string FilterFieldName

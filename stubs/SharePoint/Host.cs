@@ -166,9 +166,11 @@ namespace Microsoft.SharePoint
     public class SPRequestModule : IHttpModule
     {
         private static readonly object FarmLock = new object();
+        private const string OriginalPathKey = "SPOriginalPath";
 
         public void Init(HttpApplication application)
         {
+            application.PostMapRequestHandler += OnPostMapRequestHandler;
             application.BeginRequest += OnBeginRequest;
             application.PostAuthenticateRequest += (sender, e) => SignIn(((HttpApplication)sender).Context);
         }
@@ -191,9 +193,21 @@ namespace Microsoft.SharePoint
                 int index = path.IndexOf(folder, StringComparison.OrdinalIgnoreCase);
                 if (index > 0)
                 {
+                    context.Items[OriginalPathKey] = path;
                     context.RewritePath(path.Substring(index), string.Empty, context.Request.QueryString.ToString(), false);
                     break;
                 }
+            }
+        }
+
+        /// <summary>Once the page for /_layouts/... is chosen, the request shows the web's own URL again (Request.Url, Path), as on SharePoint.</summary>
+        private static void OnPostMapRequestHandler(object sender, EventArgs e)
+        {
+            HttpContext context = ((HttpApplication)sender).Context;
+            var original = context.Items[OriginalPathKey] as string;
+            if (original != null)
+            {
+                context.RewritePath(original, string.Empty, context.Request.QueryString.ToString(), false);
             }
         }
 

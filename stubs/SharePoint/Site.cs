@@ -77,7 +77,7 @@ namespace Microsoft.SharePoint
 
         public Guid ID { get { return State.Id; } }
         public string ServerRelativeUrl { get { return State.ServerRelativeUrl; } }
-        public string Url { get { return MakeFullUrl(ServerRelativeUrl); } }
+        public string Url { get { return MakeFullUrl(ServerRelativeUrl).TrimEnd('/'); } }
         public SPWebApplication WebApplication { get { return State.WebApplication; } }
         public SPWeb RootWeb { get { return State.RootWeb; } }
         public SPFeatureCollection Features { get { return State.Features; } }
@@ -181,7 +181,7 @@ namespace Microsoft.SharePoint
         public string Description { get; set; }
         public string Name { get { return ServerRelativeUrl.Substring(ServerRelativeUrl.LastIndexOf('/') + 1); } }
         public string ServerRelativeUrl { get; private set; }
-        public string Url { get { return _site.MakeFullUrl(ServerRelativeUrl); } }
+        public string Url { get { return _site.MakeFullUrl(ServerRelativeUrl).TrimEnd('/'); } }
         public bool Exists { get; private set; }
         public bool IsRootWeb { get { return _parent == null; } }
         public SPSite Site { get { return _site; } }
