@@ -30,6 +30,25 @@ namespace Microsoft.SharePoint.WebControls
             base.PerformDataBinding(items != null && items.Count == 1 && items[0] == null ? new object[0] : data);
         }
 
+        /// <summary>
+        /// Mono hands control state back by the order grids registered for it, which differs
+        /// between requests when a grid is shown later; state is taken only by the grid it
+        /// belongs to.
+        /// </summary>
+        protected override object SaveControlState()
+        {
+            return new Pair(UniqueID, base.SaveControlState());
+        }
+
+        protected override void LoadControlState(object savedState)
+        {
+            var state = savedState as Pair;
+            if (state != null && (string)state.First == UniqueID)
+            {
+                base.LoadControlState(state.Second);
+            }
+        }
+
         /// <summary>The data field the grid is filtered on (kept in view state), or empty.</summary>
         public string FilterFieldName
         {

@@ -1,0 +1,56 @@
+using System;
+using System.Linq;
+using System.Web.UI.WebControls;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using TALNEDOR.SharePointObjects;
+using Xunit;
+
+namespace TALNEDOR.Tests
+{
+    /// <summary>003: the rules the object pages rest on.</summary>
+    public class ObjectRulesTests : IClassFixture<SqlServer>, IDisposable
+    {
+        private readonly SqlServer _sql;
+        public ObjectRulesTests(SqlServer sql) { _sql = sql; }
+        public void Dispose() { System.Web.HttpContext.Current = null; }
+
+        [Theory]
+        [InlineData("", "", "Document,Folder,Item,Project Task,System")]
+        [InlineData("tALNEDOR content types", "", "Project Task")]
+        [InlineData("", "O", "Document,Folder,Project Task")]
+        [InlineData("_Hidden", "sys", "System")]
+        public void AnObjectListHoldsTheObjectsOfTheGroupWhoseNameHoldsTheSearch(string group, string search, string names)
+        {
+            SharePointObjectsDatabase database = _sql.ExampleDatabase();
+            var site = new SPSite("http://localhost/");
+            var list = new ContentTypeList(LicensingMode.FullLicense, site, site.RootWeb, SPFarm.Local.Id, database);
+            list.LoadFromWeb(group, search);
+            list.Sort("Name", SortDirection.Ascending);
+            Assert.Equal(names, string.Join(",", list.Items.Select(o => o.Name)));
+            list.Sort("Name", SortDirection.Descending);
+            Assert.Equal(names.Split(',').Reverse(), list.Items.Select(o => o.Name));
+        }
+
+        [Theory]
+        [InlineData("http://host/_layouts/TALNEDOR/sofeaturedefinition.aspx", SiteObjectType.FeatureDefinition)]
+        [InlineData("http://host/sub/_layouts/TALNEDOR/SOContentType.aspx?x=1", SiteObjectType.ContentType)]
+        [InlineData("http://host/_layouts/TALNEDOR/SOSharePointGroup.aspx", SiteObjectType.SharePointGroup)]
+        [InlineData("http://host/_layouts/TALNEDOR/SiteColumnPage.aspx", SiteObjectType.SiteColumn)]
+        public void ThePageNameTellsTheObjectType(string url, SiteObjectType type)
+        {
+            Assert.Equal(type, Globals.GetSiteObjectTypeFromUrl(new Uri(url)));
+        }
+
+        [Theory]
+        [InlineData("http://h/Shared Documents/Forms/AllItems.aspx", "http://h/Shared Documents/Forms/DispForm.aspx?ID=1")]
+        [InlineData("http://h/Lists/Tasks/AllItems.aspx", "http://h/Lists/Tasks/DispForm.aspx?ID=1")]
+        [InlineData("http://h/Lists/Tasks", "http://h/Lists/Tasks/1_.000")]
+        public void AnItemLinksToItsDisplayFormBesideTheView(string viewUrl, string expected)
+        {
+            TestFarm.Example();
+            SPListItem item = new SPSite("http://localhost/").RootWeb.Lists["Tasks"].GetItemById(1);
+            Assert.Equal(expected, Globals.GetItemUrl(viewUrl, item, "http://h/Lists/Tasks/1_.000"));
+        }
+    }
+}
