@@ -27,7 +27,7 @@ namespace Microsoft.SharePoint
                 IOrderedEnumerable<T> ordered = null;
                 foreach (XElement fieldRef in orderBy.Elements("FieldRef"))
                 {
-                    string name = (string)fieldRef.Attribute("Name");
+                    string name = (string)fieldRef.Attribute("Name") ?? (string)fieldRef.Attribute("ID");
                     bool descending = string.Equals((string)fieldRef.Attribute("Ascending"), "FALSE", StringComparison.OrdinalIgnoreCase);
                     Func<T, object> key = i => SortKey(getValue(i, name));
                     ordered = ordered == null
@@ -55,7 +55,7 @@ namespace Microsoft.SharePoint
             }
             XElement fieldRef = condition.Element("FieldRef");
             bool lookupId = string.Equals((string)fieldRef.Attribute("LookupId"), "TRUE", StringComparison.OrdinalIgnoreCase);
-            object itemValue = Normalize(getValue((string)fieldRef.Attribute("Name")), lookupId);
+            object itemValue = Normalize(getValue((string)fieldRef.Attribute("Name") ?? (string)fieldRef.Attribute("ID")), lookupId);
             bool isEmpty = itemValue == null || (itemValue is string && (string)itemValue == string.Empty);
             switch (op)
             {

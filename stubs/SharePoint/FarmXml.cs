@@ -96,6 +96,14 @@ namespace Microsoft.SharePoint
             SPField spField = SPField.Create((SPFieldType)Enum.Parse(typeof(SPFieldType), (string)field.Attribute("type") ?? "Text"), name, (string)field.Attribute("title") ?? name);
             spField.Group = (string)field.Attribute("group") ?? spField.Group;
             spField.Hidden = (bool?)field.Attribute("hidden") ?? false;
+            if (spField is SPFieldNumber)
+            {
+                ((SPFieldNumber)spField).DisplayFormat = (SPNumberFormatTypes)Enum.Parse(typeof(SPNumberFormatTypes), (string)field.Attribute("decimals") ?? "Automatic");
+            }
+            if (spField is SPFieldDateTime)
+            {
+                ((SPFieldDateTime)spField).DisplayFormat = (SPDateTimeFieldFormatType)Enum.Parse(typeof(SPDateTimeFieldFormatType), (string)field.Attribute("format") ?? "DateOnly");
+            }
             return spField;
         }
 
@@ -149,11 +157,24 @@ namespace Microsoft.SharePoint
                 }
                 else
                 {
-                    item[attribute.Name.LocalName] = attribute.Value;
+                    item[attribute.Name.LocalName] = Typed(item.ParentList.Fields.GetField(attribute.Name.LocalName), attribute.Value);
                 }
             }
             item.Update();
             LoadSecurity(item, element);
+        }
+
+        /// <summary>A value of the field's type: numbers, dates and yes/no typed, other values as the text given.</summary>
+        private static object Typed(SPField field, string text)
+        {
+            switch (field == null ? SPFieldType.Text : field.Type)
+            {
+                case SPFieldType.Number:
+                case SPFieldType.Currency: return double.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+                case SPFieldType.DateTime: return DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+                case SPFieldType.Boolean: return text == "1" || text == "true";
+                default: return text;
+            }
         }
 
         /// <summary>uniquePermissions="true" breaks inheritance; RoleAssignment elements give members (users or groups) their roles.</summary>

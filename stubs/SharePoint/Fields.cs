@@ -61,8 +61,109 @@ namespace Microsoft.SharePoint
         /// <summary>Makes a field of the type's class.</summary>
         internal static SPField Create(SPFieldType type, string internalName, string title)
         {
-            return new SPField(type, internalName, title);
+            switch (type)
+            {
+                case SPFieldType.Text: return new SPFieldText(internalName, title);
+                case SPFieldType.Number: return new SPFieldNumber(type, internalName, title);
+                case SPFieldType.Currency: return new SPFieldCurrency(internalName, title);
+                case SPFieldType.DateTime: return new SPFieldDateTime(internalName, title);
+                case SPFieldType.Calculated: return new SPFieldCalculated(internalName, title);
+                case SPFieldType.URL: return new SPFieldUrl(internalName, title);
+                case SPFieldType.Lookup: return new SPFieldLookup(type, internalName, title);
+                case SPFieldType.User: return new SPFieldLookup(type, internalName, title);
+                default: return new SPField(type, internalName, title);
+            }
         }
+    }
+
+    public enum SPNumberFormatTypes { Automatic, NoDecimal, OneDecimal, TwoDecimals, ThreeDecimals, FourDecimals, FiveDecimals }
+    public enum SPDateTimeFieldFormatType { DateOnly, DateTime }
+    public enum SPUrlFieldFormatType { Hyperlink, Image }
+
+    public class SPFieldText : SPField
+    {
+        internal SPFieldText(string internalName, string title) : base(SPFieldType.Text, internalName, title) { }
+        public int MaxLength { get; set; }
+    }
+
+    public class SPFieldNumber : SPField
+    {
+        internal SPFieldNumber(SPFieldType type, string internalName, string title) : base(type, internalName, title) { }
+        public SPNumberFormatTypes DisplayFormat { get; set; }
+        public bool ShowAsPercentage { get; set; }
+    }
+
+    public class SPFieldCurrency : SPFieldNumber
+    {
+        internal SPFieldCurrency(string internalName, string title) : base(SPFieldType.Currency, internalName, title) { CurrencyLocaleId = 1033; }
+        public int CurrencyLocaleId { get; set; }
+    }
+
+    public class SPFieldDateTime : SPField
+    {
+        internal SPFieldDateTime(string internalName, string title) : base(SPFieldType.DateTime, internalName, title) { }
+        public SPDateTimeFieldFormatType DisplayFormat { get; set; }
+    }
+
+    public class SPFieldCalculated : SPField
+    {
+        internal SPFieldCalculated(string internalName, string title) : base(SPFieldType.Calculated, internalName, title) { CurrencyLocaleId = 1033; OutputType = SPFieldType.Text; }
+        public SPFieldType OutputType { get; set; }
+        public int CurrencyLocaleId { get; set; }
+        public SPDateTimeFieldFormatType DateFormat { get; set; }
+        public SPNumberFormatTypes DisplayFormat { get; set; }
+        public bool ShowAsPercentage { get; set; }
+        public string Formula { get; set; }
+    }
+
+    public class SPFieldUrl : SPField
+    {
+        internal SPFieldUrl(string internalName, string title) : base(SPFieldType.URL, internalName, title) { }
+        public SPUrlFieldFormatType DisplayFormat { get; set; }
+    }
+
+    /// <summary>A lookup (or user) field: values are "id;#text".</summary>
+    public class SPFieldLookup : SPField
+    {
+        internal SPFieldLookup(SPFieldType type, string internalName, string title) : base(type, internalName, title) { LookupList = string.Empty; }
+        public string LookupList { get; set; }
+        public Guid LookupWebId { get; set; }
+        public string LookupField { get; set; }
+    }
+
+    public class SPFieldLookupValue
+    {
+        public SPFieldLookupValue(int lookupId, string lookupValue) { LookupId = lookupId; LookupValue = lookupValue; }
+        public int LookupId { get; private set; }
+        public string LookupValue { get; private set; }
+        public override string ToString() { return LookupId + ";#" + LookupValue; }
+    }
+
+    public class SPFieldUserValue : SPFieldLookupValue
+    {
+        public SPFieldUserValue(SPWeb web, int lookupId, string lookupValue) : base(lookupId, lookupValue) { }
+    }
+
+    /// <summary>Values of a multi-value lookup: "1;#A;#2;#B".</summary>
+    public class SPFieldLookupValueCollection : List<SPFieldLookupValue>
+    {
+        public SPFieldLookupValueCollection() { }
+        public SPFieldLookupValueCollection(string fieldValue) { AddRange(Parse(fieldValue).Select(p => new SPFieldLookupValue(p.Key, p.Value))); }
+
+        internal static IEnumerable<KeyValuePair<int, string>> Parse(string fieldValue)
+        {
+            string[] parts = (fieldValue ?? string.Empty).Split(new[] { ";#" }, StringSplitOptions.None);
+            for (int i = 0; i + 1 < parts.Length; i += 2)
+            {
+                yield return new KeyValuePair<int, string>(int.Parse(parts[i]), parts[i + 1]);
+            }
+        }
+    }
+
+    public class SPFieldUserValueCollection : List<SPFieldUserValue>
+    {
+        public SPFieldUserValueCollection() { }
+        public SPFieldUserValueCollection(SPWeb web, string fieldValue) { AddRange(SPFieldLookupValueCollection.Parse(fieldValue).Select(p => new SPFieldUserValue(web, p.Key, p.Value))); }
     }
 
     public class SPFieldCollection : IEnumerable<SPField>

@@ -80,3 +80,39 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 }
+
+namespace Microsoft.SharePoint.WebControls
+{
+    /// <summary>A column of links with an item menu; the stand-in shows the link (text and URL fields) without the menu.</summary>
+    public class SPMenuField : HyperLinkField
+    {
+        public string TextFields { get { return DataTextField; } set { DataTextField = value; } }
+        public string NavigateUrlFields { get { return string.Join(",", DataNavigateUrlFields); } set { DataNavigateUrlFields = value.Split(','); } }
+        public string NavigateUrlFormat { get { return DataNavigateUrlFormatString; } set { DataNavigateUrlFormatString = value; } }
+        public string MenuTemplateId { get; set; }
+        public string TokenNameAndValueFields { get; set; }
+    }
+
+    /// <summary>The code-behind of the dialog master page (dialog.master): its OK button and help key.</summary>
+    public class DialogMaster : MasterPage
+    {
+        public Button OkButton;
+        public string HelpKey { get; set; }
+    }
+
+    /// <summary>The hidden form digest field of a page, which SPUtility.ValidateFormDigest checks on postback.</summary>
+    public class FormDigest : Control
+    {
+        internal const string FieldName = "__REQUESTDIGEST";
+
+        internal static string Expected
+        {
+            get { return SPContext.Current.Web.ID.ToString("N") + SPContext.Current.Site.ID.ToString("N"); }
+        }
+
+        protected override void Render(HtmlTextWriter writer)
+        {
+            writer.Write("<input type=\"hidden\" name=\"{0}\" id=\"{0}\" value=\"{1}\" />", FieldName, Expected);
+        }
+    }
+}

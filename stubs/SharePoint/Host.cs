@@ -155,7 +155,13 @@ namespace Microsoft.SharePoint
         public SPList List { get; private set; }
         public SPListItem ListItem { get; private set; }
         public SPFeatureCollection SiteFeatures { get { return Site.Features; } }
+        public SPRegionalSettings RegionalSettings { get { return new SPRegionalSettings(); } }
         public SPFeatureCollection WebFeatures { get { return Web.Features; } }
+    }
+
+    public class SPRegionalSettings
+    {
+        public bool IsRightToLeft { get { return false; } }
     }
 
     /// <summary>
@@ -242,6 +248,12 @@ namespace Microsoft.SharePoint.Utilities
             }
             context.Response.Redirect(url, (flags & SPRedirectFlags.DoNotEndResponse) == 0);
             return true;
+        }
+
+        /// <summary>True when the posted form carries the page's form digest (see FormDigest).</summary>
+        public static bool ValidateFormDigest()
+        {
+            return HttpContext.Current.Request.Form[Microsoft.SharePoint.WebControls.FormDigest.FieldName] == Microsoft.SharePoint.WebControls.FormDigest.Expected;
         }
 
         /// <summary>The URL up to its last slash.</summary>

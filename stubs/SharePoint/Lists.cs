@@ -242,11 +242,17 @@ namespace Microsoft.SharePoint
             get
             {
                 SPField field = _list.Fields.GetField(fieldName);
+                Guid id;
+                if (field == null && Guid.TryParse(fieldName, out id) && _list.Fields.Contains(id))
+                {
+                    field = _list.Fields[id];
+                }
                 string key = field != null ? field.InternalName : fieldName;
                 object value;
                 switch (key)
                 {
                     case "ContentType": return ContentType == null ? null : ContentType.Name;
+                    case "ContentTypeId": return ContentType == null ? null : ContentType.Id.ToString();
                     case "FileLeafRef": return File != null || Folder != null ? Name : null;
                     case "FileRef": return File != null ? File.ServerRelativeUrl : Folder != null ? Folder.ServerRelativeUrl : SPUrl.Combine(FileDirRef, ID + "_.000");
                     case "FileDirRef": return FileDirRef;
@@ -502,6 +508,18 @@ namespace Microsoft.SharePoint
                 return new SPForm(SPUrl.Combine(_list.RootFolder.ServerRelativeUrl, prefix + page));
             }
         }
+    }
+
+    public class SPListTemplate
+    {
+        internal SPListTemplate(SPListTemplateType type) { Type = type; }
+        public SPListTemplateType Type { get; private set; }
+        public string Name { get { return Type.ToString(); } }
+        public string SchemaXml { get { return string.Format("<List Type=\"{0}\" Title=\"{1}\" />", (int)Type, Name); } }
+    }
+
+    public class SPListTemplateCollection : List<SPListTemplate>
+    {
     }
 
     public class SPQuery

@@ -134,7 +134,7 @@ namespace Microsoft.SharePoint
         public override string ToString() { return Url; }
     }
 
-    public class SPWeb : SPSecurableObject, IDisposable
+    public partial class SPWeb : SPSecurableObject, IDisposable
     {
         public enum WebAnonymousState { Disabled, Enabled, On }
 
@@ -194,6 +194,14 @@ namespace Microsoft.SharePoint
         public SPPropertyBag Properties { get; private set; }
         public Hashtable AllProperties { get; private set; }
         public CultureInfo Locale { get; set; }
+        public uint Language { get { return (uint)Locale.LCID; } }
+        public SPUser Author { get { return _site.Owner; } }
+        public string MasterUrl { get { return SPUrl.Combine(ServerRelativeUrl, "_catalogs/masterpage/default.master"); } }
+        public string PortalName { get; set; }
+        public string PortalUrl { get; set; }
+        public string WebTemplate { get { return "STS"; } }
+        public bool UserIsSiteAdmin { get { return CurrentUser.IsSiteAdmin; } }
+        public bool UserIsWebAdmin { get { return CurrentUser.IsSiteAdmin; } }
         public bool AllowUnsafeUpdates { get; set; }
         public SPBasePermissions AnonymousPermMask64 { get; set; }
         public WebAnonymousState AnonymousState { get; set; }
@@ -292,6 +300,29 @@ namespace Microsoft.SharePoint
         public SPContentTypeCollection AvailableContentTypes
         {
             get { return _parent == null ? ContentTypes : ContentTypes.Merged(_parent.AvailableContentTypes); }
+        }
+
+        /// <summary>The list templates the web offers: one per list template type.</summary>
+        public SPListTemplateCollection ListTemplates
+        {
+            get
+            {
+                var templates = new SPListTemplateCollection();
+                templates.AddRange(Enum.GetValues(typeof(SPListTemplateType)).Cast<SPListTemplateType>().Where(t => t > 0).Select(t => new SPListTemplate(t)));
+                return templates;
+            }
+        }
+
+        /// <summary>The web part manager of the page file at the URL (server-relative or full).</summary>
+        public WebPartPages.SPLimitedWebPartManager GetLimitedWebPartManager(string strUrl, System.Web.UI.WebControls.WebParts.PersonalizationScope scope)
+        {
+            string path = strUrl.Contains("://") ? new Uri(strUrl).AbsolutePath : strUrl;
+            SPFile file = Lists.SelectMany(l => l.Items).Select(i => i.File).FirstOrDefault(f => f != null && string.Equals(f.ServerRelativeUrl, Uri.UnescapeDataString(path), StringComparison.OrdinalIgnoreCase));
+            if (file == null)
+            {
+                throw new FileNotFoundException(string.Format("The page {0} is not in web {1}.", strUrl, Url));
+            }
+            return new WebPartPages.SPLimitedWebPartManager(file);
         }
 
         public void Update() { }

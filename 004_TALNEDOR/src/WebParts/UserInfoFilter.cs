@@ -17,7 +17,7 @@ namespace TALNEDOR.WebParts
     /// chosen through a connected filter.
     /// </summary>
     [ViewStateModeById]
-    public class UserInfoFilter : WebPart, IWebEditable, ITransformableFilterValues, IDefaultFilterValue
+    public class UserInfoFilter : Microsoft.SharePoint.WebPartPages.WebPart, IWebEditable, ITransformableFilterValues, IDefaultFilterValue
     {
         private IFilterValues _filterValues;
         private Exception _exception = null;

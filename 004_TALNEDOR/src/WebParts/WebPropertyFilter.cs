@@ -15,7 +15,7 @@ namespace TALNEDOR.WebParts
     /// Filter provider that reads chosen property values from the current, parent and root site and
     /// passes them to connected web parts as filter or default values.
     /// </summary>
-    public class WebPropertyFilter : WebPart, IWebEditable, ITransformableFilterValues, IDefaultFilterValue
+    public class WebPropertyFilter : Microsoft.SharePoint.WebPartPages.WebPart, IWebEditable, ITransformableFilterValues, IDefaultFilterValue
     {
         private string _currentSiteProperty;
         private string _parentSiteProperty;

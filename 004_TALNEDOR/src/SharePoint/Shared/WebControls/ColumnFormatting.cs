@@ -1,0 +1,54 @@
+using System;
+using System.Data;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace TALNEDOR.SharePoint.Shared.WebControls
+{
+    /// <summary>A URL value ("url, description") as a link, or as an image for picture fields.</summary>
+    public class HyperlinkColumn : ITemplate
+    {
+        string _fieldName;
+        bool _renderAsImage;
+
+        public HyperlinkColumn(string fieldName, bool renderAsImage)
+        {
+            _fieldName = fieldName;
+            _renderAsImage = renderAsImage;
+        }
+
+        public void InstantiateIn(Control container)
+        {
+            if (container != null)
+            {
+                Control link = _renderAsImage ? (Control)new Image() : new HyperLink();
+                link.ID = "HyperlinkField_" + _fieldName;
+                link.DataBinding += new EventHandler(link_DataBinding);
+                container.Controls.Add(link);
+            }
+        }
+
+        private void link_DataBinding(object sender, EventArgs e)
+        {
+            Control target = (Control)sender;
+            GridViewRow row = (GridViewRow)target.NamingContainer;
+            object value = ((DataRowView)row.DataItem)[_fieldName];
+            if (value == DBNull.Value)
+            {
+                return;
+            }
+            string[] parts = value.ToString().Split(new[] { ", " }, 2, StringSplitOptions.None);
+            string description = parts.Length > 1 && parts[1].Length > 0 ? parts[1] : parts[0];
+            if (_renderAsImage)
+            {
+                ((Image)target).ImageUrl = parts[0];
+                ((Image)target).AlternateText = description;
+            }
+            else
+            {
+                ((HyperLink)target).NavigateUrl = parts[0];
+                ((HyperLink)target).Text = description;
+            }
+        }
+    }
+}
