@@ -20,7 +20,9 @@ namespace Example.Host
                 bool hostFolder = new[] { "/_layouts/", "/_admin/", "/_controltemplates/" }.Any(f => path.IndexOf(f, StringComparison.OrdinalIgnoreCase) >= 0);
                 if (!hostFolder && !File.Exists(context.Request.PhysicalPath) && !Directory.Exists(context.Request.PhysicalPath) || path == "/")
                 {
-                    context.RewritePath("/_admin/view.ashx", string.Empty, context.Request.QueryString.ToString(), false);
+                    SPListItem page = SPContext.Current.ListItem;
+                    bool webPartPage = page != null && page.File != null && page.File.Name.EndsWith(".aspx") && System.Text.Encoding.UTF8.GetString(page.File.OpenBinary()).TrimStart().StartsWith("<WebParts");
+                    context.RewritePath(webPartPage ? "/_admin/webparts.aspx" : "/_admin/view.ashx", string.Empty, context.Request.QueryString.ToString(), false);
                 }
             };
         }

@@ -110,7 +110,8 @@ namespace Microsoft.SharePoint
         private static void LoadList(SPWeb web, XElement element)
         {
             SPListTemplateType template = (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), (string)element.Attribute("template") ?? "GenericList");
-            SPList list = web.Lists[web.Lists.Add((string)element.Attribute("title"), (string)element.Attribute("description") ?? string.Empty, template)];
+            string title = (string)element.Attribute("title");
+            SPList list = web.Lists[web.Lists.Add((string)element.Attribute("url") ?? title, title, (string)element.Attribute("description") ?? string.Empty, template)];
             list.Hidden = (bool?)element.Attribute("hidden") ?? false;
             LoadSecurity(list, element);
             foreach (string contentType in ((string)element.Attribute("contentTypes") ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
@@ -123,6 +124,16 @@ namespace Microsoft.SharePoint
                 list.Fields.Add(siteColumn == null ? CreateField(field) : web.AvailableFields.GetFieldByInternalName(siteColumn).CopyFor(list));
             }
             LoadFolder(list.RootFolder, element);
+            if (template == SPListTemplateType.UserInformation)
+            {
+                foreach (SPUser user in web.SiteUsers)
+                {
+                    SPListItem item = list.Items.AddWithId(user.ID);
+                    item["Title"] = user.Name;
+                    item["Name"] = user.LoginName;
+                    item.Update();
+                }
+            }
         }
 
         private static void LoadFolder(SPFolder folder, XElement element)
@@ -137,11 +148,16 @@ namespace Microsoft.SharePoint
                         LoadFolder(subFolder, child);
                         break;
                     case "File":
-                        SPFile file = folder.Files.Add((string)child.Attribute("name"), System.Text.Encoding.UTF8.GetBytes(child.Value));
+                        string content = child.HasElements ? string.Concat(child.Nodes()) : child.Value;
+                        SPFile file = folder.Files.Add((string)child.Attribute("name"), System.Text.Encoding.UTF8.GetBytes(content));
                         SetValues(file.Item, child);
                         break;
                     case "Item":
-                        SetValues(folder.List.Items.Add(folder.ServerRelativeUrl, SPFileSystemObjectType.File), child);
+                        // A user's item of the User Information List is given its values.
+                        SPListItem item = folder.List.BaseTemplate == SPListTemplateType.UserInformation
+                            ? folder.List.Items.FirstOrDefault(i => (string)i["Name"] == (string)child.Attribute("Name"))
+                            : null;
+                        SetValues(item ?? folder.List.Items.Add(folder.ServerRelativeUrl, SPFileSystemObjectType.File), child);
                         break;
                 }
             }

@@ -163,13 +163,18 @@ namespace Microsoft.SharePoint
         /// <summary>Creates a list or document library whose URL name is the title given.</summary>
         public Guid Add(string title, string description, SPListTemplateType templateType)
         {
-            if (_lists.Any(l => string.Equals(l.RootFolder.Name, title, StringComparison.OrdinalIgnoreCase)))
+            return Add(title, title, description, templateType);
+        }
+
+        internal Guid Add(string urlName, string title, string description, SPListTemplateType templateType)
+        {
+            if (_lists.Any(l => string.Equals(l.RootFolder.Name, urlName, StringComparison.OrdinalIgnoreCase)))
             {
                 throw new SPException(string.Format("A list, survey, discussion board, or document library with the specified title already exists in this Web site: {0}.", title));
             }
             SPList list = templateType == SPListTemplateType.DocumentLibrary || templateType == SPListTemplateType.PictureLibrary
-                ? new SPDocumentLibrary(_web, title, title, templateType)
-                : new SPList(_web, title, title, templateType);
+                ? new SPDocumentLibrary(_web, urlName, title, templateType)
+                : new SPList(_web, urlName, title, templateType);
             list.Description = description;
             _lists.Add(list);
             return list.ID;

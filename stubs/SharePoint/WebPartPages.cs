@@ -24,6 +24,13 @@ namespace Microsoft.SharePoint.WebPartPages
         /// <summary>The zone holding the part, or null.</summary>
         public new Control Zone { get; set; }
 
+        /// <summary>Mono's WebPart leaves Direction unimplemented; parts follow the page's direction.</summary>
+        public override System.Web.UI.WebControls.ContentDirection Direction
+        {
+            get { return System.Web.UI.WebControls.ContentDirection.NotSet; }
+            set { }
+        }
+
         /// <summary>The editor parts a part brings besides its own: none.</summary>
         public new virtual EditorPartCollection CreateEditorParts()
         {
@@ -65,12 +72,12 @@ namespace Microsoft.SharePoint.WebPartPages
             get { return new SPLimitedWebPartCollection(Document.Root.Elements("WebPart").Select(Create).ToList()); }
         }
 
-        /// <summary>The page's connections: provider id, provider method, consumer id, consumer method.</summary>
+        /// <summary>The page's connections: provider id, provider method, consumer id, consumer method, consumer parameter.</summary>
         public IEnumerable<string[]> Connections
         {
             get
             {
-                return Document.Root.Elements("Connection").Select(c => new[] { (string)c.Attribute("provider"), (string)c.Attribute("providerMethod"), (string)c.Attribute("consumer"), (string)c.Attribute("consumerMethod") });
+                return Document.Root.Elements("Connection").Select(c => new[] { (string)c.Attribute("provider"), (string)c.Attribute("providerMethod"), (string)c.Attribute("consumer"), (string)c.Attribute("consumerMethod"), (string)c.Attribute("consumerParameter") });
             }
         }
 
