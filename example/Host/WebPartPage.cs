@@ -63,7 +63,9 @@ namespace Example.Host
             {
                 foreach (EditorPart editor in ((IWebEditable)_edited).CreateEditorParts())
                 {
+                    // Mono's EditorPart has no setters for these; an editor zone would set them.
                     typeof(EditorPart).GetField("webPartToEdit", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(editor, _edited);
+                    typeof(EditorPart).GetField("zone", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(editor, editorZone);
                     editorZone.Controls.Add(new LiteralControl("<fieldset><legend>" + HttpUtility.HtmlEncode(editor.Title) + "</legend>"));
                     editorZone.Controls.Add(editor);
                     editorZone.Controls.Add(new LiteralControl("</fieldset>"));
