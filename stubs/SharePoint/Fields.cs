@@ -247,18 +247,29 @@ namespace Microsoft.SharePoint
 
         public void Delete(string strName) { _fields.Remove(this[strName]); }
 
+        /// <summary>SharePoint's own columns: the root web's site columns and every list's, with the same ids.</summary>
         internal void AddBuiltIn()
         {
-            Add(new SPField(SPFieldType.Counter, "ID", "ID") { ReadOnlyField = true });
-            Add(new SPField(SPFieldType.Text, "Title", "Title"));
-            Add(new SPField(SPFieldType.Computed, "ContentType", "Content Type") { ReadOnlyField = true });
-            Add(new SPField(SPFieldType.ContentTypeId, "ContentTypeId", "Content Type ID") { Hidden = true, ReadOnlyField = true });
-            Add(new SPField(SPFieldType.DateTime, "Modified", "Modified") { ReadOnlyField = true });
-            Add(new SPField(SPFieldType.DateTime, "Created", "Created") { ReadOnlyField = true });
-            Add(new SPField(SPFieldType.User, "Author", "Created By") { ReadOnlyField = true });
-            Add(new SPField(SPFieldType.User, "Editor", "Modified By") { ReadOnlyField = true });
-            Add(new SPField(SPFieldType.File, "FileLeafRef", "Name") { Hidden = _list.BaseType != SPBaseType.DocumentLibrary });
-            Add(new SPField(SPFieldType.ModStat, "_ModerationStatus", "Approval Status") { Hidden = true, ReadOnlyField = true });
+            AddBuiltIn(SPFieldType.Counter, "ID", "ID", false);
+            AddBuiltIn(SPFieldType.Text, "Title", "Title", false);
+            AddBuiltIn(SPFieldType.Computed, "ContentType", "Content Type", false);
+            AddBuiltIn(SPFieldType.ContentTypeId, "ContentTypeId", "Content Type ID", true);
+            AddBuiltIn(SPFieldType.DateTime, "Modified", "Modified", false);
+            AddBuiltIn(SPFieldType.DateTime, "Created", "Created", false);
+            AddBuiltIn(SPFieldType.User, "Author", "Created By", false);
+            AddBuiltIn(SPFieldType.User, "Editor", "Modified By", false);
+            AddBuiltIn(SPFieldType.File, "FileLeafRef", "Name", _list == null || _list.BaseType != SPBaseType.DocumentLibrary);
+            AddBuiltIn(SPFieldType.ModStat, "_ModerationStatus", "Approval Status", true);
+        }
+
+        private void AddBuiltIn(SPFieldType type, string internalName, string title, bool hidden)
+        {
+            SPField field = SPField.Create(type, internalName, title);
+            field.Hidden = hidden;
+            field.ReadOnlyField = internalName != "Title";
+            field.Group = "_Hidden";
+            field.Id = new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(internalName)));
+            Add(field);
         }
 
         /// <summary>This collection followed by the parent's fields that it does not hold.</summary>

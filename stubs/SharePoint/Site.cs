@@ -163,9 +163,11 @@ namespace Microsoft.SharePoint
             if (parent == null)
             {
                 _roleDefinitions = new SPRoleDefinitionCollection();
+                Fields.AddBuiltIn();
                 SPContentType system = ContentTypes.Add("0x", "System", null);
                 SPContentType item = ContentTypes.Add("0x01", "Item", system);
-                ContentTypes.Add("0x0101", "Document", item);
+                item.FieldLinks.Add(new SPFieldLink(Fields["Title"]));
+                ContentTypes.Add("0x0101", "Document", item).FieldLinks.Add(new SPFieldLink(Fields["FileLeafRef"]));
                 ContentTypes.Add("0x0120", "Folder", item);
             }
         }

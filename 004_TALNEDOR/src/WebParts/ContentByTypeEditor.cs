@@ -50,9 +50,9 @@ namespace TALNEDOR.WebParts
                     if (_datasource == null)
                     {
                         _datasource = GridDatasource.GetDatasource(CurrentConfiguration);
-                        _datasource.ReadConfiguration(CurrentConfiguration);
                         if (_datasource.GetType() == typeof(DatasourceContentType))
                             ((DatasourceContentType)_datasource).Web = _currentWeb;
+                        _datasource.ReadConfiguration(CurrentConfiguration);
                     }
                     return _datasource;
                 }

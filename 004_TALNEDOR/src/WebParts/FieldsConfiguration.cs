@@ -59,6 +59,16 @@ namespace TALNEDOR.WebParts
             CurrentConfiguration.Fields = kept;
         }
 
+        /// <summary>Offers the data source's fields again once a new content type has cleared them.</summary>
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            if (selectFields.Items.Count == 0)
+            {
+                ReadConfiguration();
+            }
+        }
+
         public void Clear()
         {
             selectFields.Items.Clear();

@@ -68,6 +68,16 @@ namespace TALNEDOR.WebParts
             CurrentConfiguration.OpenAllLinksInNewWindows = cbkOpenLinksInNewWindow.Checked;
         }
 
+        /// <summary>Offers the data source's fields again once a new content type has cleared them.</summary>
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            if (selectGroupBy.Items.Count == 0)
+            {
+                ReadConfiguration();
+            }
+        }
+
         public void Clear()
         {
             selectGroupBy.Items.Clear();

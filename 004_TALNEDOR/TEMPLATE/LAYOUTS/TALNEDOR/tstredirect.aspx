@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="TALNEDOR.SharePoint.Shared.TALNEDORRedirect" %>
