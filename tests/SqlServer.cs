@@ -1,13 +1,9 @@
 using System;
-using System.Configuration;
 using System.Diagnostics;
-using System.Reflection;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Principal;
 using System.Threading;
-using System.Web;
 using Microsoft.SharePoint;
 
 namespace TALNEDOR.Tests
@@ -47,13 +43,7 @@ namespace TALNEDOR.Tests
         {
             TestFarm.Example();
             SPHost.SqlServer = Address;
-            // Under Mono the first request context switches this process's configuration to the web
-            // configuration system, which fails outside a web application; the test keeps its own.
-            FieldInfo configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            object configuration = configSystem.GetValue(null);
-            HttpContext.Current = new HttpContext(new HttpRequest(string.Empty, "http://127.0.0.1/", string.Empty), new HttpResponse(TextWriter.Null));
-            HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("EXAMPLE\\admin"), new string[0]);
-            configSystem.SetValue(null, configuration);
+            TestFarm.Request("http://127.0.0.1/");
         }
 
         /// <summary>The example farm with a new, empty index database provisioned as the setup page does it.</summary>

@@ -1,5 +1,9 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Reflection;
+using System.Security.Principal;
+using System.Web;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Xunit;
@@ -45,6 +49,18 @@ namespace TALNEDOR.Tests
             NewHive();
             SPHost.CurrentUserLogin = "EXAMPLE\\admin";
             return SPHost.LoadFarm(Path.Combine(Root, "example", "farm.xml"), 0);
+        }
+
+        /// <summary>Makes the current request one for the URL, signed in as EXAMPLE\admin (SPContext follows it).</summary>
+        public static void Request(string url)
+        {
+            // Under Mono the first request context switches this process's configuration to the web
+            // configuration system, which fails outside a web application; the test keeps its own.
+            FieldInfo configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object configuration = configSystem.GetValue(null);
+            HttpContext.Current = new HttpContext(new HttpRequest(string.Empty, url, string.Empty), new HttpResponse(TextWriter.Null));
+            HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("EXAMPLE\\admin"), new string[0]);
+            configSystem.SetValue(null, configuration);
         }
 
         public static void Copy(string from, string to)
