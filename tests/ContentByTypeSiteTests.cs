@@ -44,7 +44,7 @@ namespace TALNEDOR.Tests
         }
 
         [Fact]
-        public void TheDialogSavesTheConfigurationAndThePartShowsTheItemsTheConnectedFilterSelects()
+        public void TheDialogSavesTheConfigurationAndThePartShowsTheItemsTheConnectedFilterSelectsGrouped()
         {
             var browser = new Browser();
             Configure(browser);
@@ -53,8 +53,8 @@ namespace TALNEDOR.Tests
             string link = Regex.Match(page.Html, "<a href=\"([^\"]*tstredirect.aspx[^\"]*)\">Launch website</a>").Groups[1].Value;
             Assert.Equal("/sites/news/Lists/Projects/DispForm.aspx?ID=1&Source=/sites/news/Pages/Default.aspx", browser.Get(WebUtility.HtmlDecode(link)).Location);
 
-            Configure(browser, Body + "contentTypeConfiguration$cbkFilterInverse", "on", Body + "gridConfiguration$editPageSize", "1");
-            Assert.Equal(new[] { "Move office", "P-200", "$800.00", "02/01/2027" }, Cells(browser.Get(PageUrl)));
+            Configure(browser, Body + "contentTypeConfiguration$cbkFilterInverse", "on", Body + "gridConfiguration$selectGroupBy", "ProjectCode");
+            Assert.Equal(new[] { "Project Code: P-200", "Move office", "P-200", "$800.00", "02/01/2027" }, Cells(browser.Get(PageUrl)));
         }
 
         [Fact]

@@ -30,6 +30,32 @@ namespace Microsoft.SharePoint.WebControls
             base.PerformDataBinding(items != null && items.Count == 1 && items[0] == null ? new object[0] : data);
         }
 
+        private object _lastGroup;
+
+        /// <summary>With grouping on, a heading row ("name: value") goes before the first row of each group of GroupField values.</summary>
+        protected override void OnRowDataBound(GridViewRowEventArgs e)
+        {
+            base.OnRowDataBound(e);
+            if (!AllowGrouping || string.IsNullOrEmpty(GroupField) || e.Row.RowType != DataControlRowType.DataRow)
+            {
+                return;
+            }
+            object group = System.Web.UI.DataBinder.Eval(e.Row.DataItem, GroupField);
+            if (e.Row.RowIndex > 0 && Equals(group, _lastGroup))
+            {
+                return;
+            }
+            _lastGroup = group;
+            var heading = new GridViewRow(-1, -1, DataControlRowType.Separator, DataControlRowState.Normal) { CssClass = "ms-gb" };
+            heading.Cells.Add(new TableCell
+            {
+                ColumnSpan = Columns.Count,
+                Text = System.Web.HttpUtility.HtmlEncode((DisplayGroupFieldName ? GroupFieldDisplayName + ": " : string.Empty) + Convert.ToString(group))
+            });
+            var table = (Table)e.Row.Parent;
+            table.Rows.AddAt(table.Rows.GetRowIndex(e.Row), heading);
+        }
+
         /// <summary>
         /// Mono hands control state back by the order grids registered for it, which differs
         /// between requests when a grid is shown later; state is taken only by the grid it
