@@ -20,7 +20,7 @@ namespace TALNEDOR.Tests
             return Regex.Matches(part, "<td[^>]*>(.*?)</td>", RegexOptions.Singleline).Cast<Match>().Select(m => WebUtility.HtmlDecode(Regex.Replace(m.Groups[1].Value, "<[^>]+>", string.Empty)).Trim()).ToArray();
         }
 
-        /// <summary>Opens the dialog from the editor part, chooses Project Task and the fields, and saves with the options given.</summary>
+        /// <summary>Opens the dialog from the editor part, chooses Project Task and the fields, and saves with the options given (by default: no filter inverse, grouping or paging).</summary>
         private void Configure(Browser browser, params string[] options)
         {
             Page editor = browser.Get(PageUrl + "?edit=contentByType");
@@ -37,7 +37,9 @@ namespace TALNEDOR.Tests
                 values.Add(field);
             }
             values.AddRange(new[] { Body + "contentTypeConfiguration$selectScope", "2", Body + "fieldsConfiguration$selectItemLink", "Title",
-                Body + "gridConfiguration$selectSortBy", "Budget", Body + "gridConfiguration$selectSortOrder", "desc" });
+                Body + "gridConfiguration$selectSortBy", "Budget", Body + "gridConfiguration$selectSortOrder", "desc",
+                Body + "contentTypeConfiguration$cbkFilterInverse", null, Body + "gridConfiguration$selectGroupBy", "-1",
+                Body + "gridConfiguration$editPageSize", "0", Body + "gridConfiguration$cbkCustomPaging", null });
             values.AddRange(options);
             Page saved = browser.Post(dialog, "ctl00$OkButton", values.ToArray());
             Assert.Contains("ConfigurationSaved();", saved.Html);
@@ -55,6 +57,21 @@ namespace TALNEDOR.Tests
 
             Configure(browser, Body + "contentTypeConfiguration$cbkFilterInverse", "on", Body + "gridConfiguration$selectGroupBy", "ProjectCode");
             Assert.Equal(new[] { "Project Code: P-200", "Move office", "P-200", "$800.00", "02/01/2027" }, Cells(browser.Get(PageUrl)));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ThePartPagesItsRowsWithTheGridOrTheDataSource(bool customPaging)
+        {
+            var browser = new Browser();
+            string[] paging = { Body + "gridConfiguration$editPageSize", "1", Body + "gridConfiguration$cbkCustomPaging", "on" };
+            Configure(browser, paging.Take(customPaging ? 4 : 2).ToArray());
+            Page page = browser.Get(PageUrl);
+            Assert.Equal(new[] { "Launch website", "P-100", "$1,500.00", "12/31/2026" }, Cells(page).Take(4));
+            Match pager = Regex.Match(page.Html, "__doPostBack\\(&#39;([^&]*)&#39;,&#39;(Page\\$2)&#39;\\)");
+            page = browser.Post(page, null, "__EVENTTARGET", pager.Groups[1].Value, "__EVENTARGUMENT", pager.Groups[2].Value);
+            Assert.Equal(new[] { "Launch campaign", "P-100", "$300.50", "01/15/2027" }, Cells(page).Take(4));
         }
 
         [Fact]
