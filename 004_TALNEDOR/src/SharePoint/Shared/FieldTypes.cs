@@ -147,16 +147,17 @@ namespace TALNEDOR.SharePoint.Shared
         {
         }
 
-        /// <summary>A URL value is "url, description": it shows as its description, or its URL when it has none.</summary>
+        /// <summary>A URL value "url, description" as its URL and its description, or its URL twice when it has none.</summary>
+        public static string[] SplitValue(string value)
+        {
+            string[] parts = value.Split(new[] { ", " }, 2, StringSplitOptions.None);
+            return new[] { parts[0], parts.Length > 1 && parts[1].Length > 0 ? parts[1] : parts[0] };
+        }
+
+        /// <summary>A URL value shows as its description, or its URL when it has none.</summary>
         public override string GetTypedValueFormatted(object value)
         {
-            if (value == null)
-            {
-                return null;
-            }
-            string text = value.ToString();
-            int separator = text.IndexOf(", ", StringComparison.Ordinal);
-            return separator < 0 || separator + 2 == text.Length ? text.Split(',')[0] : text.Substring(separator + 2);
+            return value == null ? null : SplitValue(value.ToString())[1];
         }
     }
 

@@ -37,17 +37,16 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
             {
                 return;
             }
-            string[] parts = value.ToString().Split(new[] { ", " }, 2, StringSplitOptions.None);
-            string description = parts.Length > 1 && parts[1].Length > 0 ? parts[1] : parts[0];
+            string[] parts = WSSFieldHyperlink.SplitValue(value.ToString());
             if (_renderAsImage)
             {
                 ((Image)target).ImageUrl = parts[0];
-                ((Image)target).AlternateText = description;
+                ((Image)target).AlternateText = parts[1];
             }
             else
             {
                 ((HyperLink)target).NavigateUrl = parts[0];
-                ((HyperLink)target).Text = description;
+                ((HyperLink)target).Text = parts[1];
             }
         }
     }
