@@ -31,18 +31,19 @@ namespace TALNEDOR.WebParts
             {
                 selectPagerMode.Items.Add(new ListItem(mode) { Selected = mode == CurrentConfiguration.PagerMode.ToString() });
             }
-            FillFields(selectGroupBy, CurrentConfiguration.GroupBy);
-            FillFields(selectSortBy, CurrentConfiguration.SortBy);
+            Field[] fields = Datasource.Fields.Cast<Field>().Where(f => !f.IsInternal).ToArray();
+            FillFields(selectGroupBy, fields, CurrentConfiguration.GroupBy);
+            FillFields(selectSortBy, fields, CurrentConfiguration.SortBy);
             selectSortOrder.SelectedValue = CurrentConfiguration.SortOrder == "desc" ? "desc" : "asc";
             cbkCustomPaging.Checked = CurrentConfiguration.CustomPaging;
             cbkOpenLinksInNewWindow.Checked = CurrentConfiguration.OpenAllLinksInNewWindows;
         }
 
-        private void FillFields(DropDownList list, string selected)
+        private static void FillFields(DropDownList list, Field[] fields, string selected)
         {
             list.Items.Clear();
             list.Items.Add(new ListItem("-- None --", "-1"));
-            foreach (Field field in Datasource.Fields.Cast<Field>().Where(f => !f.IsInternal))
+            foreach (Field field in fields)
             {
                 list.Items.Add(new ListItem(field.DisplayName, field.Id) { Selected = field.Id == selected });
             }
