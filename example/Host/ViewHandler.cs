@@ -11,8 +11,6 @@ namespace Example.Host
 {
     public class ViewModule : IHttpModule
     {
-        private const string OriginalPathKey = "ExampleOriginalPath";
-
         public void Init(HttpApplication application)
         {
             application.BeginRequest += (sender, e) =>
@@ -24,18 +22,9 @@ namespace Example.Host
                 {
                     SPListItem page = SPContext.Current.ListItem;
                     bool webPartPage = page != null && page.File != null && page.File.Name.EndsWith(".aspx") && System.Text.Encoding.UTF8.GetString(page.File.OpenBinary()).TrimStart().StartsWith("<WebParts");
-                    context.Items[OriginalPathKey] = path;
+                    // The request module shows the farm URL again once the page is chosen, as on SharePoint.
+                    context.Items[SPRequestModule.OriginalPathKey] = path;
                     context.RewritePath(webPartPage ? "/_admin/webparts.aspx" : "/_admin/view.ashx", string.Empty, context.Request.QueryString.ToString(), false);
-                }
-            };
-            // Once the page is chosen, the request shows the farm URL again (Request.Url, Path), as on SharePoint.
-            application.PostMapRequestHandler += (sender, e) =>
-            {
-                HttpContext context = ((HttpApplication)sender).Context;
-                var original = context.Items[OriginalPathKey] as string;
-                if (original != null)
-                {
-                    context.RewritePath(original, string.Empty, context.Request.QueryString.ToString(), false);
                 }
             };
         }

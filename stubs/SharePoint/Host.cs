@@ -172,7 +172,8 @@ namespace Microsoft.SharePoint
     public class SPRequestModule : IHttpModule
     {
         private static readonly object FarmLock = new object();
-        private const string OriginalPathKey = "SPOriginalPath";
+        /// <summary>Key in HttpContext.Items of the requested path that a module rewrote; the request shows it again once its handler is chosen.</summary>
+        public const string OriginalPathKey = "SPOriginalPath";
 
         public void Init(HttpApplication application)
         {
