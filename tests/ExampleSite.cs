@@ -4,10 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 
 namespace TALNEDOR.Tests
 {
@@ -23,10 +21,7 @@ namespace TALNEDOR.Tests
 
         public ExampleSite()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = TestFarm.FreePort();
             var start = new ProcessStartInfo("bash", string.Format("example/start --no-build {0}", Port))
             {
                 WorkingDirectory = TestFarm.Root,
@@ -41,19 +36,7 @@ namespace TALNEDOR.Tests
             _host.ErrorDataReceived += (s, e) => { };
             _host.BeginOutputReadLine();
             _host.BeginErrorReadLine();
-            for (int i = 0; i < 120; i++)
-            {
-                try
-                {
-                    new TcpClient("127.0.0.1", Port).Close();
-                    return;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(500);
-                }
-            }
-            throw new InvalidOperationException("The example site did not start.");
+            TestFarm.WaitForPort(Port, 60, "The example site");
         }
 
         public string Content(string path) { return "http://localhost:" + Port + path; }

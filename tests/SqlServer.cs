@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Microsoft.SharePoint;
 
 namespace TALNEDOR.Tests
@@ -16,26 +13,12 @@ namespace TALNEDOR.Tests
 
         public SqlServer()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = TestFarm.FreePort();
             string data = Path.Combine(Path.GetTempPath(), "talnedor-sql-" + port);
             string dll = Path.Combine(TestFarm.Root, "stubs", "SqlServer", "bin", "Debug", "net10.0", "SqlServerStandIn.dll");
             _server = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" {1} \"{2}\" {3}", dll, port, data, Process.GetCurrentProcess().Id)) { UseShellExecute = false });
             Address = "127.0.0.1," + port;
-            for (int i = 0; i < 60; i++)
-            {
-                try
-                {
-                    new TcpClient("127.0.0.1", port).Close();
-                    break;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(250);
-                }
-            }
+            TestFarm.WaitForPort(port, 15, "The SQL Server stand-in");
         }
 
         /// <summary>The example farm over a fresh hive, using this server, inside a request signed in as EXAMPLE\admin.</summary>

@@ -1,8 +1,11 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Principal;
+using System.Threading;
 using System.Web;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -61,6 +64,33 @@ namespace TALNEDOR.Tests
             HttpContext.Current = new HttpContext(new HttpRequest(string.Empty, url, string.Empty), new HttpResponse(TextWriter.Null));
             HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("EXAMPLE\\admin"), new string[0]);
             configSystem.SetValue(null, configuration);
+        }
+
+        /// <summary>A port of this machine that nothing listens on now.</summary>
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Waits until a server listens on the port; fails when none does within the seconds given.</summary>
+        public static void WaitForPort(int port, int seconds, string server)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(250))
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    return;
+                }
+                catch (SocketException)
+                {
+                }
+            }
+            throw new InvalidOperationException(server + " did not start.");
         }
 
         public static void Copy(string from, string to)
