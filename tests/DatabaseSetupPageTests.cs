@@ -27,12 +27,14 @@ namespace TALNEDOR.Tests
             Assert.Equal("SharePoint Objects database", page.Field("labelDatabase"));
             Assert.Equal("127.0.0.1," + (_site.Port + 1), page.Field("labelServer"));
 
-            File.WriteAllText(Path.Combine(_site.Folder, "hive", "TEMPLATE", "FEATURES", "TALNEDOR.SharePointObjects.Menu", "UpgradeDatabase_2.sql"), "CREATE TABLE Notes (Note nvarchar(100) NULL)\nGO\n");
+            string menuFeature = Path.Combine(_site.Folder, "hive", "TEMPLATE", "FEATURES", "TALNEDOR.SharePointObjects.Menu");
+            File.WriteAllText(Path.Combine(menuFeature, "UpgradeDatabase_3.sql"), "ALTER TABLE Notes ADD Author nvarchar(100) NULL\nGO\n");
+            File.WriteAllText(Path.Combine(menuFeature, "UpgradeDatabase_2.sql"), "CREATE TABLE Notes (Note nvarchar(100) NULL)\nGO\n");
             page = browser.Get(url);
             Assert.Equal("Upgrade", page.Field("buttonCreatePage"));
             browser.Post(page, "buttonCreatePage");
             page = browser.Get(url);
-            Assert.Equal("2", page.Field("labelVersion"));
+            Assert.Equal("3", page.Field("labelVersion"));
             Assert.Equal("OK", page.Field("buttonCreatePage"));
 
             browser.Post(page, "buttonDelete");

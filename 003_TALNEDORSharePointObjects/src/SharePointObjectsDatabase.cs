@@ -59,7 +59,7 @@ namespace TALNEDOR.SharePointObjects
             List<FileInfo> upgradeFiles = GetUpgradeSQL();
             if (upgradeFiles != null)
             {
-                // Files run in GetFiles order, not sorted by version.
+                upgradeFiles.Sort((a, b) => GetVersionForUpgradeFile(a).CompareTo(GetVersionForUpgradeFile(b)));
                 foreach (FileInfo upgradeFile in upgradeFiles)
                 {
                     StreamReader reader = File.OpenText(upgradeFile.FullName);
