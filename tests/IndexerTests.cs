@@ -92,7 +92,6 @@ namespace TALNEDOR.Tests
                 "ContentTypeParent Project Task Urgent Project Task",
                 "FeatureDefinitionSite {a2d3e4e5-34ab-4c2d-8bce-44271af94542} Site collection 'Home'.",
                 "SharePointGroupFolder " + group + " Confidential",
-                "SharePointGroupItem " + group + " Confidential",
                 "SharePointGroupItem " + group + " Salary review",
                 "SharePointGroupList " + group + " Policies",
                 "SharePointGroupWeb " + group + " HR",

@@ -112,7 +112,7 @@ namespace TALNEDOR.Tests
             Assert.Equal(_site.Content("/_layouts/TALNEDOR/SOSharePointGroup.aspx"), browser.Get(_site.Content("/hr/_layouts/TALNEDOR/sosharepointgroup.aspx")).Location);
             Page page = IndexAndSelect(browser, _site.Content("/_layouts/TALNEDOR/sosharepointgroup.aspx"), "Home Owners", "Farm", "DisplayName");
             Page farm = browser.Post(page, null, "referenceList$selectScope", "Farm");
-            Assert.Equal("6 SharePoint Objects using SharePoint group 'Home Owners' in the selected scope.", farm.Field("referenceList_labelSelectComment"));
+            Assert.Equal("5 SharePoint Objects using SharePoint group 'Home Owners' in the selected scope.", farm.Field("referenceList_labelSelectComment"));
         }
 
         [Fact]

@@ -185,8 +185,7 @@ namespace TALNEDOR.SharePointObjects
 		/// <param name="objects">The SharePoint Group objects that are being indexed</param>
 		internal void Add(SPList list, SiteObjectList objects, SPWeb web, SPSite site, SPWebApplication webApplication)
 		{
-			// The list is checked first, then every item; folders reached through list.Items are
-			// checked as plain items here, and again as folders by the recursive walk.
+			// The list is checked first, then every item; folders are checked by the recursive walk.
 			AddSecurableObject(list, objects, web, site, webApplication, false);
 
 			foreach (SPListItem item in list.Items)

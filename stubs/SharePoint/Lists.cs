@@ -45,7 +45,6 @@ namespace Microsoft.SharePoint
                 : template == SPListTemplateType.Survey ? SPBaseType.Survey : SPBaseType.GenericList;
             string url = BaseType == SPBaseType.DocumentLibrary ? SPUrl.Combine(web.ServerRelativeUrl, urlName) : SPUrl.Combine(web.ServerRelativeUrl, "Lists/" + urlName);
             RootFolder = new SPFolder(this, null, url);
-            Items = new SPListItemCollection(this, new List<SPListItem>());
             Fields = new SPFieldCollection(web, this);
             ContentTypes = new SPContentTypeCollection(web, this);
             Views = new List<SPView> { new SPView(this, BaseType == SPBaseType.DocumentLibrary ? "Forms/AllItems.aspx" : "AllItems.aspx") };
@@ -70,8 +69,13 @@ namespace Microsoft.SharePoint
         public SPFolder RootFolder { get; private set; }
         public SPFieldCollection Fields { get; private set; }
         public SPContentTypeCollection ContentTypes { get; private set; }
-        public SPListItemCollection Items { get; private set; }
-        public int ItemCount { get { return Items.Count; } }
+        /// <summary>The items of all folders, not the folders themselves.</summary>
+        public SPListItemCollection Items
+        {
+            get { return new SPListItemCollection(this, AllItems.Where(i => i.FileSystemObjectType != SPFileSystemObjectType.Folder).ToList()); }
+        }
+
+        public int ItemCount { get { return AllItems.Count; } }
         public List<SPView> Views { get; private set; }
         public SPView DefaultView { get { return Views[0]; } }
         public string DefaultViewUrl { get { return DefaultView.ServerRelativeUrl; } }
@@ -88,8 +92,11 @@ namespace Microsoft.SharePoint
         /// <summary>Every folder of the list, as items.</summary>
         public SPListItemCollection Folders
         {
-            get { return new SPListItemCollection(this, Items.All.Where(i => i.FileSystemObjectType == SPFileSystemObjectType.Folder).ToList()); }
+            get { return new SPListItemCollection(this, AllItems.Where(i => i.FileSystemObjectType == SPFileSystemObjectType.Folder).ToList()); }
         }
+
+        /// <summary>What the list holds: items and folders.</summary>
+        internal readonly List<SPListItem> AllItems = new List<SPListItem>();
 
         internal override SPSecurableObject SecurityParent { get { return _web; } }
         internal override SPSite SecuritySite { get { return _web.Site; } }
@@ -98,7 +105,7 @@ namespace Microsoft.SharePoint
 
         public SPListItem AddItem() { return Items.Add(); }
         public SPListItem GetItemById(int id) { return Items.GetItemById(id); }
-        public SPListItem GetItemByUniqueId(Guid uniqueId) { return Items.All.First(i => i.UniqueId == uniqueId); }
+        public SPListItem GetItemByUniqueId(Guid uniqueId) { return AllItems.First(i => i.UniqueId == uniqueId); }
 
         /// <summary>The items the query's CAML Where selects, in its OrderBy, at most RowLimit; folders and subfolder items as its scope says.</summary>
         public SPListItemCollection GetItems(SPQuery query)
@@ -107,7 +114,7 @@ namespace Microsoft.SharePoint
             bool recursive = attributes.Contains("Recursive");
             bool withFolders = attributes.Contains("RecursiveAll") || !recursive;
             SPFolder folder = query.Folder ?? RootFolder;
-            IEnumerable<SPListItem> candidates = Items.All.Where(i =>
+            IEnumerable<SPListItem> candidates = AllItems.Where(i =>
                 (recursive ? SPUrl.IsUnder(i.FileDirRef, folder.ServerRelativeUrl) : i.FileDirRef == folder.ServerRelativeUrl)
                 && (withFolders || i.FileSystemObjectType != SPFileSystemObjectType.Folder));
             return new SPListItemCollection(this, Caml.Apply(candidates, query.Query, (int)query.RowLimit, (item, name) => item[name]).ToList());
@@ -301,7 +308,7 @@ namespace Microsoft.SharePoint
             {
                 _values["Created"] = now;
                 if (user != null) _values["Author"] = user.ID + ";#" + user.Name;
-                _list.Items.All.Add(this);
+                _list.AllItems.Add(this);
                 _saved = true;
             }
             _values["Modified"] = now;
@@ -309,7 +316,7 @@ namespace Microsoft.SharePoint
         }
 
         public void SystemUpdate() { Update(); }
-        public void Delete() { _list.Items.All.Remove(this); }
+        public void Delete() { _list.AllItems.Remove(this); }
 
         internal override SPSecurableObject SecurityParent { get { return _list; } }
         internal override SPSite SecuritySite { get { return _list.ParentWeb.Site; } }
