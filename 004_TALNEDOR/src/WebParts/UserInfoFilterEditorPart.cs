@@ -65,7 +65,7 @@ namespace TALNEDOR.WebParts
 
             System.Boolean foundSelection = false;
             _selectField.Items.Clear();
-            _selectField.Items.Add(new ListItem("-- Select a field --", "-1"));
+            _selectField.Items.Add(new ListItem("-- Select a field --", string.Empty));
             ListItem listItem;
             foreach (SPField field in userInfoList.Fields)
             {

@@ -70,16 +70,18 @@ namespace TALNEDOR.SharePoint.Shared
             return value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The value as culture-neutral text.</summary>
+        /// <summary>The typed value as culture-neutral text.</summary>
         public virtual string GetTypedValueAsString(object value)
         {
-            return value == null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
+            object typed = GetTypedValue(value);
+            return typed == null ? null : Convert.ToString(typed, CultureInfo.InvariantCulture);
         }
 
-        /// <summary>The value as it is shown.</summary>
+        /// <summary>The typed value as it is shown.</summary>
         public virtual string GetTypedValueFormatted(object value)
         {
-            return value == null ? null : value.ToString();
+            object typed = GetTypedValue(value);
+            return typed == null ? null : typed.ToString();
         }
 
         /// <summary>The value as a CAML filter compares it.</summary>

@@ -33,7 +33,8 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
             Control target = (Control)sender;
             GridViewRow row = (GridViewRow)target.NamingContainer;
             object value = ((DataRowView)row.DataItem)[_fieldName];
-            if (value == DBNull.Value)
+            target.Visible = Convert.ToString(value).Length > 0;
+            if (!target.Visible)
             {
                 return;
             }
