@@ -40,6 +40,8 @@ namespace TALNEDOR.Tests
             string select = Regex.Match(editor.Html, "<select name=\"([^\"]+)\"").Groups[1].Value;
             Page page = Edit(browser, "pageColumn", select, Select(editor, "Name"));
             Assert.Equal("Default.aspx", Sent(page, "pageColumn"));
+            page = Edit(browser, "pageColumn", select, Select(editor, "Topics"));
+            Assert.Equal("Launch; Web", Sent(page, "pageColumn"));
         }
 
         [Fact]
@@ -51,6 +53,11 @@ namespace TALNEDOR.Tests
             Assert.Equal("bob@example.com", Sent(page, "userInfoByDepartment"));
             page = Edit(browser, "userInfoMe", "UserInfoFilterEditorPartuserInfoMe$ctl04", "EMail");
             Assert.Equal("admin@example.com", Sent(page, "userInfoMe"));
+            page = Edit(browser, "userInfoMe", "UserInfoFilterEditorPartuserInfoMe$ctl04", Select(browser.Get(Page + "?edit=userInfoMe"), "-- Select a field --"));
+            Assert.Equal(string.Empty, Sent(page, "userInfoMe"));
+            Assert.Contains("This webpart is not yet configured. <a href=\"?edit=userInfoMe\">", browser.Get(Page + "?design=1").Html);
+            page = Edit(browser, "userInfoMe", "UserInfoFilterEditorPartuserInfoMe$ctl04", "Title");
+            Assert.Equal("Administrator", Sent(page, "userInfoMe"));
         }
 
         [Fact]

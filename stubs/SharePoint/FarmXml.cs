@@ -46,6 +46,7 @@ namespace Microsoft.SharePoint
         private static void LoadWeb(SPWeb web, XElement element)
         {
             web.RequestAccessEmail = (string)element.Attribute("requestAccessEmail") ?? string.Empty;
+            web.WebTemplate = (string)element.Attribute("webTemplate") ?? web.WebTemplate;
             if ((bool?)element.Attribute("uniqueRoleDefinitions") == true)
             {
                 web.BreakRoleDefinitionInheritance();
@@ -83,6 +84,13 @@ namespace Microsoft.SharePoint
             foreach (XElement list in element.Elements("List"))
             {
                 LoadList(web, list);
+            }
+            // A lookup site column names its list by title (list="..."), which this web holds once its lists are loaded.
+            foreach (XElement field in element.Elements("Field").Where(f => f.Attribute("list") != null))
+            {
+                var lookup = (SPFieldLookup)web.Fields.GetFieldByInternalName((string)field.Attribute("name"));
+                lookup.LookupList = web.Lists[(string)field.Attribute("list")].ID.ToString("B");
+                lookup.LookupWebId = web.ID;
             }
             foreach (XElement subWeb in element.Elements("Web"))
             {
@@ -123,7 +131,6 @@ namespace Microsoft.SharePoint
                 string siteColumn = (string)field.Attribute("ref");
                 list.Fields.Add(siteColumn == null ? CreateField(field) : web.AvailableFields.GetFieldByInternalName(siteColumn).CopyFor(list));
             }
-            LoadFolder(list.RootFolder, element);
             if (template == SPListTemplateType.UserInformation)
             {
                 foreach (SPUser user in web.SiteUsers)
@@ -134,6 +141,7 @@ namespace Microsoft.SharePoint
                     item.Update();
                 }
             }
+            LoadFolder(list.RootFolder, element);
         }
 
         private static void LoadFolder(SPFolder folder, XElement element)
@@ -153,10 +161,11 @@ namespace Microsoft.SharePoint
                         SetValues(file.Item, child);
                         break;
                     case "Item":
-                        // A user's item of the User Information List is given its values.
-                        SPListItem item = folder.List.BaseTemplate == SPListTemplateType.UserInformation
-                            ? folder.List.Items.FirstOrDefault(i => (string)i["Name"] == (string)child.Attribute("Name"))
+                        // A user's item of the User Information List (the item with the user's ID) is given its values.
+                        SPUser user = folder.List.BaseTemplate == SPListTemplateType.UserInformation
+                            ? folder.List.ParentWeb.SiteUsers.FirstOrDefault(u => u.LoginName == (string)child.Attribute("Name"))
                             : null;
+                        SPListItem item = user == null ? null : folder.List.GetItemById(user.ID);
                         SetValues(item ?? folder.List.Items.Add(folder.ServerRelativeUrl, SPFileSystemObjectType.File), child);
                         break;
                 }

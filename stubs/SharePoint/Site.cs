@@ -160,6 +160,7 @@ namespace Microsoft.SharePoint
             AssociatedGroups = new List<SPGroup>();
             Locale = CultureInfo.GetCultureInfo(1033);
             RequestAccessEmail = string.Empty;
+            WebTemplate = "STS";
             if (parent == null)
             {
                 _roleDefinitions = new SPRoleDefinitionCollection();
@@ -201,7 +202,7 @@ namespace Microsoft.SharePoint
         public string MasterUrl { get { return SPUrl.Combine(ServerRelativeUrl, "_catalogs/masterpage/default.master"); } }
         public string PortalName { get; set; }
         public string PortalUrl { get; set; }
-        public string WebTemplate { get { return "STS"; } }
+        public string WebTemplate { get; internal set; }
         public bool UserIsSiteAdmin { get { return CurrentUser.IsSiteAdmin; } }
         public bool UserIsWebAdmin { get { return CurrentUser.IsSiteAdmin; } }
         public bool AllowUnsafeUpdates { get; set; }

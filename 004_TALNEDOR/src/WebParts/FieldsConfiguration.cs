@@ -5,11 +5,13 @@ using TALNEDOR.SharePoint.Shared;
 
 namespace TALNEDOR.WebParts
 {
-    /// <summary>Chooses the fields the grid shows and the one that links to the item.</summary>
+    /// <summary>Chooses the fields the grid shows and the one that links to the item, its list, folder or web.</summary>
     public class FieldsConfiguration : ConfigurationControl
     {
         protected CheckBoxList selectFields;
         protected DropDownList selectItemLink;
+        /// <summary>The data source's link column that the link field uses (its values are GridDatasource's link ids).</summary>
+        protected DropDownList selectLinkTarget;
 
         /// <summary>Offers the data source's own fields (not its link fields), checked as the configuration has them.</summary>
         public void ReadConfiguration()
@@ -26,12 +28,17 @@ namespace TALNEDOR.WebParts
             {
                 FieldReference reference = CurrentConfiguration.Fields[field.Id];
                 selectFields.Items.Add(new ListItem(field.DisplayName, field.Id) { Selected = reference != null });
-                selectItemLink.Items.Add(new ListItem(field.DisplayName, field.Id) { Selected = reference != null && reference.LinkFieldId == GridDatasource.DisplayLinkId });
+                bool links = reference != null && selectLinkTarget.Items.FindByValue(reference.LinkFieldId ?? string.Empty) != null;
+                selectItemLink.Items.Add(new ListItem(field.DisplayName, field.Id) { Selected = links });
+                if (links)
+                {
+                    selectLinkTarget.SelectedValue = reference.LinkFieldId;
+                }
             }
         }
 
         /// <summary>
-        /// Stores the checked fields in order; the field chosen as item link links to the item,
+        /// Stores the checked fields in order; the field chosen as link links to the chosen link column,
         /// lookup and user fields keep their own links. Unless keepUnlisted, fields the list does
         /// not offer are dropped from the configuration.
         /// </summary>
@@ -52,7 +59,7 @@ namespace TALNEDOR.WebParts
                 var reference = new FieldReference(fields[item.Value]);
                 if (item.Value == selectItemLink.SelectedValue)
                 {
-                    reference.LinkFieldId = GridDatasource.DisplayLinkId;
+                    reference.LinkFieldId = selectLinkTarget.SelectedValue;
                 }
                 kept.Add(reference);
             }
