@@ -14,7 +14,6 @@ namespace Microsoft.SharePoint.Administration
     {
         public SPDatabaseServiceInstance() { Databases = new List<SPDatabase>(); }
         public List<SPDatabase> Databases { get; private set; }
-        public string NormalizedDataSource { get { return SPHost.SqlServer; } }
     }
 
     public class SPDatabase : SPPersistedObject

@@ -84,7 +84,6 @@ namespace Microsoft.SharePoint.Administration
         /// <summary>On the administration service: the farm's activated features.</summary>
         public SPFeatureCollection Features { get; private set; }
         public static SPWebService AdministrationService { get { return SPAdministrationWebApplication.Local.WebService; } }
-        public static SPWebService ContentService { get { return SPFarm.Local.Services.GetValue<SPWebService>(); } }
         public List<SPWebApplication> WebApplications { get; private set; }
         public SPDatabaseServiceInstance DefaultDatabaseInstance { get; internal set; }
 

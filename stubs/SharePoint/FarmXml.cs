@@ -25,7 +25,6 @@ namespace Microsoft.SharePoint
             {
                 SPUser spUser = root.EnsureUser((string)user.Attribute("login"));
                 spUser.Name = (string)user.Attribute("name") ?? spUser.Name;
-                spUser.Email = (string)user.Attribute("email");
                 spUser.IsSiteAdmin = (bool?)user.Attribute("admin") ?? false;
             }
             foreach (XElement group in element.Elements("Group"))

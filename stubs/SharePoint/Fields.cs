@@ -27,16 +27,12 @@ namespace Microsoft.SharePoint
 
         public Guid Id { get; internal set; }
         public string InternalName { get; private set; }
-        public string StaticName { get { return InternalName; } }
         public string Title { get; set; }
         public string Description { get; set; }
         public string Group { get; set; }
         public SPFieldType Type { get; private set; }
         public virtual string TypeAsString { get { return Type.ToString(); } }
         public bool Hidden { get; set; }
-        public bool ReadOnlyField { get; set; }
-        public bool Required { get; set; }
-        public bool Sealed { get; set; }
         public SPList ParentList { get; internal set; }
 
         /// <summary>The value as text: lookups and users by their text part ("1;#Name" gives "Name").</summary>
@@ -113,7 +109,6 @@ namespace Microsoft.SharePoint
         public SPDateTimeFieldFormatType DateFormat { get; set; }
         public SPNumberFormatTypes DisplayFormat { get; set; }
         public bool ShowAsPercentage { get; set; }
-        public string Formula { get; set; }
     }
 
     public class SPFieldUrl : SPField
@@ -128,7 +123,6 @@ namespace Microsoft.SharePoint
         internal SPFieldLookup(SPFieldType type, string internalName, string title) : base(type, internalName, title) { LookupList = string.Empty; }
         public string LookupList { get; set; }
         public Guid LookupWebId { get; set; }
-        public string LookupField { get; set; }
     }
 
     public class SPFieldLookupValue
@@ -229,7 +223,6 @@ namespace Microsoft.SharePoint
                 throw new SPException(string.Format("A duplicate field name \"{0}\" was found.", internalName));
             }
             SPField field = SPField.Create(type, internalName, strDisplayName);
-            field.Required = bRequired;
             Add(field);
             return internalName;
         }
@@ -266,7 +259,6 @@ namespace Microsoft.SharePoint
         {
             SPField field = SPField.Create(type, internalName, title);
             field.Hidden = hidden;
-            field.ReadOnlyField = internalName != "Title";
             field.Group = "_Hidden";
             field.Id = new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(internalName)));
             Add(field);
@@ -310,8 +302,6 @@ namespace Microsoft.SharePoint
         public string Group { get; set; }
         public string Description { get; set; }
         public bool Hidden { get; set; }
-        public bool ReadOnly { get; set; }
-        public bool Sealed { get; set; }
 
         /// <summary>The content type this one derives from (a list's copy derives from the site content type); System is its own parent.</summary>
         public SPContentType Parent { get; private set; }
@@ -364,7 +354,6 @@ namespace Microsoft.SharePoint
         private readonly string _id;
         public SPContentTypeId(string id) { _id = id.ToUpperInvariant().Replace("0X", "0x"); }
         public static readonly SPContentTypeId Empty = new SPContentTypeId("0x");
-        public bool IsChildOf(SPContentTypeId id) { return _id.StartsWith(id._id, StringComparison.OrdinalIgnoreCase); }
         public static bool operator ==(SPContentTypeId a, SPContentTypeId b) { return string.Equals(a._id, b._id, StringComparison.OrdinalIgnoreCase); }
         public static bool operator !=(SPContentTypeId a, SPContentTypeId b) { return !(a == b); }
         public override bool Equals(object obj) { return obj is SPContentTypeId && this == (SPContentTypeId)obj; }

@@ -20,26 +20,20 @@ namespace Microsoft.SharePoint.Administration
         public SPJobDefinition(string name, SPService service, SPServer server, SPJobLockType lockType) : this()
         {
             Name = name;
-            Service = service;
-            LockType = lockType;
         }
 
         public SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType) : this()
         {
             Name = name;
             WebApplication = webApplication;
-            LockType = lockType;
         }
 
         public string Title { get; set; }
         public override string DisplayName { get { return Title; } }
-        public SPService Service { get; private set; }
         public SPWebApplication WebApplication { get; private set; }
-        public SPJobLockType LockType { get; private set; }
         public SPSchedule Schedule { get; set; }
         public Hashtable Properties { get; private set; }
         public DateTime LastRunTime { get; private set; }
-        public bool IsDisabled { get; set; }
 
         public virtual void Execute(Guid targetInstanceId) { }
 
@@ -89,14 +83,12 @@ namespace Microsoft.SharePoint.Administration
         public int BeginSecond { get; set; }
         public int EndSecond { get; set; }
 
-        /// <summary>Reads "every N minutes", "hourly between M and M", "daily between H:M:S and H:M:S" or "weekly between Day H:M:S and Day H:M:S".</summary>
+        /// <summary>Reads "hourly between M and M", "daily between H:M:S and H:M:S" or "weekly between Day H:M:S and Day H:M:S".</summary>
         public static SPSchedule FromString(string scheduleString)
         {
             string[] words = scheduleString.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             switch (words[0].ToLowerInvariant())
             {
-                case "every":
-                    return new SPMinuteSchedule { Interval = int.Parse(words[1], CultureInfo.InvariantCulture) };
                 case "hourly":
                     return new SPHourlySchedule { BeginMinute = int.Parse(words[2], CultureInfo.InvariantCulture), EndMinute = int.Parse(words[4], CultureInfo.InvariantCulture) };
                 case "daily":
@@ -120,12 +112,6 @@ namespace Microsoft.SharePoint.Administration
         {
             return Enum.GetValues(typeof(DayOfWeek)).Cast<DayOfWeek>().First(d => d.ToString().StartsWith(day, StringComparison.OrdinalIgnoreCase));
         }
-    }
-
-    public class SPMinuteSchedule : SPSchedule
-    {
-        public int Interval { get; set; }
-        public override string ToString() { return string.Format("every {0} minutes between 0 and 59", Interval); }
     }
 
     public class SPHourlySchedule : SPSchedule

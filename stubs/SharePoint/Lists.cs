@@ -65,7 +65,6 @@ namespace Microsoft.SharePoint
         public SPBaseType BaseType { get; private set; }
         public SPListTemplateType BaseTemplate { get; private set; }
         public SPWeb ParentWeb { get { return _web; } }
-        public string ParentWebUrl { get { return _web.ServerRelativeUrl; } }
         public SPFolder RootFolder { get; private set; }
         public SPFieldCollection Fields { get; private set; }
         public SPContentTypeCollection ContentTypes { get; private set; }
@@ -79,15 +78,12 @@ namespace Microsoft.SharePoint
         public List<SPView> Views { get; private set; }
         public SPView DefaultView { get { return Views[0]; } }
         public string DefaultViewUrl { get { return DefaultView.ServerRelativeUrl; } }
-        public string DefaultDisplayFormUrl { get { return Forms[PAGETYPE.PAGE_DISPLAYFORM].ServerRelativeUrl; } }
         public SPFormCollection Forms { get; private set; }
         public bool AllowEveryoneViewItems { get; set; }
         public SPBasePermissions AnonymousPermMask64 { get; set; }
         public int ReadSecurity { get; set; }
         public int WriteSecurity { get; set; }
         public bool RequestAccessEnabled { get; set; }
-        public bool ContentTypesEnabled { get; set; }
-        public bool EnableFolderCreation { get; set; }
 
         /// <summary>Every folder of the list, as items.</summary>
         public SPListItemCollection Folders
@@ -103,9 +99,7 @@ namespace Microsoft.SharePoint
         internal int NextItemId() { return ++_lastItemId; }
         internal void TakeItemId(int id) { _lastItemId = Math.Max(_lastItemId, id); }
 
-        public SPListItem AddItem() { return Items.Add(); }
         public SPListItem GetItemById(int id) { return Items.GetItemById(id); }
-        public SPListItem GetItemByUniqueId(Guid uniqueId) { return AllItems.First(i => i.UniqueId == uniqueId); }
 
         /// <summary>The items the query's CAML Where selects, in its OrderBy, at most RowLimit; folders and subfolder items as its scope says.</summary>
         public SPListItemCollection GetItems(SPQuery query)
@@ -315,7 +309,6 @@ namespace Microsoft.SharePoint
             if (user != null) _values["Editor"] = user.ID + ";#" + user.Name;
         }
 
-        public void SystemUpdate() { Update(); }
         public void Delete() { _list.AllItems.Remove(this); }
 
         internal override SPSecurableObject SecurityParent { get { return _list; } }
@@ -542,7 +535,5 @@ namespace Microsoft.SharePoint
         public string ViewFields { get; set; }
         public uint RowLimit { get; set; }
         public SPFolder Folder { get; set; }
-        public bool IncludeMandatoryColumns { get; set; }
-        public bool ExpandUserField { get; set; }
     }
 }

@@ -41,7 +41,6 @@ namespace Microsoft.SharePoint
 
     public class SPUser : SPPrincipal
     {
-        public string Email { get; set; }
         public bool IsSiteAdmin { get; set; }
         public SPGroupCollection Groups { get; internal set; }
     }
@@ -121,7 +120,6 @@ namespace Microsoft.SharePoint
         public int Count { get { return Items.Count; } }
         public SPRoleDefinition this[int index] { get { return Items[index]; } }
         public SPRoleDefinition this[string name] { get { return Items.First(d => d.Name == name); } }
-        public SPRoleDefinition GetByType(SPRoleType type) { return Items.First(d => d.Type == type); }
         public void Add(SPRoleDefinition definition)
         {
             definition.Id = Items.Count == 0 ? 1073741825 : Items.Max(d => d.Id) + 1;
@@ -161,10 +159,6 @@ namespace Microsoft.SharePoint
 
         public int Count { get { return _items.Count; } }
         public SPRoleAssignment this[int index] { get { return _items[index]; } }
-        public SPRoleAssignment GetAssignmentByPrincipal(SPPrincipal principal)
-        {
-            return _items.First(a => a.Member.ID == principal.ID);
-        }
 
         /// <summary>Adds an assignment to an object with unique permissions and stamps the site's security change date.</summary>
         public void Add(SPRoleAssignment assignment)
@@ -228,11 +222,6 @@ namespace Microsoft.SharePoint
             }
         }
 
-        public SPSecurableObject FirstUniqueAncestorSecurableObject
-        {
-            get { return HasUniqueRoleAssignments ? this : SecurityParent.FirstUniqueAncestorSecurableObject; }
-        }
-
         public void BreakRoleInheritance(bool copyRoleAssignments)
         {
             if (_roleAssignments != null)
@@ -245,12 +234,6 @@ namespace Microsoft.SharePoint
                 own.CopyFrom(SecurityParent.RoleAssignments);
             }
             _roleAssignments = own;
-            SecurityChanged();
-        }
-
-        public void ResetRoleInheritance()
-        {
-            _roleAssignments = null;
             SecurityChanged();
         }
 

@@ -186,7 +186,6 @@ namespace Microsoft.SharePoint
         public string ServerRelativeUrl { get; private set; }
         public string Url { get { return _site.MakeFullUrl(ServerRelativeUrl).TrimEnd('/'); } }
         public bool Exists { get; private set; }
-        public bool IsRootWeb { get { return _parent == null; } }
         public SPSite Site { get { return _site; } }
         public SPWeb ParentWeb { get { return _parent; } }
         public SPWebCollection Webs { get; private set; }
@@ -217,7 +216,6 @@ namespace Microsoft.SharePoint
 
         public SPGroupCollection SiteGroups { get { return _site.State.Groups; } }
         public SPUserCollection SiteUsers { get { return _site.State.Users; } }
-        public SPUserCollection AllUsers { get { return _site.State.Users; } }
 
         public SPUserCollection SiteAdministrators
         {

@@ -132,10 +132,8 @@ namespace Microsoft.SharePoint.WebPartPages
         public ConsumerParameter(string name, ConsumerParameterCapabilities capabilities)
         {
             Name = name;
-            Capabilities = capabilities;
         }
         public string Name { get; private set; }
-        public ConsumerParameterCapabilities Capabilities { get; private set; }
     }
 
     /// <summary>What a filter provider hands a consumer: a named parameter and its values.</summary>
