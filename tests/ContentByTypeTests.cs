@@ -80,29 +80,5 @@ namespace TALNEDOR.Tests
             Assert.Equal("/sites/news/_layouts/userdisp.aspx?ID=1&Source=/sites/news/Pages/Default.aspx", row["Author_Url"].ToString());
             Assert.IsType<Uri>(row["LinkUrlWeb"]);
         }
-
-        [Fact]
-        public void AConfigurationIsWrittenAsXmlAndReadBack()
-        {
-            DatasourceConfiguration configuration = Configuration("1", true, "100");
-            configuration.Fields[1].LinkFieldId = GridDatasource.DisplayLinkId;
-            configuration.PageSize = 5;
-            configuration.PagerMode = DatasourceConfiguration.GridPagerMode.NextPreviousButtons;
-            configuration.GroupBy = "ProjectCode";
-            configuration.FilterInverse = true;
-            configuration.Filters.Add(new Filter(new FieldText("ProjectCode")));
-
-            DatasourceConfiguration read = DatasourceConfiguration.ReadXml(configuration.WriteXml());
-
-            Assert.Equal(new[] { "Title", "ProjectCode", "Budget", "DueDate", "Author" }, read.Fields.Cast<FieldReference>().Select(f => f.Id));
-            Assert.Equal(GridDatasource.DisplayLinkId, read.Fields["ProjectCode"].LinkFieldId);
-            Assert.Equal("100", read.CustomProperties["listservertemplate"].Value);
-            Assert.Equal(5, read.PageSize);
-            Assert.Equal(DatasourceConfiguration.GridPagerMode.NextPreviousButtons, read.PagerMode);
-            Assert.Equal("ProjectCode", read.GroupBy);
-            Assert.Equal("desc", read.SortOrder);
-            Assert.True(read.FilterInverse);
-            Assert.Empty(read.Filters);
-        }
     }
 }

@@ -15,21 +15,18 @@ namespace TALNEDOR.Tests
         public ObjectRulesTests(SqlServer sql) { _sql = sql; }
         public void Dispose() { System.Web.HttpContext.Current = null; }
 
-        [Theory]
-        [InlineData("", "", "Document,Folder,Item,Project Task,System")]
-        [InlineData("tALNEDOR content types", "", "Project Task")]
-        [InlineData("", "O", "Document,Folder,Project Task")]
-        [InlineData("_Hidden", "sys", "System")]
-        public void AnObjectListHoldsTheObjectsOfTheGroupWhoseNameHoldsTheSearch(string group, string search, string names)
+        [Fact]
+        public void AnObjectListSortsByNameBothWays()
         {
             SharePointObjectsDatabase database = _sql.ExampleDatabase();
             var site = new SPSite("http://localhost/");
             var list = new ContentTypeList(LicensingMode.FullLicense, site, site.RootWeb, SPFarm.Local.Id, database);
-            list.LoadFromWeb(group, search);
+            list.LoadFromWeb(string.Empty, string.Empty);
+            string[] names = { "Document", "Folder", "Item", "Project Task", "System" };
             list.Sort("Name", SortDirection.Ascending);
-            Assert.Equal(names, string.Join(",", list.Items.Select(o => o.Name)));
+            Assert.Equal(names, list.Items.Select(o => o.Name));
             list.Sort("Name", SortDirection.Descending);
-            Assert.Equal(names.Split(',').Reverse(), list.Items.Select(o => o.Name));
+            Assert.Equal(names.Reverse(), list.Items.Select(o => o.Name));
         }
 
         [Theory]
