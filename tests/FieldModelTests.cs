@@ -58,7 +58,7 @@ namespace TALNEDOR.Tests
         [Fact]
         public void AFilterOnAListFieldJoinsItsNonEmptyValuesByOrAndTypesThem()
         {
-            NewsField("Title");
+            TestFarm.Example();
             SPList projects = new SPSite("http://localhost/sites/news").RootWeb.Lists["Projects"];
             Func<string[], ReadOnlyCollection<string>> values = v => new ReadOnlyCollection<string>(v);
             Assert.Equal("<Or><Eq><FieldRef Name=\"ProjectCode\" /><Value Type=\"Text\">P-100</Value></Eq><Or><Eq><FieldRef Name=\"ProjectCode\" /><Value Type=\"Text\">P-200</Value></Eq><Eq><FieldRef Name=\"ProjectCode\" /><Value Type=\"Text\">P&lt;3</Value></Eq></Or></Or>",

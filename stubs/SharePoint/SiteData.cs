@@ -52,7 +52,7 @@ namespace Microsoft.SharePoint
                 {
                     columns[fieldRefs[i]] = fields[i] == null ? fieldRefs[i] : fields[i].InternalName;
                 }
-                items.AddRange(list.Items.Where(item => item.FileSystemObjectType != SPFileSystemObjectType.Folder));
+                items.AddRange(list.Items);
             }
             foreach (string column in columns.Values.Distinct().Where(c => !table.Columns.Contains(c)))
             {
