@@ -30,7 +30,7 @@ namespace TALNEDOR.Tests
             dialog = browser.Post(dialog, null, "__EVENTTARGET", Body + "contentTypeConfiguration$selectContentTypeGroup", "__EVENTARGUMENT", "", Body + "contentTypeConfiguration$selectContentTypeGroup", "TALNEDOR Content Types");
             dialog = browser.Post(dialog, null, "__EVENTTARGET", Body + "contentTypeConfiguration$selectContentType", "__EVENTARGUMENT", "", Body + "contentTypeConfiguration$selectContentType", "Project Task");
             var values = new System.Collections.Generic.List<string>();
-            foreach (string field in new[] { "Title", "ProjectCode", "Budget", "DueDate", "Website" })
+            foreach (string field in new[] { "Title", "ProjectCode", "Budget", "DueDate", "Team", "Website" })
             {
                 string name = Regex.Match(dialog.Html, "name=\"([^\"]*selectFields\\$\\d+)\" value=\"" + field + "\"").Groups[1].Value;
                 values.Add(name);
@@ -51,12 +51,14 @@ namespace TALNEDOR.Tests
             var browser = new Browser();
             Configure(browser);
             Page page = browser.Get(PageUrl);
-            Assert.Equal(new[] { "Launch website", "P-100", "$1,500.00", "12/31/2026", "Launch site", "Launch campaign", "P-100", "$300.50", "01/15/2027", "" }, Cells(page));
+            Assert.Equal(new[] { "Launch website", "P-100", "$1,500.00", "12/31/2026", "Web team", "Launch site", "Launch campaign", "P-100", "$300.50", "01/15/2027", "Marketing", "" }, Cells(page));
             string link = Regex.Match(page.Html, "<a href=\"([^\"]*tstredirect.aspx[^\"]*)\">Launch website</a>").Groups[1].Value;
             Assert.Equal("/sites/news/Lists/Projects/DispForm.aspx?ID=1&Source=/sites/news/Pages/Default.aspx", browser.Get(WebUtility.HtmlDecode(link)).Location);
+            link = Regex.Match(page.Html, "<a href=\"([^\"]*tstredirect.aspx[^\"]*)\">Web team</a>").Groups[1].Value;
+            Assert.Equal("/sites/news/Lists/Teams/DispForm.aspx?ID=2&Source=/sites/news/Pages/Default.aspx", browser.Get(_site.Content(WebUtility.HtmlDecode(link))).Location);
 
             Configure(browser, Body + "contentTypeConfiguration$cbkFilterInverse", "on", Body + "gridConfiguration$selectGroupBy", "ProjectCode");
-            Assert.Equal(new[] { "Project Code: P-200", "Move office", "P-200", "$800.00", "02/01/2027", "" }, Cells(browser.Get(PageUrl)));
+            Assert.Equal(new[] { "Project Code: P-200", "Move office", "P-200", "$800.00", "02/01/2027", "", "" }, Cells(browser.Get(PageUrl)));
         }
 
         [Theory]
@@ -68,10 +70,10 @@ namespace TALNEDOR.Tests
             string[] paging = { Body + "gridConfiguration$editPageSize", "1", Body + "gridConfiguration$cbkCustomPaging", "on" };
             Configure(browser, paging.Take(customPaging ? 4 : 2).ToArray());
             Page page = browser.Get(PageUrl);
-            Assert.Equal(new[] { "Launch website", "P-100", "$1,500.00", "12/31/2026", "Launch site" }, Cells(page).Take(5));
+            Assert.Equal(new[] { "Launch website", "P-100", "$1,500.00", "12/31/2026", "Web team", "Launch site" }, Cells(page).Take(6));
             Match pager = Regex.Match(page.Html, "__doPostBack\\(&#39;([^&]*)&#39;,&#39;(Page\\$2)&#39;\\)");
             page = browser.Post(page, null, "__EVENTTARGET", pager.Groups[1].Value, "__EVENTARGUMENT", pager.Groups[2].Value);
-            Assert.Equal(new[] { "Launch campaign", "P-100", "$300.50", "01/15/2027", "" }, Cells(page).Take(5));
+            Assert.Equal(new[] { "Launch campaign", "P-100", "$300.50", "01/15/2027", "Marketing", "" }, Cells(page).Take(6));
         }
 
         [Fact]

@@ -833,6 +833,10 @@ namespace TALNEDOR.SharePoint.Shared
             {
                 throw new DataSourceException("GetLinkForLookup: field parameter cannot be null.");
             }
+            if (string.IsNullOrEmpty(lookupLink))
+            {
+                return null;
+            }
             if (lookupLink == null || lookupLink.IndexOf(";#") == 0)
             {
                 throw new DataSourceException(string.Format("GetLinkForLookup: {0} is not a valid SharePoint link value", lookupLink));
