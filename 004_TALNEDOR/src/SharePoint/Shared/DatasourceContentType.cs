@@ -837,7 +837,7 @@ namespace TALNEDOR.SharePoint.Shared
             {
                 return null;
             }
-            if (lookupLink == null || lookupLink.IndexOf(";#") == 0)
+            if (lookupLink.IndexOf(";#") == 0)
             {
                 throw new DataSourceException(string.Format("GetLinkForLookup: {0} is not a valid SharePoint link value", lookupLink));
             }
