@@ -33,9 +33,11 @@ namespace TALNEDOR.Tests
         {
             TestFarm.Example();
             SPWeb hr = new SPSite("http://localhost/hr").OpenWeb();
+            hr.Title = "R&D / Sales";
 
             Assert.Equal("/hr/Blueprints/Forms/AllItems.aspx", Run("", "", hr));
             Assert.Equal("Full Report", Newest(Library(hr))["ReportType"]);
+            Assert.StartsWith("SecurityBlueprint__RDSales_", Newest(Library(hr)).File.Name);
             Run("", "", hr);
             Assert.Equal("No Changes", Newest(Library(hr))["ReportType"]);
 

@@ -52,7 +52,10 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
             SPSecurity.RunWithElevatedPrivileges(delegate()
            {
 
-               SPSite reportSite = web.Site;
+               // The site is opened anew here, so its objects carry the elevated rights; the
+               // caller's own site is left open.
+               SPSite reportSite = new SPSite(web.Site.ID);
+               SPSite libSite = null;
                using (SPWeb rootWeb = reportSite.RootWeb)
                {
                    SPWeb storageWeb = null;
@@ -63,16 +66,16 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
                        {
                            // When the URL does not resolve to an existing web, storage falls back
                            // to the reported root web. That web is disposed by its own using
-                           // block, so the dispose flag must be cleared here.
-                           using (SPSite libSite = new SPSite(_librarySiteUrl))
+                           // block, so the dispose flag must be cleared here. The library's site
+                           // stays open until the report is stored, and is disposed then.
+                           libSite = new SPSite(_librarySiteUrl);
+                           storageWeb = libSite.OpenWeb();
+                           webNeedsToBeDisposed = true;
+                           if (!storageWeb.Exists)
                            {
-                               storageWeb = libSite.OpenWeb();
-                               webNeedsToBeDisposed = true;
-                               if (!storageWeb.Exists)
-                               {
-                                   storageWeb = rootWeb;
-                                   webNeedsToBeDisposed = false;
-                               }
+                               storageWeb.Dispose();
+                               storageWeb = rootWeb;
+                               webNeedsToBeDisposed = false;
                            }
                        }
                        else
@@ -81,6 +84,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
                            webNeedsToBeDisposed = true;
                            if (!storageWeb.Exists)
                            {
+                               storageWeb.Dispose();
                                storageWeb = rootWeb;
                                webNeedsToBeDisposed = false;
                            }
@@ -89,9 +93,9 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
                    else
                    {
                        // Without a library URL, the snapshot is stored in the reported web itself,
-                       // which belongs to the caller and must not be disposed here.
-                       storageWeb = web;
-                       webNeedsToBeDisposed = false;
+                       // opened from the elevated site and disposed here.
+                       storageWeb = reportSite.OpenWeb(web.ID);
+                       webNeedsToBeDisposed = true;
                    }
 
 
@@ -139,6 +143,10 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
                        if (webNeedsToBeDisposed && storageWeb != null)
                        {
                            storageWeb.Dispose();
+                       }
+                       if (libSite != null)
+                       {
+                           libSite.Dispose();
                        }
                    }
                }
@@ -219,24 +227,21 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
             HandleWebFeatures(web, writer);
             writer.WriteEndElement();
 
-            using (SPSite site = web.Site)
+            // The site and its root web belong to the web's caller, so they are not disposed here.
+            SPSite site = web.Site;
+            SPWeb rootWeb = site.RootWeb;
+            // Site-wide data, meaning administrators, site groups, collection settings and
+            // site features, is written only once, under the root web's element.
+            if (rootWeb.ID == web.ID)
             {
-                using (SPWeb rootWeb = site.RootWeb)
-                {
-                    // Site-wide data, meaning administrators, site groups, collection settings and
-                    // site features, is written only once, under the root web's element.
-                    if (rootWeb.ID == web.ID)
-                    {
-                        HandleSiteAdminstrators(rootWeb, writer);
-                        HandleSiteGroups(rootWeb, writer);
+                HandleSiteAdminstrators(rootWeb, writer);
+                HandleSiteGroups(rootWeb, writer);
 
-                        HandleSiteCollectionSettings(site, writer);
+                HandleSiteCollectionSettings(site, writer);
 
-                        writer.WriteStartElement("SiteFeatures");
-                        HandleSiteFeatures(site, writer);
-                        writer.WriteEndElement();
-                    }
-                }
+                writer.WriteStartElement("SiteFeatures");
+                HandleSiteFeatures(site, writer);
+                writer.WriteEndElement();
             }
             writer.WriteStartElement("Webs");
             // An endpoint web still gets an empty Webs element, which keeps the document shape the
@@ -478,11 +483,13 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
             string fileName = String.Format("SecurityBlueprint_{0}_{1}_{2}_{3}.xml", siteCollectionFolder, reportWeb.Title, DateTime.Now.ToString("yyyyMMdd"), DateTime.Now.ToString("HHmmss"));
             Trace.WriteLine(string.Format("Write security blueprint to file {0}", fileName));
 
-            // Colons and spaces are removed after tracing. For example, a web titled "Team Site"
-            // gives "SecurityBlueprint_hr_TeamSite_20240101_120000.xml". Two runs in the same
-            // second produce the same name.
+            // Colons, spaces and the other characters a file name may not hold are removed after
+            // tracing. For example, a web titled "Team Site" gives
+            // "SecurityBlueprint_hr_TeamSite_20240101_120000.xml", one titled "R&D / Sales" gives
+            // "..._RDSales_...". Two runs in the same second produce the same name.
             fileName = fileName.Replace(":", string.Empty);
             fileName = fileName.Replace(" ", string.Empty);
+            fileName = System.Text.RegularExpressions.Regex.Replace(fileName, "[~\"#%&*<>?/\\{|}]", string.Empty);
 
             SPFolder webFolder = null;
             if (UseCentralStorage)
@@ -608,6 +615,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
                 string newColumnName = bluePrintLibrary.Fields.Add(REPORTSITEFIELD, SPFieldType.Text, true);
                 SPField newColumn = bluePrintLibrary.Fields[newColumnName];
                 newColumn.Title = "Site collection Url";
+                newColumn.Update();
             }
 
             if (!bluePrintLibrary.Fields.ContainsField(REPORTWEBFIELD))
@@ -615,6 +623,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
                 string newColumnName = bluePrintLibrary.Fields.Add(REPORTWEBFIELD, SPFieldType.Text, true);
                 SPField newColumn = bluePrintLibrary.Fields[newColumnName];
                 newColumn.Title = "Site Url";
+                newColumn.Update();
             }
 
             if (!bluePrintLibrary.Fields.ContainsField(REPORTTYPEFIELD))
@@ -622,6 +631,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
                 string newColumnName = bluePrintLibrary.Fields.Add(REPORTTYPEFIELD, SPFieldType.Text, true);
                 SPField newColumn = bluePrintLibrary.Fields[newColumnName];
                 newColumn.Title = "Report type";
+                newColumn.Update();
             }
 
             if (!bluePrintLibrary.Fields.ContainsField(CHECKSUMFIELD))
@@ -629,6 +639,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
                 string newColumnName = bluePrintLibrary.Fields.Add(CHECKSUMFIELD, SPFieldType.Text, true);
                 SPField newColumn = bluePrintLibrary.Fields[newColumnName];
                 newColumn.Title = CHECKSUMFIELD;
+                newColumn.Update();
             }
 
             SPView view = bluePrintLibrary.DefaultView;

@@ -72,8 +72,8 @@ namespace Microsoft.SharePoint.Administration
         internal void Add(SPJobDefinition job) { _jobs.Add(job); }
         internal void Remove(SPJobDefinition job) { _jobs.Remove(job); }
 
-        /// <summary>Enumerates a snapshot, so a job may be deleted while the collection is walked.</summary>
-        public IEnumerator<SPJobDefinition> GetEnumerator() { return _jobs.ToList().GetEnumerator(); }
+        /// <summary>Enumerates the live collection: deleting a job while walking it throws when the walk goes on, as SharePoint's does.</summary>
+        public IEnumerator<SPJobDefinition> GetEnumerator() { return _jobs.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 

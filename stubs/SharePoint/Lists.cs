@@ -442,6 +442,10 @@ namespace Microsoft.SharePoint
         /// <summary>Adds a file with its document item; a file of that name already there is an error.</summary>
         public SPFile Add(string urlOfFile, byte[] file)
         {
+            if (urlOfFile.IndexOfAny("~\"#%&*:<>?/\\{|}".ToCharArray()) >= 0)
+            {
+                throw new SPException("The file or folder name contains characters that are not permitted.");
+            }
             if (_files.Any(f => string.Equals(f.Name, urlOfFile, StringComparison.OrdinalIgnoreCase)))
             {
                 throw new SPException(string.Format("A file with the name {0} already exists.", SPUrl.Combine(_folder.ServerRelativeUrl, urlOfFile)));

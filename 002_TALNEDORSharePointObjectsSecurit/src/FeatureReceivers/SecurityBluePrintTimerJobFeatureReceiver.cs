@@ -88,9 +88,9 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint.FeatureReceivers
                     daily.BeginMinute = minute;
                     daily.BeginSecond = 0;
                     // The job may start anywhere in a window of up to one hour after the begin
-                    // time, e.g. 2:30 to 3:00 for "2:30".
-                    daily.EndHour = daily.BeginHour + 1;
-                    daily.EndMinute = 0;
+                    // time, e.g. 2:30 to 3:00 for "2:30"; from hour 23 it ends at 23:59.
+                    daily.EndHour = Math.Min(daily.BeginHour + 1, 23);
+                    daily.EndMinute = daily.BeginHour == 23 ? 59 : 0;
                     daily.EndSecond = 0;
                     createBPsJob.Schedule = daily;
                     break;
@@ -104,8 +104,8 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint.FeatureReceivers
                     weekly.BeginMinute = minute;
                     weekly.BeginSecond = 0;
                     weekly.EndDayOfWeek = System.DayOfWeek.Sunday;
-                    weekly.EndHour = weekly.BeginHour + 1;
-                    weekly.EndMinute = 0;
+                    weekly.EndHour = Math.Min(weekly.BeginHour + 1, 23);
+                    weekly.EndMinute = weekly.BeginHour == 23 ? 59 : 0;
                     weekly.EndSecond = 0;
                     createBPsJob.Schedule = weekly;
                     break;
@@ -137,8 +137,10 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint.FeatureReceivers
             {
                 if (job.Name == "TALNEDOR.SharePointObjects.SecurityBluePrint.CreateBluePrintsTimerJob")
                 {
-                    // Every job with this name is deleted, duplicates included.
+                    // The loop stops after the first match because the collection is changed by
+                    // the delete.
                     job.Delete();
+                    break;
                 }
             }
         }
