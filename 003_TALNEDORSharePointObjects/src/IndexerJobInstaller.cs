@@ -78,7 +78,7 @@ namespace TALNEDOR.SharePointObjects
         }
 
         /// <summary>
-        /// Deletes any job with the same name first, so re-activating never leaves two indexer jobs
+        /// Deletes the job with the same name first, so re-activating never leaves two indexer jobs
         /// on one web application.
         /// </summary>
         private void InstallTimerJob(SPFeatureReceiverProperties properties)
@@ -89,6 +89,7 @@ namespace TALNEDOR.SharePointObjects
                 if (job.Name == INDEXERJOB_FEATURE_ID)
                 {
                     job.Delete();
+                    break;
                 }
             }
 
@@ -117,13 +118,16 @@ namespace TALNEDOR.SharePointObjects
             if (timerJob.Properties[IndexerJobInstaller.TIMESETTING] != null)
             {
                 // Expects "H:M", e.g. "3:30" gives hour 3, minute 30. A value without a colon
-                // makes time[1] throw; unparsable parts stay 0.
+                // gives minute 0; unparsable parts stay 0.
                 time = timerJob.Properties[IndexerJobInstaller.TIMESETTING].ToString().Split(':');
             }
             if (time != null)
             {
                 int.TryParse(time[0], out hour);
-                int.TryParse(time[1], out min);
+                if (time.Length > 1)
+                {
+                    int.TryParse(time[1], out min);
+                }
             }
 
             // Without a schedule setting, the job runs daily at the parsed time (midnight if no
@@ -144,10 +148,9 @@ namespace TALNEDOR.SharePointObjects
                         dailySchedule.BeginHour = hour;
                         dailySchedule.BeginMinute = min;
                         dailySchedule.BeginSecond = 0;
-                        // The run window is one hour from the start hour; hour 23 gives an end
-                        // hour of 24.
-                        dailySchedule.EndHour = dailySchedule.BeginHour + 1;
-                        dailySchedule.EndMinute = 0;
+                        // The run window ends at the next full hour; from hour 23 it ends at 23:59.
+                        dailySchedule.EndHour = Math.Min(dailySchedule.BeginHour + 1, 23);
+                        dailySchedule.EndMinute = dailySchedule.BeginHour == 23 ? 59 : 0;
                         dailySchedule.EndSecond = 0;
                         timerJob.Schedule = dailySchedule;
                         break;
@@ -162,8 +165,8 @@ namespace TALNEDOR.SharePointObjects
                         weeklySchedule.BeginMinute = min;
                         weeklySchedule.BeginSecond = 0;
                         weeklySchedule.EndDayOfWeek = DayOfWeek.Sunday;
-                        weeklySchedule.EndHour = weeklySchedule.BeginHour + 1;
-                        weeklySchedule.EndMinute = 0;
+                        weeklySchedule.EndHour = Math.Min(weeklySchedule.BeginHour + 1, 23);
+                        weeklySchedule.EndMinute = weeklySchedule.BeginHour == 23 ? 59 : 0;
                         weeklySchedule.EndSecond = 0;
                         timerJob.Schedule = weeklySchedule;
                         break;
@@ -186,7 +189,7 @@ namespace TALNEDOR.SharePointObjects
         }
 
         /// <summary>
-        /// Removes every indexer job on the web application; the database and its grants are left
+        /// Removes the indexer job of the web application; the database and its grants are left
         /// in place.
         /// </summary>
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
@@ -197,6 +200,7 @@ namespace TALNEDOR.SharePointObjects
                 if (job.Name == INDEXERJOB_FEATURE_ID)
                 {
                     job.Delete();
+                    break;
                 }
             }
         }
