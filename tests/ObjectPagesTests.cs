@@ -100,6 +100,8 @@ namespace TALNEDOR.Tests
         {
             var browser = new Browser();
             Page page = IndexAndSelect(browser, _site.Content("/_layouts/TALNEDOR/SiteColumnPage.aspx"), "Project Code (ProjectCode)", "WebApplication", "InternalName");
+            Assert.Equal(302, browser.Post(page, "selectedObject$buttonSaveOptions", "selectedObject$indexObject", "on",
+                "selectedObject$selectIndexScope", "", "selectedObject$selectIndexBy", "").Status);
             Page farm = browser.Post(page, null, "referenceList$selectScope", "Farm");
             Assert.Equal("4 SharePoint Objects are using site column 'Project Code (ProjectCode)' in the selected scope.", farm.Field("referenceList_labelSelectComment"));
             Assert.Contains(">Project Documents</a>", farm.Html);
@@ -113,6 +115,10 @@ namespace TALNEDOR.Tests
             Page page = IndexAndSelect(browser, _site.Content("/_layouts/TALNEDOR/sosharepointgroup.aspx"), "Home Owners", "Farm", "DisplayName");
             Page farm = browser.Post(page, null, "referenceList$selectScope", "Farm");
             Assert.Equal("5 SharePoint Objects using SharePoint group 'Home Owners' in the selected scope.", farm.Field("referenceList_labelSelectComment"));
+
+            Page team = IndexAndSelect(browser, _site.Content("/_layouts/TALNEDOR/sosharepointgroup.aspx"), "R&D Team", "Farm", "DisplayName");
+            Assert.Contains(">R&amp;D Team</a>", team.Html);
+            Assert.Contains("SharePoint group 'R&amp;D Team' in the selected scope, or it is not indexed.", team.Html);
         }
 
         [Fact]

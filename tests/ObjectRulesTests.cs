@@ -29,6 +29,17 @@ namespace TALNEDOR.Tests
             Assert.Equal(names.Reverse(), list.Items.Select(o => o.Name));
         }
 
+        [Fact]
+        public void AReferenceRowKeepsTheColumnsItHasAndSkipsTheOthers()
+        {
+            var table = new System.Data.DataTable();
+            table.Columns.Add("Name");
+            table.Rows.Add("Documents");
+            var reference = new ObjectReference(table.Rows[0]);
+            Assert.Equal("Documents", reference.Name);
+            Assert.Equal(ObjectReferenceType.Unknown, reference.ObjectReferenceType);
+        }
+
         [Theory]
         [InlineData("http://host/_layouts/TALNEDOR/sofeaturedefinition.aspx", SiteObjectType.FeatureDefinition)]
         [InlineData("http://host/sub/_layouts/TALNEDOR/SOContentType.aspx?x=1", SiteObjectType.ContentType)]

@@ -95,31 +95,29 @@ namespace TALNEDOR.SharePointObjects
 
 			// Site collection features are indexed only while the root web is being processed, so
 			// each site collection is recorded once.
-			using (SPWeb rootWeb = site.RootWeb)
+			SPWeb rootWeb = site.RootWeb;
+			// Add site scope features
+			if (rootWeb.ID == web.ID)
+				siteFeatureReferences.Add(objects, web, site, webApplication);
+
+			// Add root web scope features
+			webFeatureReferences.Add(objects, web, site, webApplication);
+			// Add the sharepoint group that may be scoped to the root web
+			sharePointGroupReferences.AddSecurableObject(web, objects, web, site, webApplication, false);
+
+			// Add all the collected references from content types defined
+			// in the lists being processed
+			foreach (SPList list in web.Lists)
 			{
-				// Add site scope features
-				if (rootWeb.ID == web.ID)
-					siteFeatureReferences.Add(objects, web, site, webApplication);
+				contentTypeListsReferences.Add(list, objects, web, site, webApplication);
+				siteColumnListReferences.Add(list, objects, web, site, webApplication);
+				sharePointGroupReferences.Add(list, objects, web, site, webApplication);
+			}
 
-				// Add root web scope features
-				webFeatureReferences.Add(objects, web, site, webApplication);
-				// Add the sharepoint group that may be scoped to the root web
-				sharePointGroupReferences.AddSecurableObject(web, objects, web, site, webApplication, false);
-
-				// Add all the collected references from content types defined
-				// in the lists being processed
-				foreach (SPList list in web.Lists)
-				{
-					contentTypeListsReferences.Add(list, objects, web, site, webApplication);
-					siteColumnListReferences.Add(list, objects, web, site, webApplication);
-					sharePointGroupReferences.Add(list, objects, web, site, webApplication);
-				}
-
-				foreach (SPContentType ct in web.ContentTypes)
-				{
-					contentTypeListsReferences.Add(ct, objects, web, site, webApplication);
-					siteColumnContentTypeReferences.Add(objects, web, ct, site, webApplication);
-				}
+			foreach (SPContentType ct in web.ContentTypes)
+			{
+				contentTypeListsReferences.Add(ct, objects, web, site, webApplication);
+				siteColumnContentTypeReferences.Add(objects, web, ct, site, webApplication);
 			}
 
 			ObjectReferenceStore refStore = new ObjectReferenceStore(site.ID, web.ID, _licensingMode, _database);

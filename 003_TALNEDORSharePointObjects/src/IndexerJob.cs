@@ -20,10 +20,10 @@ namespace TALNEDOR.SharePointObjects
         }
 
         /// <summary>
-        /// Takes a content database lock, so Execute is called once per content database of the web
+        /// Takes a job lock, so Execute is called once per run and indexes every site of the web
         /// application.
         /// </summary>
-        public IndexerJob(string jobName, SPWebApplication webApplication) : base(jobName, webApplication, null, SPJobLockType.ContentDatabase) 
+        public IndexerJob(string jobName, SPWebApplication webApplication) : base(jobName, webApplication, null, SPJobLockType.Job) 
         {
             Title = "TALNEDOR.SharePointObjects.IndexerJob";
         }

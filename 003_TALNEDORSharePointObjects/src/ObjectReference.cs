@@ -109,7 +109,7 @@ namespace TALNEDOR.SharePointObjects
         public ObjectReference(DataRow row)
         {
             if (row == null) return;
-            if (row["ReferenceType"] != null && row.Table.Columns.Contains("ReferenceType"))
+            if (row.Table.Columns.Contains("ReferenceType") && row["ReferenceType"] != null)
             {
                 int refTypeId = 0;
                 if (int.TryParse(row["ReferenceType"].ToString(), out refTypeId))
@@ -126,35 +126,35 @@ namespace TALNEDOR.SharePointObjects
                 ObjectReferenceType = TALNEDOR.SharePointObjects.ObjectReferenceType.Unknown;
             }
 
-            if (row["ReferenceID"] != null && row.Table.Columns.Contains("ReferenceID"))
+            if (row.Table.Columns.Contains("ReferenceID") && row["ReferenceID"] != null)
             {
                 this.ObjectId = row["ReferenceID"].ToString();
             }
-            if (row["ObjectID"] != null && row.Table.Columns.Contains("ObjectID"))
+            if (row.Table.Columns.Contains("ObjectID") && row["ObjectID"] != null)
             {
                 this.Id = row["ObjectID"].ToString();
             }
-            if (row["Name"] != null && row.Table.Columns.Contains("Name"))
+            if (row.Table.Columns.Contains("Name") && row["Name"] != null)
             {
                 this.Name = row["Name"].ToString();
             }
-            if (row["Url"] != null && row.Table.Columns.Contains("Url"))
+            if (row.Table.Columns.Contains("Url") && row["Url"] != null)
             {
                 this.Url = row["Url"].ToString();
             }
-            if (row["SiteTitle"] != null && row.Table.Columns.Contains("SiteTitle"))
+            if (row.Table.Columns.Contains("SiteTitle") && row["SiteTitle"] != null)
             {
                 this.SiteTitle = row["SiteTitle"].ToString();
             }
-            if (row["SiteUrl"] != null && row.Table.Columns.Contains("SiteUrl"))
+            if (row.Table.Columns.Contains("SiteUrl") && row["SiteUrl"] != null)
             {
                 this.SiteUrl = row["SiteUrl"].ToString();
             }
-            if (row["ListTitle"] != null && row.Table.Columns.Contains("ListTitle"))
+            if (row.Table.Columns.Contains("ListTitle") && row["ListTitle"] != null)
             {
                 this.ListTitle = row["ListTitle"].ToString();
             }
-            if (row["ListUrl"] != null && row.Table.Columns.Contains("ListUrl"))
+            if (row.Table.Columns.Contains("ListUrl") && row["ListUrl"] != null)
             {
                 this.ListUrl = row["ListUrl"].ToString();
             }

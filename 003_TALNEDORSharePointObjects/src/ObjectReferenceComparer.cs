@@ -93,15 +93,17 @@ namespace TALNEDOR.SharePointObjects
 
             public int Compare(ObjectReference x, ObjectReference y)
             {
-                // The name is appended so that entries with equal type are ordered by name.
-                // Because there is no separator, "AB"+"C" and "A"+"BC" compare as equal.
-                String l = x.ReferenceTypeDescription + x.Name;
-                String r = y.ReferenceTypeDescription + y.Name;
+                // Entries with equal type are ordered by name.
+                int result = String.Compare(x.ReferenceTypeDescription, y.ReferenceTypeDescription);
+                if (result == 0)
+                {
+                    result = String.Compare(x.Name, y.Name);
+                }
                 if (_reverse)
                 {
-                    return r.CompareTo(l);
+                    return -result;
                 }
-                return l.CompareTo(r);
+                return result;
             }
         }
 
@@ -116,14 +118,17 @@ namespace TALNEDOR.SharePointObjects
 
             public int Compare(ObjectReference x, ObjectReference y)
             {
-                // Same concatenation as the type sort: site title first, then name.
-                String l = x.SiteTitle + x.Name;
-                String r = y.SiteTitle + y.Name;
+                // Site title first, then name, so the references of one site stay together.
+                int result = String.Compare(x.SiteTitle, y.SiteTitle);
+                if (result == 0)
+                {
+                    result = String.Compare(x.Name, y.Name);
+                }
                 if (_reverse)
                 {
-                    return r.CompareTo(l);
+                    return -result;
                 }
-                return l.CompareTo(r);
+                return result;
             }
         }
         class _sortlist : IComparer<ObjectReference>

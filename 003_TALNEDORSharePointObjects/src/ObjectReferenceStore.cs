@@ -310,7 +310,7 @@ namespace TALNEDOR.SharePointObjects
 				// OriginalRows matches only rows loaded from the database, not rows added earlier
 				// in this loop. The ReferenceID column holds the item's ObjectId and the ObjectID
 				// column its Id, and the filter uses that same mapping.
-				rows = data.Select(string.Format("ReferenceID='{1}' and ObjectID='{0}'", objectReference.Id, objectReference.ObjectId), "Name", DataViewRowState.OriginalRows);
+				rows = data.Select(string.Format("ReferenceID='{1}' and ObjectID='{0}'", objectReference.Id.Replace("'", "''"), objectReference.ObjectId.Replace("'", "''")), "Name", DataViewRowState.OriginalRows);
 				if (rows.Length == 0)
 				{
 					row = data.NewRow();

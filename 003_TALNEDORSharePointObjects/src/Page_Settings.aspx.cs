@@ -154,13 +154,12 @@ namespace TALNEDOR.SharePointObjects {
     }
 
     private void SaveSiteInfo() {
-      // RootWeb is disposed by the using block when it ends.
-      using (SPWeb webRoot = SPContext.Current.Site.RootWeb) {
-        SiteInfoStore siteInfoStore = new SiteInfoStore(SPContext.Current.Site.ID, SPContext.Current.Web.ID,
-          SPContext.Current.Site.WebApplication.Id, SPContext.Current.Site.WebApplication.Farm.Id, SPContext.Current.Web.Title, SPContext.Current.Web.Url, webRoot.Title, webRoot.Url, Database);
+      // The root web belongs to the context site, so it is not disposed here.
+      SPWeb webRoot = SPContext.Current.Site.RootWeb;
+      SiteInfoStore siteInfoStore = new SiteInfoStore(SPContext.Current.Site.ID, SPContext.Current.Web.ID,
+        SPContext.Current.Site.WebApplication.Id, SPContext.Current.Site.WebApplication.Farm.Id, SPContext.Current.Web.Title, SPContext.Current.Web.Url, webRoot.Title, webRoot.Url, Database);
 
-        siteInfoStore.SaveSiteInfo();
-      }
+      siteInfoStore.SaveSiteInfo();
     }
 
     private void SetupReferences() {

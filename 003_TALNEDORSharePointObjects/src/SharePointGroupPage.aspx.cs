@@ -29,10 +29,11 @@ namespace TALNEDOR.SharePointObjects {
             base.OnLoad(e);
             // Groups belong to the site collection, so the page runs only on the root web and
             // redirects there from any subweb.
-            using (SPWeb spRootWeb = SPContext.Current.Site.RootWeb)
-                if (spRootWeb.ID != SPContext.Current.Web.ID)
-                    SPUtility.Redirect(string.Format("{0}/_layouts/TALNEDOR/SOSharePointGroup.aspx", spRootWeb.Url),
-                                       SPRedirectFlags.CheckUrl, HttpContext.Current);
+            // The root web belongs to the context site, so it is not disposed here.
+            SPWeb spRootWeb = SPContext.Current.Site.RootWeb;
+            if (spRootWeb.ID != SPContext.Current.Web.ID)
+                SPUtility.Redirect(string.Format("{0}/_layouts/TALNEDOR/SOSharePointGroup.aspx", spRootWeb.Url),
+                                   SPRedirectFlags.CheckUrl, HttpContext.Current);
             // Option rows and references stay hidden until a group is selected; GetReferenceInfo
             // shows them again.
             rowSiteObjectOptions.Visible = false;

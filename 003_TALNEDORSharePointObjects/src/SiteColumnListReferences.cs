@@ -19,7 +19,7 @@ namespace TALNEDOR.SharePointObjects
 
 		public override ObjectReferenceType ObjectReferenceType
 		{
-			get { return ObjectReferenceType.ContentTypeList; }
+			get { return ObjectReferenceType.SiteColumnList; }
 		}
 
 		/// <summary>

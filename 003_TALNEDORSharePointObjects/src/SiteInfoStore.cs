@@ -244,16 +244,14 @@ namespace TALNEDOR.SharePointObjects
         /// </summary>
         internal static void IndexComplete(SPSite site, SPWeb web, SharePointObjectsDatabase database)
         {
-            // The root web is disposed here; the site and web passed in are left to the caller.
-            using (SPWeb webRoot = site.RootWeb)
-            {
-                SiteInfoStore storeSite = new SiteInfoStore(site.ID, web.ID, 
-                                                            site.WebApplication.Id, site.WebApplication.Farm.Id,
-                                                            web.Title, web.Url, webRoot.Title, webRoot.Url, database);
-                // Uses local server time, not UTC.
-                storeSite.Indexed = DateTime.Now;
-                storeSite.SaveSiteInfo();
-            }
+            // The root web belongs to the site; the site and web passed in are left to the caller.
+            SPWeb webRoot = site.RootWeb;
+            SiteInfoStore storeSite = new SiteInfoStore(site.ID, web.ID, 
+                                                        site.WebApplication.Id, site.WebApplication.Farm.Id,
+                                                        web.Title, web.Url, webRoot.Title, webRoot.Url, database);
+            // Uses local server time, not UTC.
+            storeSite.Indexed = DateTime.Now;
+            storeSite.SaveSiteInfo();
         }
     }
 }

@@ -439,16 +439,16 @@ namespace TALNEDOR.SharePointObjects.WebControls
                 switch (CurrentSiteObjectType)
                 {
                     case SiteObjectType.ContentType:
-                        labelSelectComment.Text = string.Format("No SharePoint Objects are using content type '{0}' in the selected scope, or it is not indexed.", CurrentSiteObjectName);
+                        labelSelectComment.Text = string.Format("No SharePoint Objects are using content type '{0}' in the selected scope, or it is not indexed.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName));
                         break;
                     case SiteObjectType.FeatureDefinition:
-                        labelSelectComment.Text = string.Format("No SharePoint Objects are using feature definition '{0}' in the selected scope, or it is not indexed.", CurrentSiteObjectName);
+                        labelSelectComment.Text = string.Format("No SharePoint Objects are using feature definition '{0}' in the selected scope, or it is not indexed.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName));
                         break;
                     case SiteObjectType.SharePointGroup:
-                        labelSelectComment.Text = string.Format("No SharePoint Objects are using SharePoint group '{0}' in the selected scope, or it is not indexed.", CurrentSiteObjectName);
+                        labelSelectComment.Text = string.Format("No SharePoint Objects are using SharePoint group '{0}' in the selected scope, or it is not indexed.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName));
                         break;
                     case SiteObjectType.SiteColumn:
-                        labelSelectComment.Text = string.Format("No SharePoint Objects are using site column '{0}' in the selected scope, or it is not indexed.", CurrentSiteObjectName);
+                        labelSelectComment.Text = string.Format("No SharePoint Objects are using site column '{0}' in the selected scope, or it is not indexed.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName));
                         break;
                 }
             }
@@ -457,16 +457,16 @@ namespace TALNEDOR.SharePointObjects.WebControls
                 switch (CurrentSiteObjectType)
                 {
                     case SiteObjectType.ContentType:
-                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using content type '{0}' in the selected scope.", CurrentSiteObjectName, referenceObjects.Rows.Count);
+                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using content type '{0}' in the selected scope.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName), referenceObjects.Rows.Count);
                         break;
                     case SiteObjectType.FeatureDefinition:
-                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using feature definition '{0}' in the selected scope.", CurrentSiteObjectName, referenceObjects.Rows.Count);
+                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using feature definition '{0}' in the selected scope.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName), referenceObjects.Rows.Count);
                         break;
                     case SiteObjectType.SharePointGroup:
-                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using SharePoint group '{0}' in the selected scope.", CurrentSiteObjectName, referenceObjects.Rows.Count);
+                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using SharePoint group '{0}' in the selected scope.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName), referenceObjects.Rows.Count);
                         break;
                     case SiteObjectType.SiteColumn:
-                        labelSelectComment.Text = string.Format("{1} SharePoint Objects are using site column '{0}' in the selected scope.", CurrentSiteObjectName, referenceObjects.Rows.Count);
+                        labelSelectComment.Text = string.Format("{1} SharePoint Objects are using site column '{0}' in the selected scope.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName), referenceObjects.Rows.Count);
                         break;
                 }
 

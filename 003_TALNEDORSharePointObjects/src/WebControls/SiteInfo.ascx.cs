@@ -223,9 +223,15 @@ namespace TALNEDOR.SharePointObjects.WebControls
             _selected.Index = this.indexObject.Checked;
             _selected.IndexItems = this.indexItems.Checked;
 
-            // Enum.Parse throws if the empty-valued prompt item is the selected value.
-            _selected.IndexByProperty = (IndexByProperty)Enum.Parse(typeof(IndexByProperty), this.selectIndexBy.SelectedValue);
-            _selected.IndexScope = (ObjectReferenceScope)Enum.Parse(typeof(ObjectReferenceScope), this.selectIndexScope.SelectedValue);
+            // The empty-valued prompt item leaves the stored property or scope as it is.
+            if (this.selectIndexBy.SelectedValue != string.Empty)
+            {
+                _selected.IndexByProperty = (IndexByProperty)Enum.Parse(typeof(IndexByProperty), this.selectIndexBy.SelectedValue);
+            }
+            if (this.selectIndexScope.SelectedValue != string.Empty)
+            {
+                _selected.IndexScope = (ObjectReferenceScope)Enum.Parse(typeof(ObjectReferenceScope), this.selectIndexScope.SelectedValue);
+            }
 
             this.OnBeforeSave(_selected);
             store.UpdateSiteObject(_selected);
@@ -244,7 +250,7 @@ namespace TALNEDOR.SharePointObjects.WebControls
             {
                 this.OnSelectItem(selected);
 
-                linkSelectedSiteObject.Text = selected.Name;
+                linkSelectedSiteObject.Text = System.Web.HttpUtility.HtmlEncode(selected.Name);
                 // An object without its own url links back to the current page in the same window;
                 // otherwise it opens in a new window.
                 if (string.IsNullOrEmpty(selected.Url))
@@ -295,16 +301,14 @@ namespace TALNEDOR.SharePointObjects.WebControls
 
         private void SaveSiteInfo()
         {
-            // Disposes the root web of the context site.
-            using (SPWeb webRoot = SPContext.Current.Site.RootWeb)
-            {
-                SiteInfoStore storeSite = new SiteInfoStore(SPContext.Current.Site.ID, SPContext.Current.Web.ID, 
-                                                            SPContext.Current.Site.WebApplication.Id, SPContext.Current.Site.WebApplication.Farm.Id,
-                                                            SPContext.Current.Web.Title, SPContext.Current.Web.Url, 
-                                                            webRoot.Title, webRoot.Url, Database);
+            // The root web belongs to the context site, so it is not disposed here.
+            SPWeb webRoot = SPContext.Current.Site.RootWeb;
+            SiteInfoStore storeSite = new SiteInfoStore(SPContext.Current.Site.ID, SPContext.Current.Web.ID, 
+                                                        SPContext.Current.Site.WebApplication.Id, SPContext.Current.Site.WebApplication.Farm.Id,
+                                                        SPContext.Current.Web.Title, SPContext.Current.Web.Url, 
+                                                        webRoot.Title, webRoot.Url, Database);
 
-                storeSite.SaveSiteInfo();
-            }
+            storeSite.SaveSiteInfo();
         }
 
         #endregion internal methods

@@ -147,10 +147,12 @@ namespace TALNEDOR.SharePointObjects.WebControls
                 SetSelectedItem();
                 if (this.grid.Grid.SelectedIndex == -1)
                 {
-                    // sorting didn't preserve selected index, so manually do it
-                    for (int i = 0; i < this.SiteObjectList.Items.Count; i++)
+                    // sorting didn't preserve selected index, so manually do it, in the indexed or
+                    // not indexed items the grid is bound to
+                    System.Collections.Generic.List<SiteObject> boundItems = (System.Collections.Generic.List<SiteObject>)this.grid.Grid.DataSource;
+                    for (int i = 0; i < boundItems.Count; i++)
                     {
-                        if (string.Compare(this.SiteObjectList.Items[i].Id, this.grid.SelectedKey, true) == 0)
+                        if (string.Compare(boundItems[i].Id, this.grid.SelectedKey, true) == 0)
                         {
                             this.grid.Grid.SelectedIndex = i;
                             break;
