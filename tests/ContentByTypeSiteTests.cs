@@ -53,12 +53,14 @@ namespace TALNEDOR.Tests
             Page page = browser.Get(PageUrl);
             Assert.Equal(new[] { "Launch website", "P-100", "$1,500.00", "12/31/2026", "Web team", "Launch site", "Launch campaign", "P-100", "$300.50", "01/15/2027", "Marketing", "" }, Cells(page));
             string link = Regex.Match(page.Html, "<a href=\"([^\"]*tstredirect.aspx[^\"]*)\">Launch website</a>").Groups[1].Value;
-            Assert.Equal("/sites/news/Lists/Projects/DispForm.aspx?ID=1&Source=/sites/news/Pages/Default.aspx", browser.Get(WebUtility.HtmlDecode(link)).Location);
+            Assert.Equal("/sites/news/Lists/Projects/DispForm.aspx?ID=1&Source=%2fsites%2fnews%2fPages%2fDefault.aspx", browser.Get(WebUtility.HtmlDecode(link)).Location);
             link = Regex.Match(page.Html, "<a href=\"([^\"]*tstredirect.aspx[^\"]*)\">Web team</a>").Groups[1].Value;
-            Assert.Equal("/sites/news/Lists/Teams/DispForm.aspx?ID=2&Source=/sites/news/Pages/Default.aspx", browser.Get(_site.Content(WebUtility.HtmlDecode(link))).Location);
+            Assert.Equal("/sites/news/Lists/Teams/DispForm.aspx?ID=2&Source=%2fsites%2fnews%2fPages%2fDefault.aspx", browser.Get(_site.Content(WebUtility.HtmlDecode(link))).Location);
 
             Configure(browser, Body + "contentTypeConfiguration$cbkFilterInverse", "on", Body + "gridConfiguration$selectGroupBy", "ProjectCode");
-            Assert.Equal(new[] { "Project Code: P-200", "Move office", "P-200", "$800.00", "02/01/2027", "", "" }, Cells(browser.Get(PageUrl)));
+            page = browser.Get(PageUrl);
+            Assert.Equal(new[] { "Project Code: P-200 & P-201", "Move office", "P-200 & P-201", "$800.00", "02/01/2027", "", "" }, Cells(page));
+            Assert.Contains(">P-200 &amp; P-201</td>", page.Html);
         }
 
         [Theory]

@@ -49,7 +49,7 @@ namespace TALNEDOR.Tests
             Assert.Equal("Red; Blue", new WSSFieldMultiChoice("m").GetTypedValue(";#Red;#Blue;#"));
             Assert.Equal("Docs/a.txt", new WSSFieldFile("f").GetTypedValue("1;#Docs/a.txt"));
             Assert.Equal(new DateTime(2026, 12, 31), new FieldDateTime("d").GetTypedValue(new DateTime(2026, 12, 31).ToString(CultureInfo.CurrentCulture)));
-            Assert.Equal("2026-3-5", new FieldDateTime("d").GetFilterValue(new DateTime(2026, 3, 5).ToString(CultureInfo.CurrentCulture)));
+            Assert.Equal("2026-03-05", new FieldDateTime("d").GetFilterValue(new DateTime(2026, 3, 5).ToString(CultureInfo.CurrentCulture)));
             var currency = (WSSFieldCurrency)FieldFactory.GetField(NewsField("Budget"));
             Assert.Equal(1500.5, currency.GetTypedValue("1500.5"));
             Assert.Equal("$1,500.50", currency.GetTypedValueFormatted("1500.5"));
@@ -63,7 +63,7 @@ namespace TALNEDOR.Tests
             Func<string[], ReadOnlyCollection<string>> values = v => new ReadOnlyCollection<string>(v);
             Assert.Equal("<Or><Eq><FieldRef Name=\"ProjectCode\" /><Value Type=\"Text\">P-100</Value></Eq><Or><Eq><FieldRef Name=\"ProjectCode\" /><Value Type=\"Text\">P-200</Value></Eq><Eq><FieldRef Name=\"ProjectCode\" /><Value Type=\"Text\">P&lt;3</Value></Eq></Or></Or>",
                 ListSupport.GetCAML(projects, "Project Code", values(new[] { "P-100", "", "P-200", "P<3" })));
-            Assert.Equal("<Eq><FieldRef Name=\"DueDate\" /><Value Type=\"DateTime\">2027-1-2</Value></Eq>",
+            Assert.Equal("<Eq><FieldRef Name=\"DueDate\" /><Value Type=\"DateTime\">2027-01-02</Value></Eq>",
                 ListSupport.GetCAML(projects, "Due Date", values(new[] { new DateTime(2027, 1, 2).ToString(CultureInfo.CurrentCulture) })));
             Assert.Equal("<Eq><FieldRef Name=\"Budget\" /><Value Type=\"Currency\">800</Value></Eq>", ListSupport.GetCAML(projects, "Budget", values(new[] { "800" })));
             Assert.Equal(string.Empty, ListSupport.GetCAML(projects, "Project Code", values(new[] { "" })));

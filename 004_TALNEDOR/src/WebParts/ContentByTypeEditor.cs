@@ -186,11 +186,12 @@ namespace TALNEDOR.WebParts
             gridConfiguration.Web = _currentWeb;
         }
         /// <summary>
-        /// Releases the SPSite and SPWeb instances.
+        /// Releases the SPSite and SPWeb instances opened from the site URL; the context web is
+        /// left open.
         /// </summary>
         private void DisposeSPWeb()
         {
-            if (_currentWeb != null)
+            if (_currentWeb != null && _currentSite != null)
                 _currentWeb.Dispose();
             if (_currentSite != null)
                 _currentSite.Dispose();
@@ -290,7 +291,7 @@ namespace TALNEDOR.WebParts
             {
                 base.Render(writer);
                 if (_exception != null)
-                    writer.Write(string.Format("Error getting webpart: {0}", _exception.Message));
+                    writer.Write(string.Format("Error getting webpart: {0}", HttpUtility.HtmlEncode(_exception.Message)));
             }
             catch (Exception ex)
             {
@@ -330,8 +331,10 @@ namespace TALNEDOR.WebParts
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // Render shows the failure, so the dialog stays open with its message.
+                _exception = ex;
                 return false;
             }
         }

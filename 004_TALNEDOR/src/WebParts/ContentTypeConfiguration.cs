@@ -217,7 +217,7 @@ namespace TALNEDOR.WebParts
                     }
                 }
 
-                if (!string.IsNullOrEmpty(SelectedGroup)) selectContentTypeGroup.SelectedValue = SelectedGroup;
+                if (!string.IsNullOrEmpty(SelectedGroup) && selectContentTypeGroup.Items.FindByValue(SelectedGroup) != null) selectContentTypeGroup.SelectedValue = SelectedGroup;
 
                 // The current choice is saved before the list is cleared and put back once the
                 // templates are loaded.
@@ -225,21 +225,19 @@ namespace TALNEDOR.WebParts
                 selectListType.Items.Clear();
                 selectListType.Items.Add(new ListItem("-- Select a list template --", "-1"));
 
-                // RootWeb is disposed by the using block after its templates are read.
-                using (SPWeb rootWeb = Web.Site.RootWeb)
+                // RootWeb belongs to the site, so it is not disposed here.
+                SPWeb rootWeb = Web.Site.RootWeb;
+                SPListTemplateCollection templates = rootWeb.ListTemplates;
+                foreach (SPListTemplate template in templates)
                 {
-                    SPListTemplateCollection templates = rootWeb.ListTemplates;
-                    foreach (SPListTemplate template in templates)
-                    {
-                        string templateId = template.Name;
-                        System.Xml.XmlDocument xml = new System.Xml.XmlDocument();
-                        xml.LoadXml(template.SchemaXml);
-                        System.Xml.XmlAttribute xmlAttr = xml.DocumentElement.Attributes["Type"];
-                        // The template's Type attribute becomes the item value when present;
-                        // otherwise the template name is used.
-                        if (xmlAttr != null) templateId = xmlAttr.InnerXml;
-                        selectListType.Items.Add(new ListItem(template.Name, templateId));
-                    }
+                    string templateId = template.Name;
+                    System.Xml.XmlDocument xml = new System.Xml.XmlDocument();
+                    xml.LoadXml(template.SchemaXml);
+                    System.Xml.XmlAttribute xmlAttr = xml.DocumentElement.Attributes["Type"];
+                    // The template's Type attribute becomes the item value when present;
+                    // otherwise the template name is used.
+                    if (xmlAttr != null) templateId = xmlAttr.InnerXml;
+                    selectListType.Items.Add(new ListItem(template.Name, templateId));
                 }
                 selectListType.SelectedValue = selectedListType;
 
@@ -296,13 +294,15 @@ namespace TALNEDOR.WebParts
             }
 
             // Any exception caught during this request, in any handler, is written to the page
-            // with its stack trace.
+            // with its encoded message, and to the trace log with its stack trace.
             if (_exception != null)
             {
-                writer.WriteLine(string.Format("Error: {0} - {1}.", _exception.Message, _exception.StackTrace));
+                writer.WriteLine(string.Format("Error: {0}.", System.Web.HttpUtility.HtmlEncode(_exception.Message)));
+                System.Diagnostics.Trace.WriteLine(string.Format("Error: {0} - {1}.", _exception.Message, _exception.StackTrace));
                 if (_exception.InnerException != null)
                 {
-                    writer.WriteLine(string.Format("Error: {0} - {1}.", _exception.InnerException.Message, _exception.InnerException.StackTrace));
+                    writer.WriteLine(string.Format("Error: {0}.", System.Web.HttpUtility.HtmlEncode(_exception.InnerException.Message)));
+                    System.Diagnostics.Trace.WriteLine(string.Format("Error: {0} - {1}.", _exception.InnerException.Message, _exception.InnerException.StackTrace));
                 }
             }
         }

@@ -37,23 +37,23 @@ namespace TALNEDOR.WebParts
                 string siteUrl = SPContext.Current.Site.Url;
                 if (SPContext.Current.Site.ServerRelativeUrl != "/") { siteUrl = SPContext.Current.Site.Url.ToLower().Replace(SPContext.Current.Site.ServerRelativeUrl.ToLower(), string.Empty); }
 
-                using (SPSite site = new SPSite(string.Format("{0}{1}", siteUrl, webUrl)))
+                // A list that is found keeps its web and site open for the caller; they are
+                // disposed only when no list matches.
+                SPSite site = new SPSite(string.Format("{0}{1}", siteUrl, webUrl));
+                SPWeb web = site.OpenWeb();
+                foreach (SPList list in web.Lists)
                 {
-                    using (SPWeb web = site.OpenWeb())
+                    if (String.Compare(list.RootFolder.Name, listName, true) == 0)
                     {
-                        foreach (SPList list in web.Lists)
-                        {
-                            if (String.Compare(list.RootFolder.Name, listName, true) == 0)
-                            {
-                                return list;
-                            }
-                            if (String.Compare(list.Title, listName, true) == 0)
-                            {
-                                return list;
-                            }
-                        }
+                        return list;
+                    }
+                    if (String.Compare(list.Title, listName, true) == 0)
+                    {
+                        return list;
                     }
                 }
+                web.Dispose();
+                site.Dispose();
             }
             return null;
         }

@@ -148,7 +148,8 @@ namespace TALNEDOR.WebParts
                 if (_filterValues == null || string.IsNullOrEmpty(_filterValues.ParameterName))
                 {
                     // The current user's member ID is used as the item ID in the user info list;
-                    // an anonymous user gives a null CurrentUser here.
+                    // an anonymous user has none, so no value is sent.
+                    if (SPContext.Current.Web.CurrentUser == null) return null;
                     item = siteUserInfoList.Items.GetItemById(((SPMember)SPContext.Current.Web.CurrentUser).ID);
                     if (item[UserInfoField] != null)
                     {

@@ -218,23 +218,12 @@ namespace TALNEDOR.WebParts
                 }
                 if (!string.IsNullOrEmpty(RootSiteProperty) && (MultipleValueHandling != FilterMultipleValueHandling.SendFirst || values.Count == 0))
                 {
-                    // RootWeb belongs to the context site; the finally block disposes it only when
-                    // it is a different object from the context web, which must stay open.
+                    // RootWeb belongs to the context site, so it is not disposed here.
                     SPWeb rootWeb = SPContext.Current.Site.RootWeb;
-                    try
+                    value = SelectWebPropertyEditor.GetValueForProperty(RootSiteProperty, rootWeb);
+                    if (!string.IsNullOrEmpty(value))
                     {
-                        value = SelectWebPropertyEditor.GetValueForProperty(RootSiteProperty, rootWeb);
-                        if (!string.IsNullOrEmpty(value))
-                        {
-                            return value;
-                        }
-                    }
-                    finally
-                    {
-                        if (rootWeb.ID != SPContext.Current.Web.ID)
-                        {
-                            rootWeb.Dispose();
-                        }
+                        return value;
                     }
                 }
                 return null;
@@ -302,20 +291,10 @@ namespace TALNEDOR.WebParts
                 if (!string.IsNullOrEmpty(RootSiteProperty) && (MultipleValueHandling != FilterMultipleValueHandling.SendFirst || values.Count == 0))
                 {
                     SPWeb rootWeb = SPContext.Current.Site.RootWeb;
-                    try
+                    value = SelectWebPropertyEditor.GetValueForProperty(RootSiteProperty, rootWeb);
+                    if (!string.IsNullOrEmpty(value))
                     {
-                        value = SelectWebPropertyEditor.GetValueForProperty(RootSiteProperty, rootWeb);
-                        if (!string.IsNullOrEmpty(value))
-                        {
-                            values.Add(value);
-                        }
-                    }
-                    finally
-                    {
-                        if (rootWeb.ID != SPContext.Current.Web.ID)
-                        {
-                            rootWeb.Dispose();
-                        }
+                        values.Add(value);
                     }
                 }
 
@@ -337,10 +316,8 @@ namespace TALNEDOR.WebParts
 
                             result += string.Format("{0}{1}", v, ValueSeparator);
                         }
-                        // TrimEnd removes every trailing character found in the separator, so a
-                        // value ending in one of those characters also loses it; a null separator
-                        // throws here.
-                        result = result.TrimEnd(ValueSeparator.ToCharArray());
+                        // Only the one separator after the last value is removed.
+                        result = result.Substring(0, result.Length - (ValueSeparator ?? string.Empty).Length);
                         var resolvedFilterValues = new ReadOnlyCollection<string>(new List<string> { result });
                         return resolvedFilterValues;
                     }

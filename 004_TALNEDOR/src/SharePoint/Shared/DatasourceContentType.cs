@@ -283,7 +283,7 @@ namespace TALNEDOR.SharePoint.Shared
                     //this is normal, table collection shows fields from other list
                 }
             }
-            return null;
+            return new Field[0];
         }
         #endregion
 

@@ -84,8 +84,8 @@ namespace TALNEDOR.SharePoint.Shared
         /// <returns></returns>
         public static string CreateISO8601DateStringFromSystemDateString(DateTime dateTime)
         {
-            // Parts are not zero-padded: 5 March 2024 gives "2024-3-5", not "2024-03-05".
-            return string.Format("{0}-{1}-{2}", dateTime.Year.ToString(), dateTime.Month.ToString(), dateTime.Day.ToString());
+            // Parts are zero-padded: 5 March 2024 gives "2024-03-05".
+            return string.Format("{0:0000}-{1:00}-{2:00}", dateTime.Year, dateTime.Month, dateTime.Day);
         }
     }
 }

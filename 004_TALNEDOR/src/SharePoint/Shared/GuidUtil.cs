@@ -14,16 +14,14 @@ namespace TALNEDOR.SharePoint.Shared
             if (s == null) throw new ArgumentNullException("s");
 
             // Accepts 32 bare hex digits, the dashed form optionally in braces or parentheses, or
-            // the hex-array form with braces; the Guid constructor still throws on some text this
-            // accepts.
+            // the hex-array form with braces; text this accepts that is still no Guid gives false.
             string lowerInvariant = "^[A-Fa-f0-9]{32}$|" + "^({|\\()?[A-Fa-f0-9]{8}-([A-Fa-f0-9]{4}-){3}[A-Fa-f0-9]{12}(}|\\))?$|" + "^({)?[0xA-Fa-f0-9]{3,10}(, {0,1}[0xA-Fa-f0-9]{3,6}){2}, {0,1}({)([0xA-Fa-f0-9]{3,4}, {0,1}){7}[0xA-Fa-f0-9]{3,4}(}})$";
             Regex regGuid = new Regex(lowerInvariant);
             Match match = regGuid.Match(s);
             
             if (match.Success)
             {
-                result = new Guid(s);
-                return true;
+                return Guid.TryParse(s, out result);
             }
             else
             {

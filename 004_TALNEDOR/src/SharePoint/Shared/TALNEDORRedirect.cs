@@ -88,7 +88,7 @@ namespace TALNEDOR.SharePoint.Shared
 										else
 										{
 											targetUrl = list.Forms[PAGETYPE.PAGE_DISPLAYFORM].ServerRelativeUrl
-											+ "?ID=" + itemId + "&Source=" + source;
+											+ "?ID=" + itemId + "&Source=" + System.Web.HttpUtility.UrlEncode(source);
 										}
 									}
 									else

@@ -180,6 +180,8 @@ namespace TALNEDOR.SharePoint.Shared
         {
             get 
             {
+                if (_field == null)
+                    return typeof(string);
                 switch (_field.OutputType)
                 {
                     case SPFieldType.DateTime:

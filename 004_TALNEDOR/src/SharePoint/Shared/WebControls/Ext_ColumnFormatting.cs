@@ -61,9 +61,8 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
                     }
                     else
                     {
-                        // Non-string values must already be boxed doubles; other numeric types
-                        // make this cast throw.
-                        value = (double)((DataRowView)row.DataItem)[_fieldName];
+                        // Other values are converted, so decimals and integers format as well.
+                        value = Convert.ToDouble(((DataRowView)row.DataItem)[_fieldName]);
                     }
 
                     // Defaults to the standard "C" currency format; the default is kept in the

@@ -343,7 +343,7 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
             {
                 defaultColumn.DataFormatString = dataformatfield.DataFormatString;
             }
-            defaultColumn.HtmlEncode = false;
+            defaultColumn.HtmlEncode = true;
             this.Columns.Add(defaultColumn);
         }
 
@@ -552,14 +552,16 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
         {
             if (_exception != null)
             {
-                writer.WriteLine(string.Format("Error while loading the data: {0}<br>", _exception.Message));
-                writer.WriteLine(string.Format("Exception: {0}<br>", _exception.GetType().FullName));
-                writer.WriteLine(string.Format("Stack trace: {0}", _exception.StackTrace));
+                // The page gets the encoded messages; the exception types and stack traces go to
+                // the trace log.
+                writer.WriteLine(string.Format("Error while loading the data: {0}<br>", HttpUtility.HtmlEncode(_exception.Message)));
+                System.Diagnostics.Trace.WriteLine(string.Format("Exception: {0}", _exception.GetType().FullName));
+                System.Diagnostics.Trace.WriteLine(string.Format("Stack trace: {0}", _exception.StackTrace));
                 if (_exception.InnerException != null)
                 {
-                    writer.WriteLine(string.Format("Inner exception: {0}<br>", _exception.InnerException.Message));
-                    writer.WriteLine(string.Format("Inner exception: {0}<br>", _exception.InnerException.GetType().FullName));
-                    writer.WriteLine(string.Format("Inner exception stack trace: {0}", _exception.InnerException.StackTrace));
+                    writer.WriteLine(string.Format("Inner exception: {0}<br>", HttpUtility.HtmlEncode(_exception.InnerException.Message)));
+                    System.Diagnostics.Trace.WriteLine(string.Format("Inner exception: {0}", _exception.InnerException.GetType().FullName));
+                    System.Diagnostics.Trace.WriteLine(string.Format("Inner exception stack trace: {0}", _exception.InnerException.StackTrace));
                 }
             }
             else
