@@ -119,6 +119,11 @@ namespace TALNEDOR.Tests
             Page team = IndexAndSelect(browser, _site.Content("/_layouts/TALNEDOR/sosharepointgroup.aspx"), "R&D Team", "Farm", "DisplayName");
             Assert.Contains(">R&amp;D Team</a>", team.Html);
             Assert.Contains("SharePoint group 'R&amp;D Team' in the selected scope, or it is not indexed.", team.Html);
+
+            // Sorting the not indexed groups keeps the selected one selected.
+            Page selected = Select(browser, browser.Get(_site.Content("/_layouts/TALNEDOR/sosharepointgroup.aspx")), "siteObjectGrid", "Home Visitors");
+            Page sorted = browser.Post(browser.Post(selected, null, "__EVENTTARGET", "siteObjectGrid$SortGrid_grid", "__EVENTARGUMENT", "Sort$Name"), null);
+            Assert.Matches("checked=\"checked\"[^>]*/></td><td align=\"left\">Home Visitors</td>", sorted.Html);
         }
 
         [Fact]
