@@ -59,6 +59,20 @@ namespace TALNEDOR.SharePointObjects
             get { return _compareBylistDesc; }
         }
 
+        /// <summary>
+        /// Compares by the given keys first and by name where they are equal; reverse turns the
+        /// order around.
+        /// </summary>
+        static int CompareThenByName(string xKey, string yKey, ObjectReference x, ObjectReference y, bool reverse)
+        {
+            int result = String.Compare(xKey, yKey);
+            if (result == 0)
+            {
+                result = String.Compare(x.Name, y.Name);
+            }
+            return reverse ? -result : result;
+        }
+
         class _sortName : IComparer<ObjectReference>
         {
             bool _reverse;
@@ -94,16 +108,7 @@ namespace TALNEDOR.SharePointObjects
             public int Compare(ObjectReference x, ObjectReference y)
             {
                 // Entries with equal type are ordered by name.
-                int result = String.Compare(x.ReferenceTypeDescription, y.ReferenceTypeDescription);
-                if (result == 0)
-                {
-                    result = String.Compare(x.Name, y.Name);
-                }
-                if (_reverse)
-                {
-                    return -result;
-                }
-                return result;
+                return CompareThenByName(x.ReferenceTypeDescription, y.ReferenceTypeDescription, x, y, _reverse);
             }
         }
 
@@ -119,16 +124,7 @@ namespace TALNEDOR.SharePointObjects
             public int Compare(ObjectReference x, ObjectReference y)
             {
                 // Site title first, then name, so the references of one site stay together.
-                int result = String.Compare(x.SiteTitle, y.SiteTitle);
-                if (result == 0)
-                {
-                    result = String.Compare(x.Name, y.Name);
-                }
-                if (_reverse)
-                {
-                    return -result;
-                }
-                return result;
+                return CompareThenByName(x.SiteTitle, y.SiteTitle, x, y, _reverse);
             }
         }
         class _sortlist : IComparer<ObjectReference>
@@ -142,14 +138,9 @@ namespace TALNEDOR.SharePointObjects
 
             public int Compare(ObjectReference x, ObjectReference y)
             {
+                // List title first, then name, so the references of one list stay together.
                 // References without a list use an empty ListTitle and sort by name alone.
-                String l = x.ListTitle + x.Name;
-                String r = y.ListTitle + y.Name;
-                if (_reverse)
-                {
-                    return r.CompareTo(l);
-                }
-                return l.CompareTo(r);
+                return CompareThenByName(x.ListTitle, y.ListTitle, x, y, _reverse);
             }
         }
     }

@@ -434,21 +434,22 @@ namespace TALNEDOR.SharePointObjects.WebControls
 
         private void SetReferenceComment(DataTable referenceObjects)
         {
+            string objectName = System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName);
             if (referenceObjects == null || referenceObjects.Rows.Count == 0)
             {
                 switch (CurrentSiteObjectType)
                 {
                     case SiteObjectType.ContentType:
-                        labelSelectComment.Text = string.Format("No SharePoint Objects are using content type '{0}' in the selected scope, or it is not indexed.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName));
+                        labelSelectComment.Text = string.Format("No SharePoint Objects are using content type '{0}' in the selected scope, or it is not indexed.", objectName);
                         break;
                     case SiteObjectType.FeatureDefinition:
-                        labelSelectComment.Text = string.Format("No SharePoint Objects are using feature definition '{0}' in the selected scope, or it is not indexed.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName));
+                        labelSelectComment.Text = string.Format("No SharePoint Objects are using feature definition '{0}' in the selected scope, or it is not indexed.", objectName);
                         break;
                     case SiteObjectType.SharePointGroup:
-                        labelSelectComment.Text = string.Format("No SharePoint Objects are using SharePoint group '{0}' in the selected scope, or it is not indexed.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName));
+                        labelSelectComment.Text = string.Format("No SharePoint Objects are using SharePoint group '{0}' in the selected scope, or it is not indexed.", objectName);
                         break;
                     case SiteObjectType.SiteColumn:
-                        labelSelectComment.Text = string.Format("No SharePoint Objects are using site column '{0}' in the selected scope, or it is not indexed.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName));
+                        labelSelectComment.Text = string.Format("No SharePoint Objects are using site column '{0}' in the selected scope, or it is not indexed.", objectName);
                         break;
                 }
             }
@@ -457,16 +458,16 @@ namespace TALNEDOR.SharePointObjects.WebControls
                 switch (CurrentSiteObjectType)
                 {
                     case SiteObjectType.ContentType:
-                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using content type '{0}' in the selected scope.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName), referenceObjects.Rows.Count);
+                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using content type '{0}' in the selected scope.", objectName, referenceObjects.Rows.Count);
                         break;
                     case SiteObjectType.FeatureDefinition:
-                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using feature definition '{0}' in the selected scope.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName), referenceObjects.Rows.Count);
+                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using feature definition '{0}' in the selected scope.", objectName, referenceObjects.Rows.Count);
                         break;
                     case SiteObjectType.SharePointGroup:
-                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using SharePoint group '{0}' in the selected scope.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName), referenceObjects.Rows.Count);
+                        labelSelectComment.Text = string.Format("{1} SharePoint Objects using SharePoint group '{0}' in the selected scope.", objectName, referenceObjects.Rows.Count);
                         break;
                     case SiteObjectType.SiteColumn:
-                        labelSelectComment.Text = string.Format("{1} SharePoint Objects are using site column '{0}' in the selected scope.", System.Web.HttpUtility.HtmlEncode(CurrentSiteObjectName), referenceObjects.Rows.Count);
+                        labelSelectComment.Text = string.Format("{1} SharePoint Objects are using site column '{0}' in the selected scope.", objectName, referenceObjects.Rows.Count);
                         break;
                 }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -149,7 +150,7 @@ namespace TALNEDOR.SharePointObjects.WebControls
                 {
                     // sorting didn't preserve selected index, so manually do it, in the indexed or
                     // not indexed items the grid is bound to
-                    System.Collections.Generic.List<SiteObject> boundItems = (System.Collections.Generic.List<SiteObject>)this.grid.Grid.DataSource;
+                    List<SiteObject> boundItems = (List<SiteObject>)this.grid.Grid.DataSource;
                     for (int i = 0; i < boundItems.Count; i++)
                     {
                         if (string.Compare(boundItems[i].Id, this.grid.SelectedKey, true) == 0)
