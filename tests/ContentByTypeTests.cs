@@ -80,5 +80,13 @@ namespace TALNEDOR.Tests
             Assert.Equal("/sites/news/_layouts/userdisp.aspx?ID=1&Source=/sites/news/Pages/Default.aspx", row["Author_Url"].ToString());
             Assert.IsType<Uri>(row["LinkUrlWeb"]);
         }
+
+        [Fact]
+        public void AGroupAndSortFieldThatIsGoneLeavesTheDataUngroupedAndUnsorted()
+        {
+            DatasourceConfiguration configuration = Configuration("2", false, "-1");
+            configuration.GroupBy = configuration.SortBy = "RetiredColumn";
+            Assert.Equal(3, Read("/sites/news", configuration).GetData().Rows.Count);
+        }
     }
 }

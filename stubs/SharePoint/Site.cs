@@ -323,7 +323,7 @@ namespace Microsoft.SharePoint
             {
                 throw new FileNotFoundException(string.Format("The page {0} is not in web {1}.", strUrl, Url));
             }
-            return new WebPartPages.SPLimitedWebPartManager(file);
+            return new WebPartPages.SPLimitedWebPartManager(file, this);
         }
 
         public void Update() { }

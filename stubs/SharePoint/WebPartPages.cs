@@ -60,7 +60,10 @@ namespace Microsoft.SharePoint.WebPartPages
     {
         private readonly SPFile _file;
 
-        internal SPLimitedWebPartManager(SPFile file) { _file = file; }
+        internal SPLimitedWebPartManager(SPFile file, SPWeb web) { _file = file; Web = web; }
+
+        /// <summary>The web the manager opened the page from; the caller disposes it.</summary>
+        public SPWeb Web { get; private set; }
 
         internal XDocument Document
         {

@@ -322,12 +322,15 @@ namespace TALNEDOR.WebParts
             {
                 SetConfigurationControl();
                 WriteConfiguration();
-                SPLimitedWebPartManager spWebPartManager = WebPartManager;
-
-                System.Web.UI.WebControls.WebParts.WebPart webPart = spWebPartManager.WebParts[StorageKey];
-                ContentByTypeWebPart cbtWeb = (ContentByTypeWebPart)webPart;
-                cbtWeb.Configuration = CurrentConfiguration.WriteXml();
-                spWebPartManager.SaveChanges(webPart);
+                // The manager and the web it opens are released after each use.
+                using (SPLimitedWebPartManager spWebPartManager = WebPartManager)
+                using (SPWeb webPartManagerWeb = spWebPartManager.Web)
+                {
+                    System.Web.UI.WebControls.WebParts.WebPart webPart = spWebPartManager.WebParts[StorageKey];
+                    ContentByTypeWebPart cbtWeb = (ContentByTypeWebPart)webPart;
+                    cbtWeb.Configuration = CurrentConfiguration.WriteXml();
+                    spWebPartManager.SaveChanges(webPart);
+                }
 
                 return true;
             }
@@ -373,17 +376,20 @@ namespace TALNEDOR.WebParts
         {
             try
             {
-                SPLimitedWebPartManager spWebPartManager = WebPartManager;
-                System.Web.UI.WebControls.WebParts.WebPart webPart = spWebPartManager.WebParts[StorageKey];
-                ContentByTypeWebPart cbtWeb = (ContentByTypeWebPart)webPart;
-                if (cbtWeb.Configuration == string.Empty)
-                    CurrentConfiguration = new DatasourceConfiguration();
-                else
-                    CurrentConfiguration = DatasourceConfiguration.ReadXml(cbtWeb.Configuration);
-                SetConfigurationControl();
-                _selectedDatasource = cbtWeb.DataSources[0].Id;
-                SetSelectedDatasource();
-                ReadConfiguration();
+                using (SPLimitedWebPartManager spWebPartManager = WebPartManager)
+                using (SPWeb webPartManagerWeb = spWebPartManager.Web)
+                {
+                    System.Web.UI.WebControls.WebParts.WebPart webPart = spWebPartManager.WebParts[StorageKey];
+                    ContentByTypeWebPart cbtWeb = (ContentByTypeWebPart)webPart;
+                    if (cbtWeb.Configuration == string.Empty)
+                        CurrentConfiguration = new DatasourceConfiguration();
+                    else
+                        CurrentConfiguration = DatasourceConfiguration.ReadXml(cbtWeb.Configuration);
+                    SetConfigurationControl();
+                    _selectedDatasource = cbtWeb.DataSources[0].Id;
+                    SetSelectedDatasource();
+                    ReadConfiguration();
+                }
             }
             catch (Exception ex)
             {

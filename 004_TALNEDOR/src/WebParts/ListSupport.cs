@@ -144,29 +144,20 @@ namespace TALNEDOR.WebParts
         {
             if (site == null) return null;
 
+            // RootWeb belongs to the site and stays open with the folder it returns.
             SPWeb rootWeb = site.RootWeb;
-            try
+            foreach (SPList list in rootWeb.Lists)
             {
-                foreach (SPList list in rootWeb.Lists)
+                if (list is SPDocumentLibrary && String.Compare(list.RootFolder.Name, "Style Library", true) == 0)
                 {
-                    if (list is SPDocumentLibrary && String.Compare(list.RootFolder.Name, "Style Library", true) == 0)
+                    SPDocumentLibrary styleLibrary = list as SPDocumentLibrary;
+                    foreach (SPFolder folder in styleLibrary.RootFolder.SubFolders)
                     {
-                        SPDocumentLibrary styleLibrary = list as SPDocumentLibrary;
-                        foreach (SPFolder folder in styleLibrary.RootFolder.SubFolders)
+                        if (String.Compare(folder.Name, "TALNEDOR", true) == 0)
                         {
-                            if (String.Compare(folder.Name, "TALNEDOR", true) == 0)
-                            {
-                                return folder;
-                            }
+                            return folder;
                         }
                     }
-                }
-            }
-            finally
-            {
-                if (SPContext.Current.Web.ID != rootWeb.ID)
-                {
-                    rootWeb.Dispose();
                 }
             }
 

@@ -105,7 +105,9 @@ namespace TALNEDOR.WebParts
             if (_selectField != null)
             {
                 PageColumnFilter e = this.WebPartToEdit as PageColumnFilter;
-                _selectField.SelectedValue = e.PageFieldID.ToString("B");
+                // A hidden or deleted field is not in the list, so the prompt stays selected for it.
+                if (_selectField.Items.FindByValue(e.PageFieldID.ToString("B")) != null)
+                    _selectField.SelectedValue = e.PageFieldID.ToString("B");
             }
         }
 

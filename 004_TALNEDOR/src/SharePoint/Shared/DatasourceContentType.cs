@@ -659,12 +659,12 @@ namespace TALNEDOR.SharePoint.Shared
                 }
             }
 
-            if (Field.IsFieldId(Configuration.GroupBy) && !dt.Columns.Contains(Fields[Configuration.GroupBy].Name))
+            if (Field.IsFieldId(Configuration.GroupBy) && Fields.Contains(Configuration.GroupBy) && !dt.Columns.Contains(Fields[Configuration.GroupBy].Name))
             {
                 dt.Columns.Add(Fields[Configuration.GroupBy].Name, Fields[Configuration.GroupBy].DataType);
             }
 
-            if (Field.IsFieldId(Configuration.SortBy) && !dt.Columns.Contains(Fields[Configuration.SortBy].Name))
+            if (Field.IsFieldId(Configuration.SortBy) && Fields.Contains(Configuration.SortBy) && !dt.Columns.Contains(Fields[Configuration.SortBy].Name))
             {
                 dt.Columns.Add(Fields[Configuration.SortBy].Name, Fields[Configuration.SortBy].DataType);
             }

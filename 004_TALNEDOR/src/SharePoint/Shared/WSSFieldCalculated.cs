@@ -201,6 +201,8 @@ namespace TALNEDOR.SharePoint.Shared
         {
             get 
             {
+                if (_field == null)
+                    return FilterType.Text;
                 switch (_field.OutputType)
                 {
                     case SPFieldType.DateTime:
@@ -220,6 +222,8 @@ namespace TALNEDOR.SharePoint.Shared
 
         internal override string GetFilterValue(string value)
         {
+            if (_field == null)
+                return value;
             switch (_field.OutputType)
             {
                 case SPFieldType.DateTime:
