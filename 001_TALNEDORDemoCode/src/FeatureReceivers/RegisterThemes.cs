@@ -108,7 +108,7 @@ namespace TALNEDOR.DemoCode.FeatureReceivers
             var ns = XNamespace.Get(Theme.XmlNameSpaceThemes);
             // Only the first Themes element is used; the root must be in the
             // Theme.XmlNameSpaceThemes namespace, or nothing is found.
-            var xmlThemes = themesFile.Elements(ns + "Themes").Select(c => c);
+            var xmlThemes = themesFile.Elements(ns + "Themes");
 
             var themes = new Themes();
             if (themes.GetFromXml(xmlThemes.FirstOrDefault()))
