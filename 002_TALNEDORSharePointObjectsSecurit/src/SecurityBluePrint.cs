@@ -161,7 +161,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
             writer.WriteAttributeString("AnonymousPermMask64", web.AnonymousPermMask64.ToString());
             // The cast reinterprets the 64-bit flag value as an unsigned number, so masks with the
             // top bit set are written as positive decimals instead of flag names.
-            writer.WriteAttributeString("AnonymousPermMask64_Mask", ((UInt64)(Int64)(web.AnonymousPermMask64)).ToString());
+            writer.WriteAttributeString("AnonymousPermMask64_Mask", ((UInt64)web.AnonymousPermMask64).ToString());
             writer.WriteAttributeString("AnonymousState", web.AnonymousState.ToString());
             writer.WriteAttributeString("HasUniqueRoleAssignments", web.HasUniqueRoleAssignments.ToString());
             writer.WriteAttributeString("HasUniqueRoleDefinitions", web.HasUniqueRoleDefinitions.ToString());
@@ -234,7 +234,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
             // site features, is written only once, under the root web's element.
             if (rootWeb.ID == web.ID)
             {
-                HandleSiteAdminstrators(rootWeb, writer);
+                HandleSiteAdministrators(rootWeb, writer);
                 HandleSiteGroups(rootWeb, writer);
 
                 HandleSiteCollectionSettings(site, writer);
@@ -330,7 +330,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
                 writer.WriteAttributeString("Title", list.Title);
                 writer.WriteAttributeString("AllowEveryoneViewItems", list.AllowEveryoneViewItems.ToString());
                 writer.WriteAttributeString("AnonymousPermMask64", list.AnonymousPermMask64.ToString());
-                writer.WriteAttributeString("AnonymousPermMask64_Mask", ((UInt64)(Int64)list.AnonymousPermMask64).ToString());
+                writer.WriteAttributeString("AnonymousPermMask64_Mask", ((UInt64)list.AnonymousPermMask64).ToString());
                 writer.WriteAttributeString("HasUniqueRoleAssignments", list.HasUniqueRoleAssignments.ToString());
                 writer.WriteAttributeString("ReadSecurity", list.ReadSecurity.ToString());
                 writer.WriteAttributeString("RequestAccessEnabled", list.RequestAccessEnabled.ToString());
@@ -346,7 +346,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
         {
             writer.WriteStartElement("SiteCollectionSettings");
             writer.WriteAttributeString("ApplicationRightsMask", site.ApplicationRightsMask.ToString());
-            writer.WriteAttributeString("ApplicationRightsMask_Mask", ((UInt64)(Int64)site.ApplicationRightsMask).ToString());
+            writer.WriteAttributeString("ApplicationRightsMask_Mask", ((UInt64)site.ApplicationRightsMask).ToString());
             writer.WriteAttributeString("IISAllowsAnonymous", site.IISAllowsAnonymous.ToString());
             writer.WriteAttributeString("Impersonating", site.Impersonating.ToString());
             writer.WriteAttributeString("SystemAccount", site.SystemAccount.LoginName);
@@ -377,7 +377,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
             writer.WriteEndElement();
         }
 
-        private void HandleSiteAdminstrators(SPWeb rootWeb, XmlWriter writer)
+        private void HandleSiteAdministrators(SPWeb rootWeb, XmlWriter writer)
         {
             writer.WriteStartElement("SiteAdministrators");
             foreach (SPUser user in rootWeb.SiteAdministrators)
@@ -407,7 +407,7 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
                     writer.WriteAttributeString("Name", permissionLevel.Name);
                     writer.WriteAttributeString("Type", permissionLevel.Type.ToString());
                     writer.WriteAttributeString("Permissions", permissionLevel.BasePermissions.ToString());
-                    writer.WriteAttributeString("Mask", ((UInt64)(Int64)permissionLevel.BasePermissions).ToString());
+                    writer.WriteAttributeString("Mask", ((UInt64)permissionLevel.BasePermissions).ToString());
 
                     writer.WriteEndElement();
                 }

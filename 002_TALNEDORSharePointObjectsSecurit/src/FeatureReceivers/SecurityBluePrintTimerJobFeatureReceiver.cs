@@ -55,19 +55,19 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint.FeatureReceivers
             int hour = 0;
             int minute = 0;
             //
-            string[] exceuteTime = null;
+            string[] executeTime = null;
             if (createBPsJob.Properties["TALNEDOR.SharePointObjects.SecurityBluePrint.CreateBluePrintsTimerJob.Time"] != null)
             {
                 // Time is expected as "H:M", e.g. "2:30" gives hour 2, minute 30. Unparsable parts
                 // become 0 and a missing minute stays 0.
-                exceuteTime = createBPsJob.Properties["TALNEDOR.SharePointObjects.SecurityBluePrint.CreateBluePrintsTimerJob.Time"].ToString().Split(':');
+                executeTime = createBPsJob.Properties["TALNEDOR.SharePointObjects.SecurityBluePrint.CreateBluePrintsTimerJob.Time"].ToString().Split(':');
             }
-            if (exceuteTime != null)
+            if (executeTime != null)
             {
-                int.TryParse(exceuteTime[0], out hour);
-                if (exceuteTime.Length > 1)
+                int.TryParse(executeTime[0], out hour);
+                if (executeTime.Length > 1)
                 {
-                    int.TryParse(exceuteTime[1], out minute);
+                    int.TryParse(executeTime[1], out minute);
                 }
             }
 
