@@ -15,8 +15,8 @@ namespace TALNEDOR.SharePointObjects
         static IComparer<ObjectReference> _compareByTypeDesc = new _sortType(true);
         static IComparer<ObjectReference> _compareBySite = new _sortSite(false);
         static IComparer<ObjectReference> _compareBySiteDesc = new _sortSite(true);
-        static IComparer<ObjectReference> _compareBylist = new _sortlist(false);
-        static IComparer<ObjectReference> _compareBylistDesc = new _sortlist(true);
+        static IComparer<ObjectReference> _compareByList = new _sortList(false);
+        static IComparer<ObjectReference> _compareByListDesc = new _sortList(true);
 
         public static IComparer<ObjectReference> CompareByName
         {
@@ -49,14 +49,14 @@ namespace TALNEDOR.SharePointObjects
         }
 
 
-        public static IComparer<ObjectReference> CompareBylist
+        public static IComparer<ObjectReference> CompareByList
         {
-            get { return _compareBylist; }
+            get { return _compareByList; }
         }
 
-        public static IComparer<ObjectReference> CompareBylistDesc
+        public static IComparer<ObjectReference> CompareByListDesc
         {
-            get { return _compareBylistDesc; }
+            get { return _compareByListDesc; }
         }
 
         /// <summary>
@@ -127,11 +127,11 @@ namespace TALNEDOR.SharePointObjects
                 return CompareThenByName(x.SiteTitle, y.SiteTitle, x, y, _reverse);
             }
         }
-        class _sortlist : IComparer<ObjectReference>
+        class _sortList : IComparer<ObjectReference>
         {
             bool _reverse;
 
-            public _sortlist(bool reverse)
+            public _sortList(bool reverse)
             {
                 _reverse = reverse;
             }

@@ -25,9 +25,9 @@ namespace TALNEDOR.SharePointObjects
             _references.Clear();
         }
 
-        public void Add(ObjectReference ObjectReference)
+        public void Add(ObjectReference objectReference)
         {
-            _references.Add(ObjectReference);
+            _references.Add(objectReference);
         }
 
         public List<ObjectReference> Items
@@ -90,10 +90,10 @@ namespace TALNEDOR.SharePointObjects
                     switch (direction)
                     {
                         case System.Web.UI.WebControls.SortDirection.Ascending:
-                            _references.Sort(ObjectReferenceComparer.CompareBylist);
+                            _references.Sort(ObjectReferenceComparer.CompareByList);
                             break;
                         case System.Web.UI.WebControls.SortDirection.Descending:
-                            _references.Sort(ObjectReferenceComparer.CompareBylistDesc);
+                            _references.Sort(ObjectReferenceComparer.CompareByListDesc);
                             break;
                     }
                     break;

@@ -57,77 +57,76 @@ namespace TALNEDOR.SharePointObjects
 									string name = string.Empty;
 									string listTitle = string.Empty;
 									string listUrl = string.Empty;
-									string siteUrl = string.Empty;
 									string url = string.Empty;
 									ObjectReferenceType referenceType = ObjectReferenceType.Unknown;
 
 									if (securableObject is SPWeb)
 									{
 										referenceType = ObjectReferenceType.SharePointGroupWeb;
-										SPWeb w = (SPWeb)securableObject;
-										id = w.ID.ToString("B");
-										name = w.Title;
-										siteUrl = web.Url;
+										SPWeb securableWeb = (SPWeb)securableObject;
+										id = securableWeb.ID.ToString("B");
+										name = securableWeb.Title;
+										listUrl = web.Url;
 										url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2CWEB&sel={2}", web.Url, HttpUtility.UrlEncode(web.Url), group.ID.ToString());
 									}
 									else if (securableObject is SPList)
 									{
 										referenceType = ObjectReferenceType.SharePointGroupList;
-										SPList q = (SPList)securableObject;
-										id = q.ID.ToString("B");
-										name = q.Title;
-										listTitle = q.Title;
+										SPList securableList = (SPList)securableObject;
+										id = securableList.ID.ToString("B");
+										name = securableList.Title;
+										listTitle = securableList.Title;
 										// For lists and folders the list's default view URL is
 										// stored as the list URL; for webs it holds the web URL.
-										siteUrl = site.MakeFullUrl(q.DefaultViewUrl);
+										listUrl = site.MakeFullUrl(securableList.DefaultViewUrl);
 
-										if (q is SPDocumentLibrary)
-											url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2CDOCLIB&sel={2}", web.Url, HttpUtility.UrlEncode(q.ID.ToString("B")), group.ID.ToString());
+										if (securableList is SPDocumentLibrary)
+											url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2CDOCLIB&sel={2}", web.Url, HttpUtility.UrlEncode(securableList.ID.ToString("B")), group.ID.ToString());
 										else
-											url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2CLIST&sel={2}", web.Url, HttpUtility.UrlEncode(q.ID.ToString("B")), group.ID.ToString());
+											url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2CLIST&sel={2}", web.Url, HttpUtility.UrlEncode(securableList.ID.ToString("B")), group.ID.ToString());
 									}
 									else if (securableObject is SPListItem)
 									{
 										if (objectIsFolder)
 										{
 											referenceType = ObjectReferenceType.SharePointGroupFolder;
-											SPListItem i = (SPListItem)securableObject;
-											SPFolder q = i.Folder;
+											SPListItem folderItem = (SPListItem)securableObject;
+											SPFolder folder = folderItem.Folder;
 											// Folders have no GUID here, so the folder name serves
 											// as the id and need not be unique across lists.
-											id = q.Name;
-											name = q.Name;
-											listTitle = i.ParentList.Title;
-											siteUrl = site.MakeFullUrl(i.ParentList.DefaultViewUrl);
+											id = folder.Name;
+											name = folder.Name;
+											listTitle = folderItem.ParentList.Title;
+											listUrl = site.MakeFullUrl(folderItem.ParentList.DefaultViewUrl);
 
-											if (i.ParentList is SPDocumentLibrary)
-												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CDOCLIBFOLDER&sel={3}", web.Url, HttpUtility.UrlEncode(q.ParentListId.ToString("B")), q.Item.ID, group.ID);
+											if (folderItem.ParentList is SPDocumentLibrary)
+												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CDOCLIBFOLDER&sel={3}", web.Url, HttpUtility.UrlEncode(folder.ParentListId.ToString("B")), folder.Item.ID, group.ID);
 											else
-												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CFOLDER&sel={3}", web.Url, HttpUtility.UrlEncode(q.ParentListId.ToString("B")), q.Item.ID, group.ID);
+												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CFOLDER&sel={3}", web.Url, HttpUtility.UrlEncode(folder.ParentListId.ToString("B")), folder.Item.ID, group.ID);
 
 										}
 										else
 										{
 											referenceType = ObjectReferenceType.SharePointGroupItem;
-											SPListItem i = (SPListItem)securableObject;
-											id = i.ID.ToString();
-											listTitle = i.ParentList.Title;
-											siteUrl = site.MakeFullUrl(i.ParentList.DefaultViewUrl);
+											SPListItem listItem = (SPListItem)securableObject;
+											id = listItem.ID.ToString();
+											listTitle = listItem.ParentList.Title;
+											listUrl = site.MakeFullUrl(listItem.ParentList.DefaultViewUrl);
 
-											if (i.ParentList is SPDocumentLibrary)
+											if (listItem.ParentList is SPDocumentLibrary)
 											{
-												name = i.File.Name;
-												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CDOCUMENT&sel={3}", web.Url, HttpUtility.UrlEncode(i.ParentList.ID.ToString("B")), i.ID, group.ID);
+												name = listItem.File.Name;
+												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CDOCUMENT&sel={3}", web.Url, HttpUtility.UrlEncode(listItem.ParentList.ID.ToString("B")), listItem.ID, group.ID);
 											}
 											else
 											{
 												// Items without a title get a generated name such as
 												// "Item 12".
-												if (!string.IsNullOrEmpty(i.Title))
-													name = i.Title;
+												if (!string.IsNullOrEmpty(listItem.Title))
+													name = listItem.Title;
 												else
-													name = string.Format("Item {0}", i.ID);
-												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CLISTITEM&sel={3}", web.Url, HttpUtility.UrlEncode(i.ParentList.ID.ToString("B")), i.ID, group.ID);
+													name = string.Format("Item {0}", listItem.ID);
+												url = String.Format("{0}/_layouts/editprms.aspx?obj={1}%2C{2}%2CLISTITEM&sel={3}", web.Url, HttpUtility.UrlEncode(listItem.ParentList.ID.ToString("B")), listItem.ID, group.ID);
 											}
 
 										}
@@ -138,7 +137,7 @@ namespace TALNEDOR.SharePointObjects
 									reference.SiteTitle = web.Title;
 									reference.SiteUrl = web.Url;
 									reference.ListTitle = listTitle;
-									reference.ListUrl = siteUrl;
+									reference.ListUrl = listUrl;
 									Add(reference);
 
 								}
@@ -165,9 +164,9 @@ namespace TALNEDOR.SharePointObjects
 			{
 				if (objectIsFolder == true)
 				{
-					SPListItem i = (SPListItem)securableObject;
-					SPFolder f = i.Folder;
-					foreach (SPFolder folder in f.SubFolders)
+					SPListItem folderItem = (SPListItem)securableObject;
+					SPFolder parentFolder = folderItem.Folder;
+					foreach (SPFolder folder in parentFolder.SubFolders)
 					{
 						if (folder.Item != null)
 							AddSecurableObject(folder.Item, objects, web, site, webApplication, true);

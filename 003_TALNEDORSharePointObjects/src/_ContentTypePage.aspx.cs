@@ -286,14 +286,14 @@ namespace TALNEDOR.SharePointObjects {
 
         // Each group name is added once, however many content types share it, and the names are
         // sorted in the default string order.
-        List<string> content = new List<string>();
+        List<string> groupNames = new List<string>();
         foreach(SPContentType type in SPContext.Current.Web.ContentTypes)
-          if (!content.Contains(type.Group))
-            content.Add(type.Group);
-        content.Sort();
+          if (!groupNames.Contains(type.Group))
+            groupNames.Add(type.Group);
+        groupNames.Sort();
 
-        foreach(string gr in content)
-          selectGroup.Items.Add(gr);
+        foreach(string groupName in groupNames)
+          selectGroup.Items.Add(groupName);
 
         // Changing the group or the search text posts back straight away, so the list is filtered
         // again.
