@@ -96,11 +96,9 @@ namespace TALNEDOR.WebParts
         {
             get
             {
-                SPLimitedWebPartManager _webPartManager = null;
                 if (_currentWeb != null)
                 {
-                    _webPartManager = _currentWeb.GetLimitedWebPartManager(PageUrl, PersonalizationScope.Shared);
-                    return _webPartManager;
+                    return _currentWeb.GetLimitedWebPartManager(PageUrl, PersonalizationScope.Shared);
                 }
                 return null;
             }

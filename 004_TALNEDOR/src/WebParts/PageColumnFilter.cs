@@ -67,17 +67,15 @@ namespace TALNEDOR.WebParts
                 {
                     if (PageFieldID != Guid.Empty)
                     {
-                        foreach (object t in SPContext.Current.List.Fields)
+                        foreach (SPField f in SPContext.Current.List.Fields)
                         {
-                            SPField f = (SPField)t;
                             if (f.Id == PageFieldID) return f;
                         }
                     }
                     else if (!string.IsNullOrEmpty(PageFieldName))
                     {
-                        foreach (object t in SPContext.Current.List.Fields)
+                        foreach (SPField f in SPContext.Current.List.Fields)
                         {
-                            SPField f = (SPField)t;
                             if (string.Compare(f.InternalName, PageFieldName, true) == 0) return f;
                         }
                     }

@@ -64,9 +64,9 @@ namespace TALNEDOR.WebParts
                         fieldCollection.Add(new KeyValuePair<Guid, string>(field.Id, field.Title));
                     }
                 }
-                fieldCollection.Sort(delegate(KeyValuePair<Guid, string> fields1, KeyValuePair<Guid, string> fields2)
+                fieldCollection.Sort(delegate(KeyValuePair<Guid, string> x, KeyValuePair<Guid, string> y)
                 {
-                    return fields1.Value.CompareTo(fields2.Value);
+                    return x.Value.CompareTo(y.Value);
                 });
 
                 for (int i = 0; i < fieldCollection.Count; i++)

@@ -34,21 +34,21 @@ namespace TALNEDOR.WebParts
         protected override void CreateChildControls()
         {
             base.CreateChildControls();
-            HtmlTable _table = new HtmlTable();
-            _table.CellPadding = 5;
-            _table.CellSpacing = 3;
-            Controls.Add(_table);
-            _selectCurrent = AddRow(_table, "Property of the current site");
-            _selectParent = AddRow(_table, "Property of the parent site");
-            _selectRoot = AddRow(_table, "Property of the root site");
+            HtmlTable table = new HtmlTable();
+            table.CellPadding = 5;
+            table.CellSpacing = 3;
+            Controls.Add(table);
+            _selectCurrent = AddRow(table, "Property of the current site");
+            _selectParent = AddRow(table, "Property of the parent site");
+            _selectRoot = AddRow(table, "Property of the root site");
             _selectHandling = new RadioButtonList();
             foreach (string handling in Enum.GetNames(typeof(FilterMultipleValueHandling)))
             {
                 _selectHandling.Items.Add(handling);
             }
-            AddCell(_table, "When several properties have a value", _selectHandling);
+            AddCell(table, "When several properties have a value", _selectHandling);
             _editSeparator = new TextBox();
-            AddCell(_table, "Separator of combined values", _editSeparator);
+            AddCell(table, "Separator of combined values", _editSeparator);
         }
 
         private static void AddCell(HtmlTable table, string label, Control control)

@@ -54,15 +54,15 @@ namespace TALNEDOR.WebParts
         {
             get 
             {
-                int _max = 0;
+                int max = 0;
                 foreach (Tag tag in Tags) 
                 {
-                    if (tag.Count > _max) 
+                    if (tag.Count > max) 
                     {
-                        _max = tag.Count;
+                        max = tag.Count;
                     }
                 }
-                return _max;
+                return max;
             }
         }
 

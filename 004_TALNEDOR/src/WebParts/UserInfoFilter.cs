@@ -108,8 +108,8 @@ namespace TALNEDOR.WebParts
         EditorPartCollection IWebEditable.CreateEditorParts()
         {
             List<EditorPart> editors = new List<EditorPart>();
-            EditorPartCollection base_editors = base.CreateEditorParts();
-            foreach (EditorPart ep in base_editors)
+            EditorPartCollection baseEditors = base.CreateEditorParts();
+            foreach (EditorPart ep in baseEditors)
                 editors.Add(ep);
             editors.Add(new UserInfoFilterEditorPart(ID));
             return new EditorPartCollection(editors);
@@ -150,7 +150,7 @@ namespace TALNEDOR.WebParts
                     // The current user's member ID is used as the item ID in the user info list;
                     // an anonymous user has none, so no value is sent.
                     if (SPContext.Current.Web.CurrentUser == null) return null;
-                    item = siteUserInfoList.Items.GetItemById(((SPMember)SPContext.Current.Web.CurrentUser).ID);
+                    item = siteUserInfoList.Items.GetItemById(SPContext.Current.Web.CurrentUser.ID);
                     if (item[UserInfoField] != null)
                     {
                         talnedorField = FieldFactory.GetField(field);
@@ -230,8 +230,7 @@ namespace TALNEDOR.WebParts
                 {
                     values.Add(userValue);
                 }
-                var resolvedFilterValues = new ReadOnlyCollection<string>(values);
-                return resolvedFilterValues;
+                return new ReadOnlyCollection<string>(values);
             }
         }
 

@@ -36,27 +36,27 @@ namespace TALNEDOR.WebParts
             base.CreateChildControls();
 
             //create html table to look like the normal tool pane
-            HtmlTable _table = new HtmlTable();
-            _table.CellPadding = 5;
-            _table.CellSpacing = 3;
-            Controls.Add(_table);
+            HtmlTable table = new HtmlTable();
+            table.CellPadding = 5;
+            table.CellSpacing = 3;
+            Controls.Add(table);
 
-            HtmlTableRow _row;
-            HtmlTableCell _cell;
+            HtmlTableRow row;
+            HtmlTableCell cell;
 
-            _row = new HtmlTableRow();
-            _table.Controls.Add(_row);
+            row = new HtmlTableRow();
+            table.Controls.Add(row);
 
-            _cell = new HtmlTableCell();
-            _row.Controls.Add(_cell);
+            cell = new HtmlTableCell();
+            row.Controls.Add(cell);
 
             Label lblSelectField = new Label();
             lblSelectField.Text = "Select a field";
-            _cell.Controls.Add(lblSelectField);
-            _cell.Controls.Add(new LiteralControl("<br />"));
+            cell.Controls.Add(lblSelectField);
+            cell.Controls.Add(new LiteralControl("<br />"));
 
             _selectField = new SortDropDownList();
-            _cell.Controls.Add(_selectField);
+            cell.Controls.Add(_selectField);
         }
 
         private void PopulateFields(string selectedUserInfoField)

@@ -166,8 +166,8 @@ namespace TALNEDOR.WebParts
         EditorPartCollection IWebEditable.CreateEditorParts()
         {
             List<EditorPart> editors = new List<EditorPart>();
-            EditorPartCollection base_editors = base.CreateEditorParts();
-            foreach (EditorPart ep in base_editors)
+            EditorPartCollection baseEditors = base.CreateEditorParts();
+            foreach (EditorPart ep in baseEditors)
                 editors.Add(ep);
             editors.Add(new SelectWebPropertyEditor(ID));
             return new EditorPartCollection(editors);
@@ -304,8 +304,7 @@ namespace TALNEDOR.WebParts
                     // A single value is sent unchanged in every mode.
                     if (values.Count == 1 || MultipleValueHandling == FilterMultipleValueHandling.SendAll)
                     {
-                        var resolvedFilterValues = new ReadOnlyCollection<string>(values);
-                        return resolvedFilterValues;
+                        return new ReadOnlyCollection<string>(values);
                     }
                     // Example: values "A" and "B" with separator ";" become "A;B;" and then "A;B".
                     if (MultipleValueHandling == FilterMultipleValueHandling.Combine)
@@ -318,8 +317,7 @@ namespace TALNEDOR.WebParts
                         }
                         // Only the one separator after the last value is removed.
                         result = result.Substring(0, result.Length - (ValueSeparator ?? string.Empty).Length);
-                        var resolvedFilterValues = new ReadOnlyCollection<string>(new List<string> { result });
-                        return resolvedFilterValues;
+                        return new ReadOnlyCollection<string>(new List<string> { result });
                     }
                 }
                 return null;

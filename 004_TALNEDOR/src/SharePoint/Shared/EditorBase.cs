@@ -8,8 +8,7 @@ namespace TALNEDOR.SharePoint.Shared
         {
             get
             {
-                BaseDataWebPart webPart = WebPartToEdit as BaseDataWebPart;
-                return webPart;
+                return WebPartToEdit as BaseDataWebPart;
             }
         }
 

@@ -73,8 +73,8 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
                     {
                         // The number is treated as a culture LCID, e.g. 1031 formats 1234.5 as
                         // "1.234,50 €".
-                        CultureInfo _currentCulture = new CultureInfo(_culture);
-                        target.Text = value.ToString(_formatting, _currentCulture);
+                        CultureInfo currentCulture = new CultureInfo(_culture);
+                        target.Text = value.ToString(_formatting, currentCulture);
                     }
                     else
                     {

@@ -316,10 +316,10 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
             currencyColumn.HeaderStyle.HorizontalAlign = GetHorizontalAlign(field);
             currencyColumn.ItemStyle.HorizontalAlign = GetHorizontalAlign(field);
             string formattingstring = string.Empty;
-            IDataFormatting field2 = field as IDataFormatting;
-            if (field2 != null)
+            IDataFormatting dataFormatting = field as IDataFormatting;
+            if (dataFormatting != null)
             {
-                formattingstring = field2.DataFormatString;
+                formattingstring = dataFormatting.DataFormatString;
             }
             if (currencyLocaleId > 0) currencyColumn.ItemTemplate = new CurrencyColumn(field.Name, currencyLocaleId, formattingstring);
             else currencyColumn.ItemTemplate = new CurrencyColumn(field.Name, formattingstring);
