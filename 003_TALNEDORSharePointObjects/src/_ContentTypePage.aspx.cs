@@ -240,7 +240,7 @@ namespace TALNEDOR.SharePointObjects {
         //Setup text
         searchReferences.AutoPostBack = true;
         // Limits how long a search text can be typed in the box.
-        searchReferences.MaxLength = 50;
+        searchReferences.MaxLength = Globals.NAMESEARCHLENGTH;
       }
     }
 

@@ -251,7 +251,7 @@ namespace TALNEDOR.SharePointObjects.WebControls
                 selectScope.Items.Add(new ListItem(Globals.GetScopeDescription(ObjectReferenceScope.Farm), ObjectReferenceScope.Farm.ToString()));            
 
                 searchReferences.AutoPostBack = true;
-                searchReferences.MaxLength = ObjectReferencePageSize;
+                searchReferences.MaxLength = Globals.NAMESEARCHLENGTH;
             }
         }
 
