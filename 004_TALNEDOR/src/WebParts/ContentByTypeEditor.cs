@@ -229,7 +229,6 @@ namespace TALNEDOR.WebParts
                 if (SaveData())
                 {
                     string script = "ConfigurationSaved();";
-                    ClientScriptManager cs = Page.ClientScript;
                     Page.ClientScript.RegisterStartupScript(typeof(ContentByTypeEditor), "CloseCBTEditForm", script, true);
                 }
             }
@@ -325,8 +324,8 @@ namespace TALNEDOR.WebParts
                 using (SPWeb webPartManagerWeb = spWebPartManager.Web)
                 {
                     System.Web.UI.WebControls.WebParts.WebPart webPart = spWebPartManager.WebParts[StorageKey];
-                    ContentByTypeWebPart cbtWeb = (ContentByTypeWebPart)webPart;
-                    cbtWeb.Configuration = CurrentConfiguration.WriteXml();
+                    ContentByTypeWebPart cbtWebPart = (ContentByTypeWebPart)webPart;
+                    cbtWebPart.Configuration = CurrentConfiguration.WriteXml();
                     spWebPartManager.SaveChanges(webPart);
                 }
 
@@ -378,13 +377,13 @@ namespace TALNEDOR.WebParts
                 using (SPWeb webPartManagerWeb = spWebPartManager.Web)
                 {
                     System.Web.UI.WebControls.WebParts.WebPart webPart = spWebPartManager.WebParts[StorageKey];
-                    ContentByTypeWebPart cbtWeb = (ContentByTypeWebPart)webPart;
-                    if (cbtWeb.Configuration == string.Empty)
+                    ContentByTypeWebPart cbtWebPart = (ContentByTypeWebPart)webPart;
+                    if (cbtWebPart.Configuration == string.Empty)
                         CurrentConfiguration = new DatasourceConfiguration();
                     else
-                        CurrentConfiguration = DatasourceConfiguration.ReadXml(cbtWeb.Configuration);
+                        CurrentConfiguration = DatasourceConfiguration.ReadXml(cbtWebPart.Configuration);
                     SetConfigurationControl();
-                    _selectedDatasource = cbtWeb.DataSources[0].Id;
+                    _selectedDatasource = cbtWebPart.DataSources[0].Id;
                     SetSelectedDatasource();
                     ReadConfiguration();
                 }

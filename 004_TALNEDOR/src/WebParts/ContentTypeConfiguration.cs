@@ -86,7 +86,7 @@ namespace TALNEDOR.WebParts
                     string selectedType = ((DatasourceContentType)Datasource).ContentTypeName;
                     // Nothing is written or raised when the selection equals the type the data
                     // source already holds.
-                    if (((DatasourceContentType)Datasource).ContentTypeName != selectContentType.SelectedValue)
+                    if (selectedType != selectContentType.SelectedValue)
                     {
                         WriteSelectedContentType();
                         WriteConfiguration();
@@ -111,8 +111,8 @@ namespace TALNEDOR.WebParts
             
             // The property is added on first use and overwritten afterwards, so no duplicate
             // "contenttype" entry is created.
-            if (!CurrentConfiguration.CustomProperties.Contains("contenttype")) CurrentConfiguration.CustomProperties.Add(new CustomProperty("contenttype", selectContentType.SelectedValue));
-            else CurrentConfiguration.CustomProperties["contenttype"].Value = selectContentType.SelectedValue;
+            if (!CurrentConfiguration.CustomProperties.Contains("contenttype")) CurrentConfiguration.CustomProperties.Add(new CustomProperty("contenttype", contentTypeName));
+            else CurrentConfiguration.CustomProperties["contenttype"].Value = contentTypeName;
         }
 
         /// <summary>

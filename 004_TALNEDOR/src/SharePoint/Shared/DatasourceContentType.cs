@@ -222,8 +222,7 @@ namespace TALNEDOR.SharePoint.Shared
 
             for (int i = 0; i < ContentType.FieldLinks.Count; i++)
             {
-                SPField field = null;
-                field = Web.AvailableFields[ContentType.FieldLinks[i].Id];
+                SPField field = Web.AvailableFields[ContentType.FieldLinks[i].Id];
                 if (!field.Hidden && field.Type != SPFieldType.Computed)
                 {
                     foreach (Field curField in AddSharePointField(field))
@@ -496,8 +495,7 @@ namespace TALNEDOR.SharePoint.Shared
         /// <returns></returns>
         protected string GetGroupBy()
         {
-            string groupBy = string.Empty;
-            return groupBy;
+            return string.Empty;
         }
 
         /// <summary>
@@ -633,17 +631,17 @@ namespace TALNEDOR.SharePoint.Shared
                 if (field.IsInternal && !dt.Columns.Contains(field.Name))
                 {
                     //if this field has no linkfieldId in the config and it does have one in the Fields collection, we have a shadow field and should not add it.
-                    bool IsShadowField = false;
+                    bool isShadowField = false;
 
                     foreach (FieldReference reference in Configuration.Fields)
                     {
                         if (string.Compare(reference.LinkFieldId, field.Id, true) == 0)
                         {
-                            IsShadowField = true;
+                            isShadowField = true;
                             break;
                         }
                     }
-                    if (IsShadowField) dt.Columns.Add(field.Name, field.DataType);
+                    if (isShadowField) dt.Columns.Add(field.Name, field.DataType);
                 }
             }
 
@@ -841,14 +839,14 @@ namespace TALNEDOR.SharePoint.Shared
             {
                 throw new DataSourceException(string.Format("GetLinkForLookup: {0} is not a valid SharePoint link value", lookupLink));
             }
-            string LookupListId = field.Properties["ListId"].Value;
-            string LookupWebId = field.Properties["WebId"].Value;
-            if (string.IsNullOrEmpty(LookupListId) || string.IsNullOrEmpty(LookupWebId)) return new Uri(SPContext.Current.Site.Url);
+            string lookupListId = field.Properties["ListId"].Value;
+            string lookupWebId = field.Properties["WebId"].Value;
+            if (string.IsNullOrEmpty(lookupListId) || string.IsNullOrEmpty(lookupWebId)) return new Uri(SPContext.Current.Site.Url);
 
             string itemId = lookupLink.Substring(0, lookupLink.IndexOf(";#"));
             string baseUrl = SPContext.Current.Site.ServerRelativeUrl;
             if (baseUrl == "/") baseUrl = string.Empty;
-            return new Uri(string.Format("{0}/{1}", baseUrl, string.Format(DisplayFormUrl, itemId, LookupListId, LookupWebId, SPContext.Current.Site.ID.ToString("B"),HttpContext.Current.Request.Url.AbsolutePath)), UriKind.Relative);
+            return new Uri(string.Format("{0}/{1}", baseUrl, string.Format(DisplayFormUrl, itemId, lookupListId, lookupWebId, SPContext.Current.Site.ID.ToString("B"),HttpContext.Current.Request.Url.AbsolutePath)), UriKind.Relative);
         }
 
         private SPBaseType GetBaseType(string contentTypeName)

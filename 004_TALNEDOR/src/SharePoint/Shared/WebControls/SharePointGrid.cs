@@ -121,7 +121,7 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
             //allow sorting
              this.AllowSorting = true;
             //Attach the Sorting Event
-             this.Sorting += new GridViewSortEventHandler(_spGrid_Sorting);
+             this.Sorting += new GridViewSortEventHandler(SharePointGrid_Sorting);
 
             if (this.GridDatasource != null && Configuration.Fields.Count > 0)
             {
@@ -384,7 +384,7 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
             this.DataBind();
         }
 
-        void _spGrid_Sorting(object sender, GridViewSortEventArgs e)
+        void SharePointGrid_Sorting(object sender, GridViewSortEventArgs e)
         {
             string prevSortExpression = "";
             if (this.ViewState["SortExpression"] != null)
@@ -520,8 +520,7 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
             {
                 if (this.ViewState["SortExpression"] != null)
                 {
-                    string sortFieldToSet = "";
-                    sortFieldToSet = this.ViewState["SortExpression"].ToString();
+                    string sortFieldToSet = this.ViewState["SortExpression"].ToString();
                     string sortDirection = "asc";
                     if (this.ViewState["SortDirection"] != null)
                         sortDirection = this.ViewState["SortDirection"].ToString();
@@ -543,7 +542,7 @@ namespace TALNEDOR.SharePoint.Shared.WebControls
                 }
                 else
                 {
-                    _sortExpression = groupSortExpression; ;
+                    _sortExpression = groupSortExpression;
                 }
             }
         }
