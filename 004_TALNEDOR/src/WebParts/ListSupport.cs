@@ -93,12 +93,11 @@ namespace TALNEDOR.WebParts
                 {
                     if (item[displayField] != null && item[valueField] != null)
                     {
-                        string dOrigin = GetDisplayValue(item, displayField);
-                        string vOrigin = GetFieldValue(item, valueField);
-                        string dResult = dOrigin;
-                        if (!string.IsNullOrEmpty(vOrigin) && !string.IsNullOrEmpty(dResult))
+                        string displayValue = GetDisplayValue(item, displayField);
+                        string fieldValue = GetFieldValue(item, valueField);
+                        if (!string.IsNullOrEmpty(fieldValue) && !string.IsNullOrEmpty(displayValue))
                         {
-                            result.Add(new KeyValuePair<string, string>(vOrigin, dResult));
+                            result.Add(new KeyValuePair<string, string>(fieldValue, displayValue));
                         }
                     }
                 }

@@ -162,18 +162,18 @@ namespace TALNEDOR.WebParts
         #region IWebEditable Members
         EditorPartCollection IWebEditable.CreateEditorParts()
         {
-            List<EditorPart> l = new List<EditorPart>();
+            List<EditorPart> editors = new List<EditorPart>();
 
             EditorPartCollection baseEditorParts = base.CreateEditorParts();
 
-            foreach (EditorPart e in baseEditorParts)
+            foreach (EditorPart editor in baseEditorParts)
             {
-                l.Add(e);
+                editors.Add(editor);
             }
 
             // The field selection editor is added after the inherited editor parts.
-            l.Add(new PageColumnFilterEditor(this.ID));
-            return new EditorPartCollection(l);
+            editors.Add(new PageColumnFilterEditor(this.ID));
+            return new EditorPartCollection(editors);
         }
 
         object IWebEditable.WebBrowsableObject

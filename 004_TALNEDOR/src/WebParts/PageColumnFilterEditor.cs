@@ -37,9 +37,9 @@ namespace TALNEDOR.WebParts
 
             if (DatasourceContentType.IsWSS)
             {
-                Label l = new Label();
-                l.Text = "This filter web part can only be used in publishing sites of Microsoft Office SharePoint Server.";
-                cellFieldName.Controls.Add(l);
+                Label label = new Label();
+                label.Text = "This filter web part can only be used in publishing sites of Microsoft Office SharePoint Server.";
+                cellFieldName.Controls.Add(label);
                 return;
             }
             _selectField = new DropDownList();
@@ -49,9 +49,9 @@ namespace TALNEDOR.WebParts
             if (SPContext.Current.List != null)
             {
  
-                Label l = new Label();
-                l.Text = String.Format("<strong>{0}</strong>: select a field", SPContext.Current.List.Title);
-                cellFieldName.Controls.Add(l);
+                Label label = new Label();
+                label.Text = String.Format("<strong>{0}</strong>: select a field", SPContext.Current.List.Title);
+                cellFieldName.Controls.Add(label);
                 cellFieldName.Controls.Add(new LiteralControl("<br>"));
 
                 List<KeyValuePair<Guid,string>> fieldCollection = new List<KeyValuePair<Guid,string>>();
@@ -93,8 +93,8 @@ namespace TALNEDOR.WebParts
         {
             if (_selectField != null)
             {
-                PageColumnFilter e = this.WebPartToEdit as PageColumnFilter;
-                e.PageFieldID = new Guid(_selectField.SelectedValue);
+                PageColumnFilter webPart = this.WebPartToEdit as PageColumnFilter;
+                webPart.PageFieldID = new Guid(_selectField.SelectedValue);
             }
             return true;
         }
@@ -104,10 +104,10 @@ namespace TALNEDOR.WebParts
             this.EnsureChildControls();
             if (_selectField != null)
             {
-                PageColumnFilter e = this.WebPartToEdit as PageColumnFilter;
+                PageColumnFilter webPart = this.WebPartToEdit as PageColumnFilter;
                 // A hidden or deleted field is not in the list, so the prompt stays selected for it.
-                if (_selectField.Items.FindByValue(e.PageFieldID.ToString("B")) != null)
-                    _selectField.SelectedValue = e.PageFieldID.ToString("B");
+                if (_selectField.Items.FindByValue(webPart.PageFieldID.ToString("B")) != null)
+                    _selectField.SelectedValue = webPart.PageFieldID.ToString("B");
             }
         }
 

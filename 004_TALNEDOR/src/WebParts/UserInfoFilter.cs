@@ -162,21 +162,21 @@ namespace TALNEDOR.WebParts
                     if (_filterValues.ParameterValues == null) return null;
                     SPQuery query = new SPQuery();
                     query.ViewFields = string.Format("<FieldRef Name=\"{0}\" />", UserInfoField);
-                    string firstAddValue = string.Empty;
+                    string firstValue = string.Empty;
                     foreach (string v in _filterValues.ParameterValues)
                     {
                         if (!string.IsNullOrEmpty(v))
                         {
-                            firstAddValue = v;
+                            firstValue = v;
                             break;
                         }
                     }
-                    if (!string.IsNullOrEmpty(firstAddValue))
+                    if (!string.IsNullOrEmpty(firstValue))
                     {
                         SPField filterField = siteUserInfoList.Fields[_filterValues.ParameterName];
                         // Escaping the value keeps characters such as < and & from breaking the
                         // CAML query.
-                        query.Query = string.Format("<Where><Eq><FieldRef Name='{0}'/><Value Type='Text'>{1}</Value></Eq></Where>", filterField.InternalName, System.Security.SecurityElement.Escape(firstAddValue));
+                        query.Query = string.Format("<Where><Eq><FieldRef Name='{0}'/><Value Type='Text'>{1}</Value></Eq></Where>", filterField.InternalName, System.Security.SecurityElement.Escape(firstValue));
                         SPListItemCollection items = siteUserInfoList.GetItems(query);
                         if (items.Count > 0)
                         {

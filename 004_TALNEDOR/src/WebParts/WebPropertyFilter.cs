@@ -73,37 +73,37 @@ namespace TALNEDOR.WebParts
         {
             get
             {
-                string _designTimeHtml = string.Empty;
+                string designTimeHtml = string.Empty;
                 if (string.IsNullOrEmpty(CurrentSiteProperty) && string.IsNullOrEmpty(ParentSiteProperty) && string.IsNullOrEmpty(RootSiteProperty))
                 {
-                    _designTimeHtml = "Please select one of the properties in the web part toolpane.";
-                    return _designTimeHtml;
+                    designTimeHtml = "Please select one of the properties in the web part toolpane.";
+                    return designTimeHtml;
                 }
                 if (!string.IsNullOrEmpty(CurrentSiteProperty))
                 {
-                    _designTimeHtml = string.Format(" This webpart sends the value of '{0}' of the current site to connected webparts.", CurrentSiteProperty);
+                    designTimeHtml = string.Format(" This webpart sends the value of '{0}' of the current site to connected webparts.", CurrentSiteProperty);
                 }
                 if (!string.IsNullOrEmpty(ParentSiteProperty))
                 {
-                    _designTimeHtml += string.Format(" This webpart sends the value of '{0}' of the parent site to connected webparts.", ParentSiteProperty);
+                    designTimeHtml += string.Format(" This webpart sends the value of '{0}' of the parent site to connected webparts.", ParentSiteProperty);
                 }
                 if (!string.IsNullOrEmpty(RootSiteProperty))
                 {
-                    _designTimeHtml += string.Format(" This webpart sends the value of '{0}' of the root site to connected webparts.", RootSiteProperty);
+                    designTimeHtml += string.Format(" This webpart sends the value of '{0}' of the root site to connected webparts.", RootSiteProperty);
                 }
                 switch (MultipleValueHandling)
                 {
                     case FilterMultipleValueHandling.Combine:
-                        _designTimeHtml += string.Format(" If multiple properties are selected, the values will be combined to 1 single value, separated by a '{0}'", ValueSeparator);
+                        designTimeHtml += string.Format(" If multiple properties are selected, the values will be combined to 1 single value, separated by a '{0}'", ValueSeparator);
                         break;
                     case FilterMultipleValueHandling.SendAll:
-                        _designTimeHtml += " If multiple properties are selected, all values will be sent.";
+                        designTimeHtml += " If multiple properties are selected, all values will be sent.";
                         break;
                     case FilterMultipleValueHandling.SendFirst:
-                        _designTimeHtml += " If multiple properties are selected, just the first property value will be sent.";
+                        designTimeHtml += " If multiple properties are selected, just the first property value will be sent.";
                         break;
                 }
-                return _designTimeHtml;
+                return designTimeHtml;
             }
         }
 

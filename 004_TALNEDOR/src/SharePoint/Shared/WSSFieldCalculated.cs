@@ -49,18 +49,18 @@ namespace TALNEDOR.SharePoint.Shared
                     return inputValue; 
                 case SPFieldType.DateTime:
                     DateTime date;
-                    if (DateTime.TryParse(inputValue.ToString(), out date))
+                    if (DateTime.TryParse(inputValue, out date))
                         return date;
                     return null;
                 case SPFieldType.Boolean:
-                    if ((string.IsNullOrEmpty(inputValue.ToString()) || inputValue.ToString() != "1"))
+                    if ((string.IsNullOrEmpty(inputValue) || inputValue != "1"))
                         return false;
                     else
                         return true;
                 case SPFieldType.Number:
                 case SPFieldType.Currency:
                     double number;
-                    if (double.TryParse(inputValue.ToString(), NumberStyles.Any, new CultureInfo(1033), out number))
+                    if (double.TryParse(inputValue, NumberStyles.Any, new CultureInfo(1033), out number))
                         return number;
                     return null;
             }
@@ -90,26 +90,26 @@ namespace TALNEDOR.SharePoint.Shared
                 {
                     case SPFieldType.DateTime:
                         DateTime date;
-                        if (DateTime.TryParse(inputValue.ToString(), new CultureInfo(1033), DateTimeStyles.None, out date))
+                        if (DateTime.TryParse(inputValue, new CultureInfo(1033), DateTimeStyles.None, out date))
                             return date.ToString(formatString, new CultureInfo(CurrencyLocaleId));
                         break;
                     case SPFieldType.Boolean:
-                        bool boolean = (string.IsNullOrEmpty(inputValue.ToString()) || inputValue.ToString() != "1") ? false : true;
+                        bool boolean = (string.IsNullOrEmpty(inputValue) || inputValue != "1") ? false : true;
                         return boolean.ToString(new CultureInfo(CurrencyLocaleId));
 
                     case SPFieldType.Number:
                     case SPFieldType.Currency:
                         double number;
-                        if (double.TryParse(inputValue.ToString(), NumberStyles.Any, new CultureInfo(1033), out number))
+                        if (double.TryParse(inputValue, NumberStyles.Any, new CultureInfo(1033), out number))
                             return number.ToString(formatString, new CultureInfo(CurrencyLocaleId));
                         break;
                     default:
                         if (value.ToString().ToLower() == "float;#0") 
                             return null;
-                        return inputValue.ToString();
+                        return inputValue;
                 }
             }
-            return inputValue.ToString();
+            return inputValue;
     	}
 
         public override string GetTypedValueAsString(object value)
@@ -128,11 +128,11 @@ namespace TALNEDOR.SharePoint.Shared
                 {
                     case SPFieldType.DateTime:
                         DateTime date;
-                        if (DateTime.TryParse(inputValue.ToString(), new CultureInfo(1033), DateTimeStyles.None, out date))
+                        if (DateTime.TryParse(inputValue, new CultureInfo(1033), DateTimeStyles.None, out date))
                             return date.ToString(new CultureInfo(1033));
                         break;
                     case SPFieldType.Boolean:
-                        Boolean boolean = (string.IsNullOrEmpty(inputValue.ToString()) || inputValue.ToString() != "1") ? false : true;
+                        Boolean boolean = (string.IsNullOrEmpty(inputValue) || inputValue != "1") ? false : true;
                         if (boolean)
                             return "1";
                         else
@@ -140,16 +140,16 @@ namespace TALNEDOR.SharePoint.Shared
                     case SPFieldType.Number:
                     case SPFieldType.Currency:
                         double number;
-                        if (double.TryParse(inputValue.ToString(), NumberStyles.Any, new CultureInfo(1033), out number))
+                        if (double.TryParse(inputValue, NumberStyles.Any, new CultureInfo(1033), out number))
                             return number.ToString(new CultureInfo(1033));
                         break;
                     default:
                         if (value.ToString().ToLower() == "float;#0") 
                             return null;
-                        return inputValue.ToString();
+                        return inputValue;
                 }
             }
-            return inputValue.ToString();
+            return inputValue;
     	}
 
         public override FieldType OutputFieldType
