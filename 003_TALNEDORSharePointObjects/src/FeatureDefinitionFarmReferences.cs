@@ -24,8 +24,8 @@ namespace TALNEDOR.SharePointObjects {
                 centralAdminUrl = allWebs.Url;
             // Farm-level features are read from the web service of the central administration
             // application.
-            var aWebService = SPAdministrationWebApplication.Local.WebService;
-            foreach (var feature in aWebService.Features)
+            var webService = SPAdministrationWebApplication.Local.WebService;
+            foreach (var feature in webService.Features)
             {
                 var item = objects.GetItemById(feature.DefinitionId.ToString("B"));
                 // Unlike the web application list, no scope check is made here, only the known and

@@ -21,7 +21,7 @@ namespace TALNEDOR.SharePointObjects
         internal void Add(SiteObjectList objects, SPWeb web, SPSite site, SPWebApplication webApplication)
         {
             SiteObject siteObject;
-            string mref;
+            string refId;
             ObjectReference reference;
 
             foreach (SPFeature feature in web.Features)
@@ -34,9 +34,9 @@ namespace TALNEDOR.SharePointObjects
                 {
                     if (Globals.MatchingScope(siteObject, webApplication, site, web))
                     {
-                        mref = Globals.GetReferenceId(siteObject, feature);
+                        refId = Globals.GetReferenceId(siteObject, feature);
 
-                        reference = new ObjectReference(web.ID.ToString("B"), web.Title, mref, ObjectReferenceType);
+                        reference = new ObjectReference(web.ID.ToString("B"), web.Title, refId, ObjectReferenceType);
                         // Points at the web's feature management page, since a feature reference
                         // has no list of its own.
                         reference.Url = string.Format("{0}/_layouts/ManageFeatures.aspx", web.Url);

@@ -372,9 +372,9 @@ namespace TALNEDOR.SharePointObjects
 
 			command.CommandText = "DeleteObjectReferencesById";
 
-            SqlParameter paramWebID = new SqlParameter("@ReferenceID", SqlDbType.NVarChar, 512);
-            paramWebID.Value = webApplicationID.ToString("B");
-			command.Parameters.Add(paramWebID);
+            SqlParameter paramReferenceID = new SqlParameter("@ReferenceID", SqlDbType.NVarChar, 512);
+            paramReferenceID.Value = webApplicationID.ToString("B");
+			command.Parameters.Add(paramReferenceID);
 
 			database.RunStoredProcedure(command);
 
