@@ -33,7 +33,7 @@ namespace TALNEDOR.Tests
         {
             TestFarm.Example();
             SPWeb hr = new SPSite("http://localhost/hr").OpenWeb();
-            hr.Title = "R&D / Sales";
+            hr.Title = "R&D / \\Sales";
 
             Assert.Equal("/hr/Blueprints/Forms/AllItems.aspx", Run("", "", hr));
             Assert.Equal("Full Report", Newest(Library(hr))["ReportType"]);

@@ -485,11 +485,11 @@ namespace TALNEDOR.SharePointObjects.SecurityBluePrint
 
             // Colons, spaces and the other characters a file name may not hold are removed after
             // tracing. For example, a web titled "Team Site" gives
-            // "SecurityBlueprint_hr_TeamSite_20240101_120000.xml", one titled "R&D / Sales" gives
+            // "SecurityBlueprint_hr_TeamSite_20240101_120000.xml", one titled "R&D / \Sales" gives
             // "..._RDSales_...". Two runs in the same second produce the same name.
             fileName = fileName.Replace(":", string.Empty);
             fileName = fileName.Replace(" ", string.Empty);
-            fileName = System.Text.RegularExpressions.Regex.Replace(fileName, "[~\"#%&*<>?/\\{|}]", string.Empty);
+            fileName = System.Text.RegularExpressions.Regex.Replace(fileName, "[~\"#%&*<>?/\\\\{|}]", string.Empty);
 
             SPFolder webFolder = null;
             if (UseCentralStorage)
